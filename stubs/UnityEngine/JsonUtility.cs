@@ -1,0 +1,68 @@
+// A stand-in for the Unity engine: JsonUtility, handed on to System.Text.Json. Like the engine's,
+// it reads and writes the public fields of [Serializable] classes by name (no properties), and
+// writes a null string as "".
+using System;
+using System.Reflection;
+using System.Text.Json;
+using System.Text.Json.Serialization.Metadata;
+
+namespace UnityEngine
+{
+    public static class JsonUtility
+    {
+        private static readonly JsonSerializerOptions Options = new JsonSerializerOptions
+        {
+            IncludeFields = true,
+            TypeInfoResolver = new DefaultJsonTypeInfoResolver { Modifiers = { FieldsOnly } }
+        };
+
+        private static readonly JsonSerializerOptions PrettyOptions = new JsonSerializerOptions(Options) { WriteIndented = true };
+
+        public static string ToJson(object obj) => ToJson(obj, false);
+
+        public static string ToJson(object obj, bool prettyPrint)
+        {
+            return obj == null ? string.Empty : JsonSerializer.Serialize(obj, obj.GetType(), prettyPrint ? PrettyOptions : Options);
+        }
+
+        public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
+
+        public static object FromJson(string json, Type type)
+        {
+            if (string.IsNullOrWhiteSpace(json))
+            {
+                return null;
+            }
+            try
+            {
+                return JsonSerializer.Deserialize(json, type, Options);
+            }
+            catch (JsonException exception)
+            {
+                throw new ArgumentException("JSON parse error: " + exception.Message, exception);
+            }
+        }
+
+        private static void FieldsOnly(JsonTypeInfo info)
+        {
+            if (info.Kind != JsonTypeInfoKind.Object)
+            {
+                return;
+            }
+            for (int i = info.Properties.Count - 1; i >= 0; i--)
+            {
+                JsonPropertyInfo property = info.Properties[i];
+                if (!(property.AttributeProvider is FieldInfo))
+                {
+                    info.Properties.RemoveAt(i);
+                    continue;
+                }
+                if (property.PropertyType == typeof(string) && property.Get != null)
+                {
+                    Func<object, object> get = property.Get;
+                    property.Get = owner => get(owner) ?? string.Empty;
+                }
+            }
+        }
+    }
+}
