@@ -75,11 +75,8 @@ namespace Showdown31.GameServer
             _routes["POST /stats/report-unranked"] = ReportUnranked;
         }
 
-        internal Account Authenticate(string authorization)
+        internal Account Authenticate(string token)
         {
-            string token = authorization != null && authorization.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)
-                ? authorization.Substring(7).Trim()
-                : string.Empty;
             if (token.Length == 0 || !_sessionsByAccess.TryGetValue(token, out Session session))
             {
                 throw new ApiError(401, "unauthorized", "Sign in again: the access token is missing or unknown.");
@@ -211,11 +208,8 @@ namespace Showdown31.GameServer
 
         private object Logout(ApiRequest request)
         {
-            Account account = request.Account;
-            foreach (Session session in _sessionsByAccess.Values.Where(item => item.AccountId == account.id).ToList())
-            {
-                EndSession(session);
-            }
+            _ = request.Account;
+            EndSession(_sessionsByAccess[request.BearerToken]);
             return new { signed_out = true };
         }
 

@@ -9,6 +9,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
@@ -187,7 +188,11 @@ namespace Showdown31.GameServer
         }
 
         /// <summary>The signed-in account of the Bearer token; an unknown or expired token gives 401.</summary>
-        internal Account Account => _account ??= _state.Authenticate(_authorization);
+        internal Account Account => _account ??= _state.Authenticate(BearerToken);
+
+        internal string BearerToken => _authorization != null && _authorization.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)
+            ? _authorization.Substring(7).Trim()
+            : string.Empty;
 
         internal string Query(string name) => (_query[name] ?? string.Empty).Trim();
 
@@ -220,7 +225,8 @@ namespace Showdown31.GameServer
         private static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions
         {
             IncludeFields = true,
-            DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull
+            DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+            Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
         };
 
         private readonly object _gate = new object();

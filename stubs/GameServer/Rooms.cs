@@ -180,7 +180,7 @@ namespace Showdown31.GameServer
 
         private object Browse(ApiRequest request)
         {
-            Account unused = request.Account;
+            _ = request.Account;
             var rooms = _rooms.Values
                 .Where(room => room.Visibility == "public" && !room.IsRanked)
                 .Select(room => new

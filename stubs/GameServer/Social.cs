@@ -110,7 +110,7 @@ namespace Showdown31.GameServer
                 user_id = user.id,
                 username = user.username,
                 online,
-                presence = !online ? "offline" : room == null ? "online" : room.Status == "waiting" ? "in_lobby" : "in_match",
+                presence = !online ? "offline" : room == null ? "online" : room.Status == "playing" ? "in_match" : "in_lobby",
                 room_code = shareRoom ? room.Code : string.Empty,
                 room_name = shareRoom ? room.Name : string.Empty,
                 room_visibility = shareRoom ? room.Visibility : string.Empty,
