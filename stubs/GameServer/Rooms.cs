@@ -532,7 +532,7 @@ namespace Showdown31.GameServer
         private void RemoveMember(Room room, Member member, string reason)
         {
             room.Members.Remove(member);
-            if (!member.IsBot && room.Game != null)
+            if (room.Game != null)
             {
                 PlayerLeft(room, member.MemberId);
             }
