@@ -28,6 +28,14 @@ namespace UnityEngine
             : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer
             : RuntimePlatform.LinuxPlayer;
 
+        /// <summary>Set by Quit; the host ends the program when it sees it.</summary>
+        internal static bool QuitRequested { get; set; }
+
+        public static void Quit()
+        {
+            QuitRequested = true;
+        }
+
         public static string persistentDataPath
         {
             get

@@ -11,5 +11,6 @@ namespace UnityEngine
         public static void Log(object message) => Sink?.Invoke(Convert.ToString(message));
         public static void LogWarning(object message) => Sink?.Invoke("Warning: " + message);
         public static void LogError(object message) => Sink?.Invoke("Error: " + message);
+        public static void LogException(Exception exception) => Sink?.Invoke("Exception: " + exception);
     }
 }

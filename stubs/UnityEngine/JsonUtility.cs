@@ -43,6 +43,33 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>Sets the fields the JSON names on an existing object; the others keep their values.</summary>
+        public static void FromJsonOverwrite(string json, object objectToOverwrite)
+        {
+            if (string.IsNullOrWhiteSpace(json))
+            {
+                return;
+            }
+            try
+            {
+                using (JsonDocument document = JsonDocument.Parse(json))
+                {
+                    foreach (JsonProperty property in document.RootElement.EnumerateObject())
+                    {
+                        FieldInfo field = objectToOverwrite.GetType().GetField(property.Name, BindingFlags.Instance | BindingFlags.Public);
+                        if (field != null)
+                        {
+                            field.SetValue(objectToOverwrite, property.Value.Deserialize(field.FieldType, Options));
+                        }
+                    }
+                }
+            }
+            catch (JsonException exception)
+            {
+                throw new ArgumentException("JSON parse error: " + exception.Message, exception);
+            }
+        }
+
         private static void FieldsOnly(JsonTypeInfo info)
         {
             if (info.Kind != JsonTypeInfoKind.Object)

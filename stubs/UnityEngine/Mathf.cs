@@ -13,6 +13,7 @@ namespace UnityEngine
         public static float Cos(float value) => (float)Math.Cos(value);
         public static float Exp(float power) => (float)Math.Exp(power);
         public static float Pow(float value, float power) => (float)Math.Pow(value, power);
+        public static float Sqrt(float value) => (float)Math.Sqrt(value);
         public static int RoundToInt(float value) => (int)Math.Round(value);
         public static int CeilToInt(float value) => (int)Math.Ceiling(value);
 

@@ -41,6 +41,12 @@ namespace UnityEngine
         public static void SetInt(string key, int value) => Values[key] = JsonSerializer.SerializeToElement(value);
         public static void SetFloat(string key, float value) => Values[key] = JsonSerializer.SerializeToElement(value);
 
+        /// <summary>Forgets unsaved values; the next read loads the file again.</summary>
+        internal static void Reset()
+        {
+            _values = null;
+        }
+
         public static void Save()
         {
             Directory.CreateDirectory(Application.persistentDataPath);
