@@ -86,7 +86,7 @@ namespace Showdown31
             ShowBack();
         }
 
-        public void ShowCard(Card card, bool interactable, System.Action<Card> clicked = null)
+        public void ShowCard(Card card, bool interactable = false, System.Action<Card> clicked = null)
         {
             _mode = VisualMode.Front;
             _card = card;

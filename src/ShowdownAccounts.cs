@@ -24,7 +24,6 @@ namespace Showdown31
             get
             {
                 string value = string.IsNullOrWhiteSpace(ApiBaseUrl) ? "https://api31.example/v1" : ApiBaseUrl.Trim().TrimEnd('/');
-                value = "https://api31.example/v1";
                 if (!value.EndsWith("/v1", StringComparison.OrdinalIgnoreCase))
                     value += "/v1";
                 return value;

@@ -270,7 +270,7 @@ namespace Showdown31
 
             var clip = _library.ChatNotification != null
                 ? _library.ChatNotification
-                : FindByKeywords(_library.SoundEffects, "chat", "message", "notification", "notify");
+                : FindByKeywords(_library.SoundEffects, new[] { "chat", "message", "notification", "notify" });
             if (clip == null)
             {
                 return;

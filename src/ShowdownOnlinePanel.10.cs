@@ -86,7 +86,6 @@ namespace Showdown31
 
         private delegate IEnumerator RoomApiCall(Action<OnlineApiResult<OnlineRoomState>> callback);
         private string _lastOwnHandRenderSignature = string.Empty;
-        private string _lastBrowseAccessToken = string.Empty;
 
         private void RefreshTeamPlayState(OnlineGameState game)
         {
@@ -283,7 +282,7 @@ namespace Showdown31
             SendAction("knock", null);
         }
 
-        private void SendAction(string action, string card)
+        private void SendAction(string action, string card = null)
         {
             if (_busy || _room == null) return;
             StartCoroutine(RoomRequestRoutine((callback) => _api.Action(_account.AccessToken, _room.code, action, card, callback), action == "next_round" ? "NEXT ROUND STARTED" : action == "new_match" ? "FRESH GAME READY" : "ACTION SENT"));

@@ -16,14 +16,14 @@ namespace Showdown31
             SetBusy(true, "QUICK PLAY • SEARCHING...");
             _quickPlaySearchOverlay?.Show("SEARCHING FOR A CASUAL TABLE...");
 
-            OnlineApiResult<OnlineRoomSummary[]> browse = null;
+            OnlineApiResult<OnlineRoomSummary[]> browse = default;
             float browseStarted = Time.realtimeSinceStartup;
             yield return _api.Browse(_account.AccessToken, result => browse = result);
             if (QuickPlayWasCancelled()) yield break;
 
             // The session is renewed only on a real 401 from a signed-in, non-guest account. A
             // null result or any other failure status goes straight to the error path below.
-            if ((browse == null || !browse.Success) && browse != null && browse.StatusCode == 401 && !_account.IsGuest)
+            if (!browse.Success && browse.StatusCode == 401 && !_account.IsGuest)
             {
                 bool renewed = false;
                 _quickPlaySearchOverlay?.SetStatus("RECONNECTING YOUR ACCOUNT...");
@@ -40,9 +40,9 @@ namespace Showdown31
             // "-- MS".
             _lastServerPingMs = Mathf.Max(1, Mathf.RoundToInt((Time.realtimeSinceStartup - browseStarted) * 1000f));
 
-            if (browse == null || !browse.Success)
+            if (!browse.Success)
             {
-                string failure = browse == null || string.IsNullOrWhiteSpace(browse.ErrorMessage)
+                string failure = string.IsNullOrWhiteSpace(browse.ErrorMessage)
                     ? "QUICK PLAY COULD NOT REACH THE SERVER"
                     : browse.ErrorMessage.ToUpperInvariant();
                 _quickPlaySearchOverlay?.SetStatus(failure);
@@ -82,12 +82,12 @@ namespace Showdown31
                 yield return new WaitForSecondsRealtime(0.80f);
                 if (QuickPlayWasCancelled()) yield break;
 
-                OnlineApiResult<OnlineRoomState> join = null;
+                OnlineApiResult<OnlineRoomState> join = default;
                 OnlineJoinRoomRequest joinRequest = new OnlineJoinRoomRequest { code = target.code, password = string.Empty, card_back_key = ShowdownVisuals.SelectedCardBackKey };
                 yield return _api.JoinRoom(_account.AccessToken, joinRequest, result => join = result);
                 if (QuickPlayWasCancelled()) yield break;
 
-                if (join != null && join.Success)
+                if (join.Success)
                 {
                     _room = join.Value;
                     _quickPlaySearchOverlay?.Hide();
@@ -128,11 +128,11 @@ namespace Showdown31
                 show_teammate_cards = false,
                 card_back_key = ShowdownVisuals.SelectedCardBackKey
             };
-            OnlineApiResult<OnlineRoomState> created = null;
+            OnlineApiResult<OnlineRoomState> created = default;
             yield return _api.CreateRoom(_account.AccessToken, create, result => created = result);
             if (QuickPlayWasCancelled()) yield break;
 
-            if (created != null && created.Success)
+            if (created.Success)
             {
                 _room = created.Value;
                 _quickPlaySearchOverlay?.SetStatus("TABLE READY!\nJOINING...");
@@ -144,7 +144,7 @@ namespace Showdown31
             }
             else
             {
-                string createError = created == null || string.IsNullOrWhiteSpace(created.ErrorMessage)
+                string createError = string.IsNullOrWhiteSpace(created.ErrorMessage)
                     ? "COULD NOT CREATE A QUICK PLAY TABLE"
                     : created.ErrorMessage;
                 _quickPlaySearchOverlay?.SetStatus(createError.ToUpperInvariant());
@@ -335,10 +335,10 @@ namespace Showdown31
             // Yielding one frame lets the busy text and summary draw before the request starts.
             yield return null;
 
-            OnlineApiResult<OnlineRoomSummary[]> result = null;
+            OnlineApiResult<OnlineRoomSummary[]> result = default;
             yield return _api.Browse(_account.AccessToken, value => result = value);
 
-            if (result != null && !result.Success && result.StatusCode == 401 && !_account.IsGuest)
+            if (!result.Success && result.StatusCode == 401 && !_account.IsGuest)
             {
                 bool renewed = false;
                 SetGlobalStatus("RECONNECTING ACCOUNT SESSION...");
@@ -351,7 +351,7 @@ namespace Showdown31
                 1,
                 Mathf.RoundToInt((Time.realtimeSinceStartup - requestStarted) * 1000f));
 
-            if (result != null && result.Success)
+            if (result.Success)
             {
                 OnlineRoomSummary[] rooms = result.Value ?? Array.Empty<OnlineRoomSummary>();
                 _hasSuccessfulBrowse = true;
@@ -381,7 +381,7 @@ namespace Showdown31
                 _nextBrowseAllowedRealtime = Time.realtimeSinceStartup + retryDelay;
 
                 RenderRoomList(Array.Empty<OnlineRoomSummary>());
-                string failure = result == null || string.IsNullOrWhiteSpace(result.ErrorMessage)
+                string failure = string.IsNullOrWhiteSpace(result.ErrorMessage)
                     ? "COULD NOT LOAD ONLINE ROOMS."
                     : result.ErrorMessage.ToUpperInvariant();
                 if (_browserSummary != null)
@@ -393,7 +393,7 @@ namespace Showdown31
                 _browseRefreshQueued = true;
             }
 
-            FinishBrowseRoutine(result != null && result.Success);
+            FinishBrowseRoutine(result.Success);
         }
 
         private void FinishBrowseRoutine(bool successful)

@@ -488,7 +488,7 @@ namespace Showdown31
             {
                 // Guesses the actor from a message that starts with "username ", and falls back to
                 // the previous current seat.
-                actorPlayer = game.players.FirstOrDefault(player => (player.username ?? string.Empty) != string.Empty && game.message.StartsWith((player.username ?? string.Empty) + " ", StringComparison.OrdinalIgnoreCase));
+                actorPlayer = game.players.FirstOrDefault(player => (player.name ?? string.Empty) != string.Empty && game.message.StartsWith((player.name ?? string.Empty) + " ", StringComparison.OrdinalIgnoreCase));
             }
             if (actorPlayer == null)
             {
@@ -639,7 +639,7 @@ namespace Showdown31
         /// Plays the local card motion first and only then sends the action, so a failed request
         /// still leaves the animation played. RefreshMatch then shows the server's state.
         /// </summary>
-        private IEnumerator SendAnimatedAction(string action, string card, CardView sourceView)
+        private IEnumerator SendAnimatedAction(string action, string card = null, CardView sourceView = null)
         {
             if (_busy || _matchActionAnimating || _room == null || _room.game == null)
             {

@@ -385,7 +385,7 @@ namespace Showdown31
         {
             RectTransform panelRect = CreateCentredPanel(
                 "Online Sign In Required",
-                new Vector2(860f, 500f));
+                new Vector2(860f, 500f)).rectTransform;
             RectTransform title = UIFactory.CreateText(
                     panelRect.transform,
                     "Title",

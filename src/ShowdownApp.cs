@@ -1,0 +1,169 @@
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+namespace Showdown31
+{
+    /// <summary>
+    /// The program's start: one canvas holding the main menu, the online panel, the settings
+    /// screen and ranked search. It creates itself at start-up, as the overlays do.
+    /// </summary>
+    public sealed class ShowdownApp : MonoBehaviour
+    {
+        /// <summary>
+        /// True while the settings screen is shown; the chat hides meanwhile.
+        /// </summary>
+        public static bool IsSettingsOpen { get; private set; }
+
+        private RectTransform _root;
+        private GameObject _mainMenu;
+        private ShowdownOnlinePanel _online;
+        private GameObject _settings;
+        private RectTransform _settingsContent;
+        private GameObject _ranked;
+
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
+        private static void Create()
+        {
+            if (FindAnyObjectByType<ShowdownApp>() != null) return;
+            var host = new GameObject("31 SHOWDOWN - App");
+            DontDestroyOnLoad(host);
+            host.AddComponent<ShowdownApp>();
+        }
+
+        private void Start()
+        {
+            // No scene supplies an event system, and UI input needs one.
+            if (EventSystem.current == null)
+                new GameObject("EventSystem", typeof(EventSystem), typeof(StandaloneInputModule)).transform.SetParent(transform, false);
+            BuildCanvas();
+            _mainMenu = BuildMainMenu();
+            var onlineRoot = UIFactory.CreateRect(_root, "Online", Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
+            // Built hidden, so the panel first checks the server when PLAY ONLINE shows it.
+            onlineRoot.gameObject.SetActive(false);
+            _online = onlineRoot.gameObject.AddComponent<ShowdownOnlinePanel>();
+            _online.Build(onlineRoot, ShowMainMenu, OpenSettings, OpenRanked);
+            _ranked = BuildRanked();
+            _settings = BuildSettings();
+            ShowdownJukeboxWidget.Create(_root);
+            ShowMainMenu();
+        }
+
+        private void OnDestroy()
+        {
+            IsSettingsOpen = false;
+        }
+
+        /// <summary>
+        /// Escape closes the settings screen or ranked search first, and otherwise goes to the
+        /// online panel while it shows.
+        /// </summary>
+        private void Update()
+        {
+            if (_online == null || !Input.GetKeyDown(KeyCode.Escape)) return;
+            if (IsSettingsOpen) CloseSettings();
+            else if (_ranked.activeSelf) _ranked.SetActive(false);
+            else if (_online.gameObject.activeSelf) _online.HandleEscape();
+        }
+
+        private void BuildCanvas()
+        {
+            var canvasHost = new GameObject("31 SHOWDOWN - Canvas",
+                typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(GraphicRaycaster));
+            canvasHost.transform.SetParent(transform, false);
+            var canvas = canvasHost.GetComponent<Canvas>();
+            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+            var scaler = canvasHost.GetComponent<CanvasScaler>();
+            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
+            scaler.referenceResolution = new Vector2(1920f, 1080f);
+            scaler.screenMatchMode = CanvasScaler.ScreenMatchMode.MatchWidthOrHeight;
+            scaler.matchWidthOrHeight = 0.5f;
+            _root = canvasHost.GetComponent<RectTransform>();
+        }
+
+        private GameObject BuildMainMenu()
+        {
+            var menu = UIFactory.CreatePanel(_root, "Main Menu", new Color32(6, 14, 20, 255), Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
+            var title = UIFactory.CreateText(menu.transform, "Title", "31 SHOWDOWN", 84, UIFactory.Gold, TextAnchor.MiddleCenter, FontStyle.Bold);
+            UIFactory.SetCenteredRect(title.rectTransform, new Vector2(0f, 250f), new Vector2(1000f, 120f));
+            var play = UIFactory.CreateButton(menu.transform, "PLAY ONLINE", ShowOnline, UIFactory.Accent, new Vector2(420f, 70f));
+            UIFactory.SetCenteredRect(play.GetComponent<RectTransform>(), new Vector2(0f, 60f), new Vector2(420f, 70f));
+            var settings = UIFactory.CreateButton(menu.transform, "SETTINGS", OpenSettings, UIFactory.PanelSoft, new Vector2(420f, 62f));
+            UIFactory.SetCenteredRect(settings.GetComponent<RectTransform>(), new Vector2(0f, -30f), new Vector2(420f, 62f));
+            var quit = UIFactory.CreateButton(menu.transform, "QUIT", Application.Quit, UIFactory.Danger, new Vector2(420f, 62f));
+            UIFactory.SetCenteredRect(quit.GetComponent<RectTransform>(), new Vector2(0f, -112f), new Vector2(420f, 62f));
+            return menu.gameObject;
+        }
+
+        /// <summary>
+        /// Shown above whatever screen opened it, so BACK returns there. Its options go into the
+        /// content area.
+        /// </summary>
+        private GameObject BuildSettings()
+        {
+            var back = UIFactory.CreatePanel(_root, "Settings", new Color(0f, 0f, 0f, .9f), Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
+            var panel = UIFactory.CreatePanel(back.transform, "Settings Panel", UIFactory.Panel, new Vector2(.5f, .5f), new Vector2(.5f, .5f), new Vector2(-600f, -420f), new Vector2(600f, 420f));
+            var title = UIFactory.CreateText(panel.transform, "Title", "SETTINGS", 46, Color.white, TextAnchor.UpperCenter, FontStyle.Bold);
+            title.rectTransform.offsetMin = new Vector2(30f, 760f);
+            title.rectTransform.offsetMax = new Vector2(-30f, -26f);
+            _settingsContent = UIFactory.CreateRect(panel.transform, "Settings Content", Vector2.zero, Vector2.one, new Vector2(40f, 100f), new Vector2(-40f, -96f));
+            var close = UIFactory.CreateButton(panel.transform, "BACK", CloseSettings, UIFactory.PanelSoft, new Vector2(250f, 56f));
+            var closeRect = close.GetComponent<RectTransform>();
+            closeRect.anchorMin = closeRect.anchorMax = new Vector2(.5f, 0f);
+            closeRect.pivot = new Vector2(.5f, 0f);
+            closeRect.anchoredPosition = new Vector2(0f, 24f);
+            back.gameObject.SetActive(false);
+            return back.gameObject;
+        }
+
+        /// <summary>
+        /// Ranked search for signed-in players; the online panel turns guests away first.
+        /// </summary>
+        private GameObject BuildRanked()
+        {
+            var back = UIFactory.CreatePanel(_root, "Ranked", new Color(0f, 0f, 0f, .86f), Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
+            var panel = UIFactory.CreatePanel(back.transform, "Ranked Panel", UIFactory.Panel, new Vector2(.5f, .5f), new Vector2(.5f, .5f), Vector2.zero, Vector2.zero);
+            UIFactory.SetCenteredRect(panel.rectTransform, Vector2.zero, new Vector2(760f, 420f));
+            var title = UIFactory.CreateText(panel.transform, "Title", "RANKED", 46, UIFactory.Gold, TextAnchor.UpperCenter, FontStyle.Bold);
+            title.rectTransform.offsetMin = new Vector2(30f, 330f);
+            title.rectTransform.offsetMax = new Vector2(-30f, -26f);
+            var close = UIFactory.CreateButton(panel.transform, "BACK", () => _ranked.SetActive(false), UIFactory.PanelSoft, new Vector2(250f, 56f));
+            UIFactory.SetCenteredRect(close.GetComponent<RectTransform>(), new Vector2(0f, -150f), new Vector2(250f, 56f));
+            back.gameObject.SetActive(false);
+            return back.gameObject;
+        }
+
+        private void ShowMainMenu()
+        {
+            _online.gameObject.SetActive(false);
+            _mainMenu.SetActive(true);
+        }
+
+        private void ShowOnline()
+        {
+            _mainMenu.SetActive(false);
+            _online.gameObject.SetActive(true);
+        }
+
+        private void OpenSettings()
+        {
+            IsSettingsOpen = true;
+            _settings.SetActive(true);
+            _settings.transform.SetAsLastSibling();
+            ShowdownChatOverlay.RefreshAll();
+        }
+
+        private void CloseSettings()
+        {
+            IsSettingsOpen = false;
+            _settings.SetActive(false);
+            ShowdownChatOverlay.RefreshAll();
+        }
+
+        private void OpenRanked()
+        {
+            _ranked.SetActive(true);
+            _ranked.transform.SetAsLastSibling();
+        }
+    }
+}
