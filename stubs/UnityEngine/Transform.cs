@@ -165,12 +165,12 @@ namespace UnityEngine
             _localRotation = old._localRotation;
         }
 
+        /// <summary>
+        /// The first match on this object (always searched), then depth-first on its descendants that
+        /// are active in the hierarchy (all of them with includeInactive).
+        /// </summary>
         internal T FindInChildren<T>(bool includeInactive)
         {
-            if (!includeInactive && !gameObject.activeInHierarchy)
-            {
-                return default;
-            }
             T found = gameObject.GetComponent<T>();
             if (found != null)
             {
@@ -178,7 +178,7 @@ namespace UnityEngine
             }
             foreach (Transform child in _children)
             {
-                found = child.FindInChildren<T>(includeInactive);
+                found = child.FindInDescendants<T>(includeInactive);
                 if (found != null)
                 {
                     return found;
@@ -187,14 +187,26 @@ namespace UnityEngine
             return default;
         }
 
+        private T FindInDescendants<T>(bool includeInactive)
+        {
+            if (!includeInactive && !gameObject.activeInHierarchy)
+            {
+                return default;
+            }
+            return FindInChildren<T>(includeInactive);
+        }
+
         internal T[] FindAllInChildren<T>(bool includeInactive)
         {
-            List<T> found = new List<T>();
-            CollectInChildren(found, includeInactive);
+            List<T> found = new List<T>(gameObject.GetComponents<T>());
+            foreach (Transform child in _children)
+            {
+                child.CollectInDescendants(found, includeInactive);
+            }
             return found.ToArray();
         }
 
-        private void CollectInChildren<T>(List<T> found, bool includeInactive)
+        private void CollectInDescendants<T>(List<T> found, bool includeInactive)
         {
             if (!includeInactive && !gameObject.activeInHierarchy)
             {
@@ -203,7 +215,7 @@ namespace UnityEngine
             found.AddRange(gameObject.GetComponents<T>());
             foreach (Transform child in _children)
             {
-                child.CollectInChildren(found, includeInactive);
+                child.CollectInDescendants(found, includeInactive);
             }
         }
 
