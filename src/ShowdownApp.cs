@@ -39,8 +39,6 @@ namespace Showdown31
             BuildCanvas();
             _mainMenu = BuildMainMenu();
             var onlineRoot = UIFactory.CreateRect(_root, "Online", Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
-            // Built hidden, so the panel first checks the server when PLAY ONLINE shows it.
-            onlineRoot.gameObject.SetActive(false);
             _online = onlineRoot.gameObject.AddComponent<ShowdownOnlinePanel>();
             _online.Build(onlineRoot, ShowMainMenu, OpenSettings, OpenRanked);
             _ranked = BuildRanked();
@@ -133,10 +131,15 @@ namespace Showdown31
             return back.gameObject;
         }
 
+        /// <summary>
+        /// The online panel hides the top-bar buttons on some of its screens; the main menu shows
+        /// them again.
+        /// </summary>
         private void ShowMainMenu()
         {
             _online.gameObject.SetActive(false);
             _mainMenu.SetActive(true);
+            ShowdownAccountOverlay.Instance?.SetButtonVisible(true);
         }
 
         private void ShowOnline()
