@@ -66,6 +66,7 @@ namespace UnityEngine
                     }
                 }
             }
+            World.ProcessDestroyQueue();
         }
 
         /// <summary>Runs one frame as long as the real time since the previous frame.</summary>
@@ -78,7 +79,8 @@ namespace UnityEngine
 
         /// <summary>
         /// Runs one frame of the given length: Start for scripts that have not started, Update, the
-        /// coroutines whose wait is over, then the objects destroyed during the frame go.
+        /// coroutines whose wait is over, then the objects destroyed during the frame go (those
+        /// destroyed between frames go before it starts).
         /// </summary>
         public static void RunFrame(float deltaSeconds)
         {
@@ -90,6 +92,7 @@ namespace UnityEngine
             _lastFrameAt = _clock.Elapsed.TotalSeconds;
             try
             {
+                World.ProcessDestroyQueue();
                 Time.BeginFrame(deltaSeconds);
                 Input.BeginFrame();
                 foreach (MonoBehaviour behaviour in World.BehavioursInOrder())

@@ -46,12 +46,6 @@ namespace UnityEngine.Networking
 
     public sealed class UnityWebRequestAsyncOperation : AsyncOperation
     {
-        internal UnityWebRequestAsyncOperation(UnityWebRequest request)
-        {
-            webRequest = request;
-        }
-
-        public UnityWebRequest webRequest { get; }
     }
 
     public class UnityWebRequest : IDisposable
@@ -86,7 +80,6 @@ namespace UnityEngine.Networking
         public Result result { get; private set; } = Result.InProgress;
         public long responseCode { get; private set; }
         public string error { get; private set; }
-        public bool isDone => _operation != null && _operation.isDone;
 
         public static string EscapeURL(string s) => WebUtility.UrlEncode(s);
 
@@ -103,7 +96,7 @@ namespace UnityEngine.Networking
             {
                 throw new InvalidOperationException("UnityWebRequest has already been sent; a request can be sent only once.");
             }
-            _operation = new UnityWebRequestAsyncOperation(this);
+            _operation = new UnityWebRequestAsyncOperation();
             HttpRequestMessage message = BuildMessage();
             if (timeout > 0)
             {

@@ -17,7 +17,7 @@ namespace UnityEngine.UI
         public float colorMultiplier { get; set; }
         public float fadeDuration { get; set; }
 
-        public static ColorBlock defaultColorBlock => new ColorBlock
+        internal static ColorBlock defaultColorBlock => new ColorBlock
         {
             normalColor = new Color32(255, 255, 255, 255),
             highlightedColor = new Color32(245, 245, 245, 255),

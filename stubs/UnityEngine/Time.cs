@@ -7,7 +7,6 @@ namespace UnityEngine
         private static float _timeScale = 1f;
 
         public static float time { get; private set; }
-        public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float realtimeSinceStartup => unscaledTime;
@@ -24,14 +23,13 @@ namespace UnityEngine
             frameCount++;
             unscaledDeltaTime = realDelta;
             unscaledTime += realDelta;
-            deltaTime = realDelta * _timeScale;
-            time += deltaTime;
+            time += realDelta * _timeScale;
         }
 
         internal static void Reset()
         {
             _timeScale = 1f;
-            time = deltaTime = unscaledTime = unscaledDeltaTime = 0f;
+            time = unscaledTime = unscaledDeltaTime = 0f;
             frameCount = 0;
         }
     }

@@ -22,12 +22,6 @@ namespace UnityEngine
 
         public int childCount => _children.Count;
 
-        public Vector3 localPosition
-        {
-            get { return _localPosition; }
-            set { _localPosition = value; }
-        }
-
         /// <summary>The parent's position plus the local one (the UI neither scales nor turns positions here).</summary>
         public Vector3 position
         {
@@ -124,21 +118,17 @@ namespace UnityEngine
             return current;
         }
 
-        public int GetSiblingIndex() => _parent != null ? _parent._children.IndexOf(this) : World.RootIndex(gameObject);
-
-        public void SetSiblingIndex(int index)
+        /// <summary>Moves this to the end of its parent's children (or of the roots), where it is drawn last, on top.</summary>
+        public void SetAsLastSibling()
         {
             if (_parent == null)
             {
-                World.MoveRoot(gameObject, index);
+                World.MoveRootToEnd(gameObject);
                 return;
             }
             _parent._children.Remove(this);
-            _parent._children.Insert(Mathf.Clamp(index, 0, _parent._children.Count), this);
+            _parent._children.Add(this);
         }
-
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
 
         public IEnumerator GetEnumerator() => new List<Transform>(_children).GetEnumerator();
 

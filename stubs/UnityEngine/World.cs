@@ -25,13 +25,11 @@ namespace UnityEngine
 
         internal static void RemoveRoot(GameObject gameObject) => _roots.Remove(gameObject);
 
-        internal static int RootIndex(GameObject gameObject) => _roots.IndexOf(gameObject);
-
-        internal static void MoveRoot(GameObject gameObject, int index)
+        internal static void MoveRootToEnd(GameObject gameObject)
         {
             if (_roots.Remove(gameObject))
             {
-                _roots.Insert(Mathf.Clamp(index, 0, _roots.Count), gameObject);
+                _roots.Add(gameObject);
             }
         }
 
