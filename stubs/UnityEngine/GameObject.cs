@@ -209,7 +209,8 @@ namespace UnityEngine
             }
         }
 
-        public bool isActiveAndEnabled => _enabled && gameObject != null && gameObject.activeInHierarchy;
+        /// <summary>For a script, true from just before its OnEnable until just before its OnDisable.</summary>
+        public bool isActiveAndEnabled => this is MonoBehaviour script ? script.EnabledState : _enabled && gameObject.activeInHierarchy;
     }
 
     /// <summary>

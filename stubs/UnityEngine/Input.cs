@@ -27,7 +27,7 @@ namespace UnityEngine
 
         public static Vector3 mousePosition { get; internal set; }
 
-        /// <summary>True while the key is held.</summary>
+        /// <summary>True while the key is held (the host holds a key for the one frame it presses it in).</summary>
         public static bool GetKey(KeyCode key) => _down.Contains(key);
 
         /// <summary>True during the frame the key went down.</summary>
