@@ -30,10 +30,6 @@ namespace UnityEngine
         private readonly List<Component> _components = new List<Component>();
         private bool _activeSelf = true;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -140,8 +136,6 @@ namespace UnityEngine
             return found.ToArray();
         }
 
-        public T GetComponentInChildren<T>(bool includeInactive = false) => transform.FindInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>(bool includeInactive = false) => transform.FindInParent<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.FindAllInChildren<T>(includeInactive);
 
         internal void RemoveComponent(Component component)
@@ -181,11 +175,9 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => _gameObject.GetComponent(type);
         public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => transform.FindInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => transform.FindInParent<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.FindAllInChildren<T>(includeInactive);
     }
 
     public class Behaviour : Component
@@ -214,8 +206,8 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// A game script. The engine calls its Awake, OnEnable, Start, Update, LateUpdate, OnDisable and
-    /// OnDestroy (any access level) in the engine's order, and runs its coroutines.
+    /// A game script. The engine calls its Awake, OnEnable, Start, Update, OnDisable and OnDestroy
+    /// (any access level) in the engine's order, and runs its coroutines.
     /// </summary>
     public class MonoBehaviour : Behaviour
     {
@@ -246,11 +238,6 @@ namespace UnityEngine
             }
         }
 
-        public void StopCoroutine(System.Collections.IEnumerator routine)
-        {
-            Scheduler.Stop(this, routine);
-        }
-
         public void StopAllCoroutines()
         {
             Scheduler.StopAll(this);
@@ -279,8 +266,6 @@ namespace UnityEngine
                 return null;
             }
         }
-
-        public static bool Has(MonoBehaviour target, string message) => Find(target.GetType(), message) != null;
 
         private static MethodInfo Find(Type type, string message)
         {

@@ -273,7 +273,6 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour Owner;
-        internal readonly System.Collections.IEnumerator Routine;
         internal readonly Stack<System.Collections.IEnumerator> Stack = new Stack<System.Collections.IEnumerator>();
         internal bool Done;
         internal Func<bool> Ready = () => true;
@@ -282,7 +281,6 @@ namespace UnityEngine
         internal Coroutine(MonoBehaviour owner, System.Collections.IEnumerator routine)
         {
             Owner = owner;
-            Routine = routine;
             Stack.Push(routine);
         }
 
@@ -299,12 +297,6 @@ namespace UnityEngine
             _running.Add(coroutine);
             Step(coroutine);
             return coroutine;
-        }
-
-        internal static void Stop(MonoBehaviour owner, System.Collections.IEnumerator routine)
-        {
-            Coroutine found = _running.FirstOrDefault(item => item.Owner == owner && item.Routine == routine && !item.Done);
-            found?.Stop();
         }
 
         internal static void StopAll(MonoBehaviour owner)
