@@ -24,14 +24,19 @@ namespace Showdown31.Player
         /// <summary>True after quit, or once the game has asked to quit.</summary>
         public bool Ended { get; private set; }
 
-        /// <summary>Resets the engine, boots the game and runs its first frame, which builds the screens.</summary>
-        public void Start()
+        /// <summary>
+        /// Resets the engine, boots the game and runs its first frame, which builds the screens.
+        /// beforeBoot, when given, runs after the reset and before the game starts (tests set the
+        /// loaded settings there).
+        /// </summary>
+        public void Start(Action beforeBoot = null)
         {
             EngineHost.Reset();
             if (!string.IsNullOrWhiteSpace(_dataFolder))
             {
                 Application.persistentDataPath = _dataFolder;
             }
+            beforeBoot?.Invoke();
             EngineHost.Boot(typeof(ShowdownApp).Assembly);
             EngineHost.RunFrame(EngineHost.FrameSeconds);
         }

@@ -1,0 +1,83 @@
+extern alias gameserver;
+
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Showdown31.Player;
+using UnityEngine;
+using Xunit;
+using ServerHost = gameserver::Showdown31.GameServer.ServerHost;
+
+// The engine stand-in is one static world: tests that boot the game run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Showdown31.Tests
+{
+    /// <summary>
+    /// One run of the program as the start command joins it: the server stand-in on a free loopback
+    /// port, the game booted by the Player with the shipped settings pointed at that server, and
+    /// the Player's typed commands.
+    /// </summary>
+    public sealed class GameRun : IDisposable
+    {
+        private readonly bool _ownsServer;
+
+        public GameRun(string dataFolder = null, ServerHost server = null)
+        {
+            Environment.SetEnvironmentVariable("SHOWDOWN31_BOT_DELAY_MS", "30");
+            Server = server ?? ServerHost.Start(0);
+            _ownsServer = server == null;
+            DataFolder = dataFolder ?? Path.Combine(Path.GetTempPath(), "showdown31-run-" + Guid.NewGuid().ToString("N"));
+            Player = new PlayerSession(DataFolder);
+            Player.Start(() => Resources.Load<ShowdownAccountConfig>("ShowdownAccountConfig").ApiBaseUrl = Server.BaseUrl);
+        }
+
+        public ServerHost Server { get; }
+        public string DataFolder { get; }
+        public PlayerSession Player { get; }
+        public StringBuilder Transcript { get; } = new StringBuilder();
+
+        /// <summary>Carries out the commands in turn; a command that finds nothing fails the test.</summary>
+        public string Do(params string[] commands)
+        {
+            string output = string.Empty;
+            foreach (string command in commands)
+            {
+                output = Player.Execute(command);
+                Transcript.Append("> ").AppendLine(command).AppendLine(output);
+                Assert.False(output.StartsWith("no "), command + ": " + output);
+            }
+            return output;
+        }
+
+        public string Show() => Player.Execute("show");
+
+        /// <summary>Runs frames until the screen shows the text; fails after the timeout.</summary>
+        public string WaitFor(string text, float seconds = 10f)
+        {
+            for (float waited = 0f; waited < seconds; waited += 0.1f)
+            {
+                string screen = Show();
+                if (screen.Contains(text, StringComparison.OrdinalIgnoreCase))
+                {
+                    return screen;
+                }
+                EngineHost.RunFor(0.1f);
+            }
+            Assert.Fail("the screen never showed \"" + text + "\":\n" + Show());
+            return null;
+        }
+
+        public static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).FirstOrDefault();
+
+        public void Dispose()
+        {
+            EngineHost.Reset();
+            if (_ownsServer)
+            {
+                Server.Dispose();
+            }
+        }
+    }
+}
