@@ -147,7 +147,7 @@ namespace Showdown31
 
         private void BuildButton()
         {
-            _accountButton = UIFactory.CreateButton(_canvasRoot, "ACCOUNT", Open, UIFactory.PanelSoft, new Vector2(286f, 44f));
+            _accountButton = UIFactory.CreateButton(_canvasRoot, "ACCOUNT", OpenAccount, UIFactory.PanelSoft, new Vector2(286f, 44f));
             var rect = _accountButton.GetComponent<RectTransform>();
             rect.anchorMin = rect.anchorMax = new Vector2(1f, 1f);
             rect.pivot = new Vector2(1f, 1f);

@@ -142,6 +142,17 @@ namespace Showdown31
             ShowdownAccountOverlay.Instance?.SetButtonVisible(true);
         }
 
+        /// <summary>
+        /// Brings up the online panel from outside the menu: an accepted room invite joins there.
+        /// </summary>
+        public static ShowdownOnlinePanel OpenOnline()
+        {
+            var app = FindAnyObjectByType<ShowdownApp>();
+            if (app == null) return null;
+            app.ShowOnline();
+            return app._online;
+        }
+
         private void ShowOnline()
         {
             _mainMenu.SetActive(false);

@@ -185,6 +185,7 @@ namespace Showdown31
         /// </summary>
         public string CurrentRoomCode => _room != null ? _room.code : string.Empty;
         public bool HasActiveRoom => _room != null;
+        public bool IsBusy => _busy;
         public OnlineRoomState CurrentRoomState => _room;
         /// <summary>
         /// The table settings window counts as open only once it exists and its own object is

@@ -186,6 +186,7 @@ namespace Showdown31.GameServer
             {
                 return SearchView(account, room, null);
             }
+            QueueParty(account, request.Str("party_id"));
             RankedTicket ticket = _rankedQueue.FirstOrDefault(item => item.AccountId == account.id);
             if (ticket == null)
             {
@@ -196,6 +197,26 @@ namespace Showdown31.GameServer
             ticket.InstanceId = request.Str("instance_id");
             ticket.CardBackKey = request.Str("card_back_key");
             return SearchView(account, null, ticket);
+        }
+
+        /// <summary>A party searches together: the caller's search queues the party's registered members.</summary>
+        private void QueueParty(Account account, string partyId)
+        {
+            if (partyId.Length == 0)
+            {
+                return;
+            }
+            if (partyId != account.PartyId || !_parties.TryGetValue(partyId, out Party party))
+            {
+                throw new ApiError(409, "not_in_party", "You are not in that party.");
+            }
+            foreach (Account member in party.MemberIds.Select(id => _accounts[id]).Where(member => !member.is_guest && ActiveRankedRoom(member) == null))
+            {
+                if (!_rankedQueue.Any(item => item.AccountId == member.id))
+                {
+                    _rankedQueue.Add(new RankedTicket { AccountId = member.id, SinceMs = NowMs() });
+                }
+            }
         }
 
         /// <summary>
