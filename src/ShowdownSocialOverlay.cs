@@ -166,8 +166,8 @@ namespace Showdown31
             _status.rectTransform.offsetMin = new Vector2(0f, 505f);
             _search = CreateSearchInput(_content);
             var search = UIFactory.CreateButton(_content, "SEARCH", () => StartCoroutine(SearchRoutine()), UIFactory.Accent, new Vector2(200f, 46f));
-            PlaceRow(search.GetComponent<RectTransform>(), 310f, -30f, 200f, 46f);
-            _list = UIFactory.CreateRect(_content, "Social Lists", Vector2.zero, Vector2.one, Vector2.zero, new Vector2(0f, -90f));
+            PlaceRow(search.GetComponent<RectTransform>(), 310f, -62f, 200f, 46f);
+            _list = UIFactory.CreateRect(_content, "Social Lists", Vector2.zero, Vector2.one, Vector2.zero, new Vector2(0f, -95f));
 
             var close = UIFactory.CreateButton(panel.transform, "CLOSE", Close, UIFactory.PanelSoft, new Vector2(250f, 54f));
             var closeRect = close.GetComponent<RectTransform>();
@@ -190,7 +190,7 @@ namespace Showdown31
         private InputField CreateSearchInput(Transform parent)
         {
             var background = UIFactory.CreatePanel(parent, "Search Input", new Color32(5, 12, 17, 255), new Vector2(.5f, .5f), new Vector2(.5f, .5f), Vector2.zero, Vector2.zero);
-            PlaceRow(background.rectTransform, -100f, -30f, 600f, 46f);
+            PlaceRow(background.rectTransform, -100f, -62f, 600f, 46f);
             var text = UIFactory.CreateText(background.transform, "Text", "", 20, Color.white, TextAnchor.MiddleLeft, FontStyle.Normal);
             text.rectTransform.offsetMin = new Vector2(16f, 0f); text.rectTransform.offsetMax = new Vector2(-16f, 0f);
             var placeholder = UIFactory.CreateText(background.transform, "Placeholder", "Find a player by name", 20, new Color(1, 1, 1, .35f), TextAnchor.MiddleLeft, FontStyle.Normal);
