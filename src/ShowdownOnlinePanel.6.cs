@@ -258,6 +258,7 @@ namespace Showdown31
             else
             {
                 SetBusy(false, result.ErrorMessage);
+                if (_browserSummary != null) _browserSummary.text = (result.ErrorMessage ?? string.Empty).ToUpperInvariant();
             }
         }
 

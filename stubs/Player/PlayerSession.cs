@@ -151,11 +151,23 @@ namespace Showdown31.Player
             return label != null && !string.IsNullOrWhiteSpace(label.text) ? label.text : button.name;
         }
 
-        /// <summary>Clicks the active, interactable button whose label or name is the text (the topmost if several), then runs a frame.</summary>
+        /// <summary>
+        /// Clicks the active, interactable button whose label or name is the text (the topmost if several), then runs a frame.
+        /// "OBJECT/LABEL" clicks the one inside the object of that name (a row's own ◀ or ▶).
+        /// </summary>
         private static string Click(string target)
         {
+            int slash = target.LastIndexOf('/');
+            string within = slash > 0 && slash < target.Length - 1 ? target.Substring(0, slash) : null;
+            string label = within == null ? target : target.Substring(slash + 1);
             Button button = Topmost(AllActive<Button>().Where(candidate => candidate.enabled && candidate.IsInteractable()
-                && (Matches(LabelText(candidate), target) || Matches(candidate.name, target))));
+                && (Matches(LabelText(candidate), label) || Matches(candidate.name, label))
+                && (within == null || Inside(candidate.transform, within))));
+            if (button == null && within != null)
+            {
+                button = Topmost(AllActive<Button>().Where(candidate => candidate.enabled && candidate.IsInteractable()
+                    && (Matches(LabelText(candidate), target) || Matches(candidate.name, target))));
+            }
             if (button == null)
             {
                 return "no button \"" + target + "\"";
@@ -215,6 +227,18 @@ namespace Showdown31.Player
             }
             EngineHost.RunFor(value);
             return string.Empty;
+        }
+
+        private static bool Inside(Transform node, string name)
+        {
+            for (Transform parent = node.parent; parent != null; parent = parent.parent)
+            {
+                if (Matches(parent.name, name))
+                {
+                    return true;
+                }
+            }
+            return false;
         }
 
         private static bool Matches(string value, string wanted) => string.Equals(value?.Trim(), wanted.Trim(), StringComparison.OrdinalIgnoreCase);

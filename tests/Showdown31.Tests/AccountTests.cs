@@ -235,7 +235,7 @@ namespace Showdown31.Tests
             run.WaitFor("ACCOUNT: " + username.ToUpperInvariant());
         }
 
-        private static void SignInAsGuest(GameRun run)
+        internal static void SignInAsGuest(GameRun run)
         {
             run.Do("click PLAY ONLINE");
             run.WaitFor("SERVER READY");
@@ -243,12 +243,12 @@ namespace Showdown31.Tests
             run.WaitFor("PUBLIC LOBBY");
         }
 
-        private static void PointAt(string baseUrl)
+        internal static void PointAt(string baseUrl)
         {
             Resources.Load<ShowdownAccountConfig>("ShowdownAccountConfig").ApiBaseUrl = baseUrl;
         }
 
-        private static void WaitUntil(Func<bool> condition, float seconds = 10f)
+        internal static void WaitUntil(Func<bool> condition, float seconds = 10f)
         {
             for (float waited = 0f; !condition(); waited += 0.1f)
             {
@@ -285,7 +285,7 @@ namespace Showdown31.Tests
         }
 
         /// <summary>A loopback HTTP responder answering every request with the status and body chosen for it, noting each one.</summary>
-        private sealed class Responder : IDisposable
+        internal sealed class Responder : IDisposable
         {
             private readonly HttpListener _listener = new HttpListener();
             private readonly List<(string Route, DateTime At)> _requests = new List<(string Route, DateTime At)>();
