@@ -1,3 +1,4 @@
+using System;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -20,6 +21,16 @@ namespace Showdown31
         private ShowdownOnlinePanel _online;
         private GameObject _settings;
         private RectTransform _settingsContent;
+        private ShowdownAudioManager _audio;
+        private MusicContext? _music;
+        private DisplaySettingsWidget _display;
+        private Text _settingsMessage;
+        private Text _musicVolume;
+        private Text _sfxVolume;
+        private Text _chatFade;
+        private Text _chatSize;
+        private Text _chatOpacity;
+        private GameObject _leaveTable;
         private GameObject _ranked;
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
@@ -36,6 +47,7 @@ namespace Showdown31
             // No scene supplies an event system, and UI input needs one.
             if (EventSystem.current == null)
                 new GameObject("EventSystem", typeof(EventSystem), typeof(StandaloneInputModule)).transform.SetParent(transform, false);
+            _audio = ShowdownAudioManager.EnsureExists();
             BuildCanvas();
             _mainMenu = BuildMainMenu();
             var onlineRoot = UIFactory.CreateRect(_root, "Online", Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
@@ -58,7 +70,9 @@ namespace Showdown31
         /// </summary>
         private void Update()
         {
-            if (_online == null || !Input.GetKeyDown(KeyCode.Escape)) return;
+            if (_online == null) return;
+            FollowScreenMusic();
+            if (!Input.GetKeyDown(KeyCode.Escape)) return;
             if (IsSettingsOpen) CloseSettings();
             else if (_ranked.activeSelf) _ranked.SetActive(false);
             else if (_online.gameObject.activeSelf) _online.HandleEscape();
@@ -105,6 +119,18 @@ namespace Showdown31
             title.rectTransform.offsetMin = new Vector2(30f, 760f);
             title.rectTransform.offsetMax = new Vector2(-30f, -26f);
             _settingsContent = UIFactory.CreateRect(panel.transform, "Settings Content", Vector2.zero, Vector2.one, new Vector2(40f, 100f), new Vector2(-40f, -96f));
+            var displayArea = UIFactory.CreateRect(_settingsContent, "Display Area", new Vector2(0f, 1f), Vector2.one, new Vector2(0f, -270f), Vector2.zero);
+            _display = DisplaySettingsWidget.Create(displayArea, message => _settingsMessage.text = message);
+            _musicVolume = BuildVolumeRow("MUSIC", 10f, value => _audio.SetMusicVolume(value), () => _audio.MusicVolume);
+            _sfxVolume = BuildVolumeRow("EFFECTS", -35f, value => _audio.SetSfxVolume(value), () => _audio.SfxVolume);
+            SettingsText("CHAT", new Vector2(-395f, -80f), new Vector2(210f, 34f), UIFactory.Muted);
+            _chatFade = SettingsButton(_settingsContent, "CHAT FADE", ShowdownChatOverlay.CycleFadeSetting, new Vector2(0f, -80f), UIFactory.PanelSoft);
+            _chatSize = SettingsButton(_settingsContent, "CHAT TEXT SIZE", ShowdownChatOverlay.CycleSizeSetting, new Vector2(260f, -80f), UIFactory.PanelSoft);
+            _chatOpacity = SettingsButton(_settingsContent, "CHAT TRANSPARENCY", ShowdownChatOverlay.CycleOpacitySetting, new Vector2(0f, -125f), UIFactory.PanelSoft);
+            SettingsButton(_settingsContent, "SHOW CHAT", ShowdownChatOverlay.ShowChatFromSettings, new Vector2(260f, -125f), UIFactory.PanelSoft);
+            _settingsMessage = SettingsText(string.Empty, new Vector2(0f, -190f), new Vector2(1000f, 34f), Color.white);
+            SettingsButton(panel.transform, "SAVE SETTINGS", _display.ApplyAndSave, new Vector2(-300f, -366f), UIFactory.Accent);
+            _leaveTable = SettingsButton(panel.transform, "LEAVE TABLE", () => { CloseSettings(); _online.LeaveActiveRoomFromSettings(); }, new Vector2(300f, -366f), UIFactory.Danger).transform.parent.gameObject;
             var close = UIFactory.CreateButton(panel.transform, "BACK", CloseSettings, UIFactory.PanelSoft, new Vector2(250f, 56f));
             var closeRect = close.GetComponent<RectTransform>();
             closeRect.anchorMin = closeRect.anchorMax = new Vector2(.5f, 0f);
@@ -132,6 +158,57 @@ namespace Showdown31
         }
 
         /// <summary>
+        /// A volume row: the name, a step down, the value in percent and a step up (tenths).
+        /// </summary>
+        private Text BuildVolumeRow(string name, float y, Action<float> set, Func<float> get)
+        {
+            SettingsText(name + " VOLUME", new Vector2(-395f, y), new Vector2(210f, 34f), UIFactory.Muted);
+            SettingsButton(_settingsContent, name + " −", () => set(Mathf.RoundToInt(get() * 10f - 1f) / 10f), new Vector2(-60f, y), UIFactory.PanelSoft);
+            var value = SettingsText(string.Empty, new Vector2(140f, y), new Vector2(180f, 34f), Color.white);
+            SettingsButton(_settingsContent, name + " +", () => set(Mathf.RoundToInt(get() * 10f + 1f) / 10f), new Vector2(340f, y), UIFactory.PanelSoft);
+            return value;
+        }
+
+        private Text SettingsText(string text, Vector2 position, Vector2 size, Color color)
+        {
+            var label = UIFactory.CreateText(_settingsContent, text.Length > 0 ? text + " Label" : "Value", text, 18, color, TextAnchor.MiddleLeft, FontStyle.Bold);
+            UIFactory.SetCenteredRect(label.rectTransform, position, size);
+            return label;
+        }
+
+        /// <summary>
+        /// A settings button (the object keeps its first label); any press refreshes the screen's
+        /// values. Returns the label.
+        /// </summary>
+        private Text SettingsButton(Transform parent, string label, Action onClick, Vector2 position, Color color)
+        {
+            var button = UIFactory.CreateButton(parent, label, () => { onClick(); RefreshSettings(); }, color, new Vector2(240f, 40f));
+            UIFactory.SetCenteredRect(button.GetComponent<RectTransform>(), position, new Vector2(240f, 40f));
+            return button.GetComponentInChildren<Text>();
+        }
+
+        private void RefreshSettings()
+        {
+            _musicVolume.text = Mathf.RoundToInt(_audio.MusicVolume * 100f) + "%";
+            _sfxVolume.text = Mathf.RoundToInt(_audio.SfxVolume * 100f) + "%";
+            _chatFade.text = ShowdownChatOverlay.FadeSettingLabel;
+            _chatSize.text = ShowdownChatOverlay.SizeSettingLabel;
+            _chatOpacity.text = ShowdownChatOverlay.OpacitySettingLabel;
+            _leaveTable.SetActive(_online.HasActiveRoom);
+        }
+
+        /// <summary>
+        /// The main menu and the browser play the menu music, a room the table music.
+        /// </summary>
+        private void FollowScreenMusic()
+        {
+            var music = _online.HasActiveRoom ? MusicContext.Game : MusicContext.Menu;
+            if (_music == music) return;
+            _music = music;
+            _audio.PlayMusic(music);
+        }
+
+        /// <summary>
         /// The online panel hides the top-bar buttons on some of its screens; the main menu shows
         /// them again.
         /// </summary>
@@ -151,6 +228,8 @@ namespace Showdown31
         private void OpenSettings()
         {
             IsSettingsOpen = true;
+            _settingsMessage.text = string.Empty;
+            RefreshSettings();
             _settings.SetActive(true);
             _settings.transform.SetAsLastSibling();
             ShowdownChatOverlay.RefreshAll();

@@ -75,7 +75,7 @@ namespace Showdown31.Player
                     output = string.Empty;
                     break;
                 default:
-                    output = "unknown command \"" + command + "\" (show, click TEXT, type NAME TEXT, key KEYCODE, wait SECONDS, quit)";
+                    output = "unknown command \"" + command + "\" (show, click TEXT [#N], type NAME TEXT, key KEYCODE, wait SECONDS, quit)";
                     break;
             }
             if (EngineHost.QuitRequested)
@@ -151,11 +151,18 @@ namespace Showdown31.Player
             return label != null && !string.IsNullOrWhiteSpace(label.text) ? label.text : button.name;
         }
 
-        /// <summary>Clicks the active, interactable button whose label or name is the text (the topmost if several), then runs a frame.</summary>
+        /// <summary>
+        /// Clicks the active, interactable button whose label or name is the text (the topmost if
+        /// several; "TEXT #N" the Nth of them as show lists them), then runs a frame.
+        /// </summary>
         private static string Click(string target)
         {
-            Button button = Topmost(AllActive<Button>().Where(candidate => candidate.enabled && candidate.IsInteractable()
-                && (Matches(LabelText(candidate), target) || Matches(candidate.name, target))));
+            int hash = target.LastIndexOf(" #", StringComparison.Ordinal);
+            int nth = hash > 0 && int.TryParse(target.Substring(hash + 2), out int number) && number > 0 ? number : 0;
+            string wanted = nth > 0 ? target.Substring(0, hash) : target;
+            List<Button> found = AllActive<Button>().Where(candidate => candidate.enabled && candidate.IsInteractable()
+                && (Matches(LabelText(candidate), wanted) || Matches(candidate.name, wanted))).ToList();
+            Button button = nth > 0 ? found.ElementAtOrDefault(nth - 1) : Topmost(found);
             if (button == null)
             {
                 return "no button \"" + target + "\"";

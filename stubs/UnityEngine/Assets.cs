@@ -1,6 +1,6 @@
 // A stand-in for the Unity engine: textures, sprites, fonts and audio. Nothing is drawn or heard:
 // a texture holds its size and pixels, a sprite its texture and rectangle, an audio source its clip,
-// volume and play state (a silent device).
+// volume and play state (a silent device, which writes each sound it plays to the log).
 using System;
 
 namespace UnityEngine
@@ -136,10 +136,12 @@ namespace UnityEngine
         /// <summary>A one-shot plays beside the clip and leaves the source's state alone.</summary>
         public void PlayOneShot(AudioClip clip)
         {
+            PlayOneShot(clip, 1f);
         }
 
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
+            Debug.Log("Sound: " + clip.name + " at " + Mathf.RoundToInt(volume * volumeScale * 100f) + "%");
         }
     }
 

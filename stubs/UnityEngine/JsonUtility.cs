@@ -1,9 +1,11 @@
 // A stand-in for the Unity engine: JsonUtility, handed on to System.Text.Json. Like the engine's,
 // it reads and writes the public fields of [Serializable] classes by name (no properties), and
-// writes a null string as "".
+// writes a null string as "". An AudioClip is written as its name, the way an asset's JSON (the
+// audio library) names its clips, and read back through Resources.Load.
 using System;
 using System.Reflection;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Text.Json.Serialization.Metadata;
 
 namespace UnityEngine
@@ -13,7 +15,8 @@ namespace UnityEngine
         private static readonly JsonSerializerOptions Options = new JsonSerializerOptions
         {
             IncludeFields = true,
-            TypeInfoResolver = new DefaultJsonTypeInfoResolver { Modifiers = { FieldsOnly } }
+            TypeInfoResolver = new DefaultJsonTypeInfoResolver { Modifiers = { FieldsOnly } },
+            Converters = { new AudioClipByName() }
         };
 
         private static readonly JsonSerializerOptions PrettyOptions = new JsonSerializerOptions(Options) { WriteIndented = true };
@@ -67,6 +70,20 @@ namespace UnityEngine
             catch (JsonException exception)
             {
                 throw new ArgumentException("JSON parse error: " + exception.Message, exception);
+            }
+        }
+
+        private sealed class AudioClipByName : JsonConverter<AudioClip>
+        {
+            public override AudioClip Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+            {
+                string name = reader.GetString();
+                return string.IsNullOrWhiteSpace(name) ? null : Resources.Load<AudioClip>(name);
+            }
+
+            public override void Write(Utf8JsonWriter writer, AudioClip value, JsonSerializerOptions options)
+            {
+                writer.WriteStringValue(value == null ? string.Empty : value.name);
             }
         }
 

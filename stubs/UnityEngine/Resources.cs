@@ -1,7 +1,9 @@
 // A stand-in for the Unity engine: Resources.Load, reading the files under the "Resources" folder
 // beside the game's assembly. A ScriptableObject is a JSON file "<path>.json" read into a new
 // instance; a Texture2D is "<path>.png" (its size is read, no pixels are decoded). A path with no
-// file gives null. An asset loaded twice is the same object.
+// file gives null. An AudioClip is silent (there is no sound device) and has no file: the clip an
+// asset names (the audio library's JSON) is made with that name. An asset loaded twice is the same
+// object.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,6 +25,7 @@ namespace UnityEngine
             }
             Object asset = typeof(ScriptableObject).IsAssignableFrom(typeof(T)) ? LoadScriptableObject(typeof(T), path)
                 : typeof(T) == typeof(Texture2D) ? LoadTexture(path)
+                : typeof(T) == typeof(AudioClip) ? new AudioClip()
                 : null;
             if (asset != null)
             {
