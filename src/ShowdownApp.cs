@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -31,7 +32,8 @@ namespace Showdown31
         private Text _chatSize;
         private Text _chatOpacity;
         private GameObject _leaveTable;
-        private GameObject _ranked;
+        private ShowdownQuickPlaySearchOverlay _rankedSearch;
+        private Coroutine _rankedRoutine;
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         private static void Create()
@@ -53,7 +55,8 @@ namespace Showdown31
             var onlineRoot = UIFactory.CreateRect(_root, "Online", Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
             _online = onlineRoot.gameObject.AddComponent<ShowdownOnlinePanel>();
             _online.Build(onlineRoot, ShowMainMenu, OpenSettings, OpenRanked);
-            _ranked = BuildRanked();
+            _rankedSearch = gameObject.AddComponent<ShowdownQuickPlaySearchOverlay>();
+            _rankedSearch.Build(_root, CancelRanked);
             _settings = BuildSettings();
             ShowdownJukeboxWidget.Create(_root);
             ShowMainMenu();
@@ -74,7 +77,7 @@ namespace Showdown31
             FollowScreenMusic();
             if (!Input.GetKeyDown(KeyCode.Escape)) return;
             if (IsSettingsOpen) CloseSettings();
-            else if (_ranked.activeSelf) _ranked.SetActive(false);
+            else if (_rankedSearch.IsVisible) CancelRanked();
             else if (_online.gameObject.activeSelf) _online.HandleEscape();
         }
 
@@ -136,23 +139,6 @@ namespace Showdown31
             closeRect.anchorMin = closeRect.anchorMax = new Vector2(.5f, 0f);
             closeRect.pivot = new Vector2(.5f, 0f);
             closeRect.anchoredPosition = new Vector2(0f, 24f);
-            back.gameObject.SetActive(false);
-            return back.gameObject;
-        }
-
-        /// <summary>
-        /// Ranked search for signed-in players; the online panel turns guests away first.
-        /// </summary>
-        private GameObject BuildRanked()
-        {
-            var back = UIFactory.CreatePanel(_root, "Ranked", new Color(0f, 0f, 0f, .86f), Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
-            var panel = UIFactory.CreatePanel(back.transform, "Ranked Panel", UIFactory.Panel, new Vector2(.5f, .5f), new Vector2(.5f, .5f), Vector2.zero, Vector2.zero);
-            UIFactory.SetCenteredRect(panel.rectTransform, Vector2.zero, new Vector2(760f, 420f));
-            var title = UIFactory.CreateText(panel.transform, "Title", "RANKED", 46, UIFactory.Gold, TextAnchor.UpperCenter, FontStyle.Bold);
-            title.rectTransform.offsetMin = new Vector2(30f, 330f);
-            title.rectTransform.offsetMax = new Vector2(-30f, -26f);
-            var close = UIFactory.CreateButton(panel.transform, "BACK", () => _ranked.SetActive(false), UIFactory.PanelSoft, new Vector2(250f, 56f));
-            UIFactory.SetCenteredRect(close.GetComponent<RectTransform>(), new Vector2(0f, -150f), new Vector2(250f, 56f));
             back.gameObject.SetActive(false);
             return back.gameObject;
         }
@@ -244,8 +230,45 @@ namespace Showdown31
 
         private void OpenRanked()
         {
-            _ranked.SetActive(true);
-            _ranked.transform.SetAsLastSibling();
+            if (_rankedRoutine == null) _rankedRoutine = StartCoroutine(RankedSearchRoutine());
+        }
+
+        /// <summary>
+        /// Ranked search: Search, then Status every 1.5 s while the server still searches; a
+        /// match enters the online panel's room.
+        /// </summary>
+        private IEnumerator RankedSearchRoutine()
+        {
+            var account = ShowdownAccountManager.EnsureExists();
+            var api = new ShowdownRankedApi(account.Config);
+            _rankedSearch.Show("SEARCHING FOR A RANKED TABLE...");
+            OnlineApiResult<RankedSearchData> result = default;
+            yield return api.Search(account.AccessToken, value => result = value);
+            while (result.Success && !result.Value.matched && result.Value.searching)
+            {
+                _rankedSearch.SetStatus(string.Format("SEARCHING FOR A RANKED TABLE...\n{0}s  •  {1} IN QUEUE", result.Value.wait_seconds, result.Value.queue_players));
+                yield return new WaitForSecondsRealtime(1.5f);
+                yield return api.Status(account.AccessToken, value => result = value);
+            }
+            _rankedRoutine = null;
+            if (result.Success && result.Value.matched)
+            {
+                _rankedSearch.Hide();
+                _online.EnterMatchedRoom(result.Value.room);
+                yield break;
+            }
+            _rankedSearch.SetStatus(result.Success ? "RANKED SEARCH ENDED" : result.ErrorMessage.ToUpperInvariant());
+            yield return new WaitForSecondsRealtime(1.25f);
+            _rankedSearch.Hide();
+        }
+
+        private void CancelRanked()
+        {
+            if (_rankedRoutine != null) StopCoroutine(_rankedRoutine);
+            _rankedRoutine = null;
+            _rankedSearch.Hide();
+            var account = ShowdownAccountManager.EnsureExists();
+            StartCoroutine(new ShowdownRankedApi(account.Config).Cancel(account.AccessToken, null));
         }
     }
 }

@@ -268,7 +268,10 @@ namespace Showdown31.GameServer
             return RoomView(room, request.Account);
         }
 
-        /// <summary>Works out each seat's IRP from its placement and saves it on the human players' accounts.</summary>
+        /// <summary>
+        /// Works out each human seat's IRP from its placement and saves it on their accounts. Bots
+        /// are placed but not rated, so they have no entry (the client keys the entries by user id).
+        /// </summary>
         private RankedMatchResult[] ApplyRankedResults(Match match, List<GamePlayer> standing)
         {
             var results = new List<RankedMatchResult>();
@@ -276,6 +279,10 @@ namespace Showdown31.GameServer
             {
                 GamePlayer player = standing[index];
                 int placement = index + 1;
+                if (player.IsBot)
+                {
+                    continue;
+                }
                 bool won = placement == 1;
                 _accounts.TryGetValue(player.UserId ?? string.Empty, out Account account);
                 RankedRecord record = player.IsBot || account == null ? new RankedRecord() : account.Ranked;
