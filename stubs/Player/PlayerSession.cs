@@ -75,7 +75,7 @@ namespace Showdown31.Player
                     output = string.Empty;
                     break;
                 default:
-                    output = "unknown command \"" + command + "\" (show, click TEXT, type NAME TEXT, key KEYCODE, wait SECONDS, quit)";
+                    output = "unknown command \"" + command + "\" (show, click TEXT [#N], type NAME TEXT, key KEYCODE, wait SECONDS, quit)";
                     break;
             }
             if (EngineHost.QuitRequested)
@@ -152,22 +152,23 @@ namespace Showdown31.Player
         }
 
         /// <summary>
-        /// Clicks the active, interactable button whose label or name is the text (the topmost if several), then runs a frame.
+        /// Clicks the active, interactable button whose label or name is the text (the topmost if
+        /// several; "TEXT #N" the Nth of them as show lists them), then runs a frame.
         /// "OBJECT/LABEL" clicks the one inside the object of that name (a row's own ◀ or ▶).
         /// </summary>
+        private static bool Named(Button button, string text) => Matches(LabelText(button), text) || Matches(button.name, text);
+
         private static string Click(string target)
         {
-            int slash = target.LastIndexOf('/');
-            string within = slash > 0 && slash < target.Length - 1 ? target.Substring(0, slash) : null;
-            string label = within == null ? target : target.Substring(slash + 1);
-            Button button = Topmost(AllActive<Button>().Where(candidate => candidate.enabled && candidate.IsInteractable()
-                && (Matches(LabelText(candidate), label) || Matches(candidate.name, label))
-                && (within == null || Inside(candidate.transform, within))));
-            if (button == null && within != null)
-            {
-                button = Topmost(AllActive<Button>().Where(candidate => candidate.enabled && candidate.IsInteractable()
-                    && (Matches(LabelText(candidate), target) || Matches(candidate.name, target))));
-            }
+            int hash = target.LastIndexOf(" #", StringComparison.Ordinal);
+            int nth = hash > 0 && int.TryParse(target.Substring(hash + 2), out int number) && number > 0 ? number : 0;
+            string wanted = nth > 0 ? target.Substring(0, hash) : target;
+            int slash = wanted.LastIndexOf('/');
+            string within = slash > 0 && slash < wanted.Length - 1 ? wanted.Substring(0, slash) : null;
+            string label = within == null ? wanted : wanted.Substring(slash + 1);
+            List<Button> found = AllActive<Button>().Where(candidate => candidate.enabled && candidate.IsInteractable()
+                && (Named(candidate, wanted) || (within != null && Named(candidate, label) && Inside(candidate.transform, within)))).ToList();
+            Button button = nth > 0 ? found.ElementAtOrDefault(nth - 1) : Topmost(found);
             if (button == null)
             {
                 return "no button \"" + target + "\"";

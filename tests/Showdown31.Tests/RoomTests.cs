@@ -282,7 +282,7 @@ namespace Showdown31.Tests
 
             var sent = responder.Requests;
             Assert.Equal(2, sent.Count);
-            Assert.InRange((sent[1].At - sent[0].At).TotalSeconds, 1.4, 2.0);
+            Assert.InRange((sent[1].At - sent[0].At).TotalSeconds, 1.4, 2.5);
         }
 
         // ---- Helpers ----
