@@ -509,8 +509,10 @@ namespace Showdown31.GameServer
             match.Phase = "round_over";
             match.Stage = string.Empty;
             match.TurnDeadlineMs = 0;
-            match.Message = "Round " + match.RoundNumber + ": " + string.Join(", ", winners.Select(player => player.Name)) + " won with "
-                + winners[0].Score + (losers.Count == 0 ? ". No life lost." : ". " + string.Join(", ", losers.Select(player => player.Name)) + " lost a life.");
+            match.Message = "Round " + match.RoundNumber + ": " + (match.Teams
+                    ? string.Join(", ", winnerTeams.Select(team => "Team " + (char)('A' + team - 1))) + " won with " + winners.Where(player => player.TeamId == winnerTeams[0]).Sum(player => player.Score)
+                    : string.Join(", ", winners.Select(player => player.Name)) + " won with " + winners[0].Score)
+                + (losers.Count == 0 ? ". No life lost." : ". " + string.Join(", ", losers.Select(player => player.Name)) + " lost a life.");
             Touch(room);
             FinishIfOver(room);
         }

@@ -151,11 +151,19 @@ namespace Showdown31.Player
             return label != null && !string.IsNullOrWhiteSpace(label.text) ? label.text : button.name;
         }
 
-        /// <summary>Clicks the active, interactable button whose label or name is the text (the topmost if several), then runs a frame.</summary>
+        /// <summary>
+        /// Clicks the active, interactable button whose label or name is the text (the topmost if
+        /// several), then runs a frame. "PARENT > TEXT" takes only a button inside the object named
+        /// PARENT, for buttons that share a label.
+        /// </summary>
         private static string Click(string target)
         {
+            int split = target.LastIndexOf(" > ", StringComparison.Ordinal);
+            string parent = split < 0 ? null : target.Substring(0, split);
+            string label = split < 0 ? target : target.Substring(split + 3);
             Button button = Topmost(AllActive<Button>().Where(candidate => candidate.enabled && candidate.IsInteractable()
-                && (Matches(LabelText(candidate), target) || Matches(candidate.name, target))));
+                && (Matches(LabelText(candidate), label) || Matches(candidate.name, label))
+                && (parent == null || Inside(candidate.transform, parent))));
             if (button == null)
             {
                 return "no button \"" + target + "\"";
@@ -174,7 +182,8 @@ namespace Showdown31.Player
 
         /// <summary>
         /// Sets the text of the active input field named by the longest leading words that match its
-        /// object name or placeholder, fires onValueChanged and onEndEdit, then runs a frame.
+        /// object name or placeholder, fires onValueChanged and onEndEdit, then runs a frame. The field
+        /// keeps the focus, so a following `key Return` ends the edit with Enter.
         /// </summary>
         private static string Type(string argument)
         {
@@ -187,6 +196,7 @@ namespace Showdown31.Player
                 if (field != null)
                 {
                     string value = string.Join(" ", words.Skip(count));
+                    field.ActivateInputField();
                     field.SetTextWithoutNotify(value);
                     Guard(() => field.onValueChanged.Invoke(field.text));
                     Guard(() => field.onEndEdit.Invoke(field.text));
@@ -215,6 +225,18 @@ namespace Showdown31.Player
             }
             EngineHost.RunFor(value);
             return string.Empty;
+        }
+
+        private static bool Inside(Transform node, string parent)
+        {
+            for (Transform current = node.parent; current != null; current = current.parent)
+            {
+                if (Matches(current.name, parent))
+                {
+                    return true;
+                }
+            }
+            return false;
         }
 
         private static bool Matches(string value, string wanted) => string.Equals(value?.Trim(), wanted.Trim(), StringComparison.OrdinalIgnoreCase);

@@ -168,6 +168,16 @@ namespace UnityEngine.UI
             isFocused = true;
         }
 
+        /// <summary>Enter (or the keypad's) on a focused single-line field ends the edit: the focus goes and onEndEdit fires.</summary>
+        private void Update()
+        {
+            if (isFocused && lineType == LineType.SingleLine && (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter)))
+            {
+                isFocused = false;
+                onEndEdit.Invoke(_text);
+            }
+        }
+
         /// <summary>Shows the text in the text component (as asterisks for a password) and the placeholder only while the text is empty.</summary>
         public void ForceLabelUpdate()
         {
