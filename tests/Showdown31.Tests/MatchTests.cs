@@ -31,7 +31,7 @@ namespace Showdown31.Tests
         public void DealShowsOwnHandOpponentsPilesTurnLineAndTimer()
         {
             using var run = new GameRun();
-            Start(run, false, "click STARTING BOTS Row > +", "click STARTING BOTS Row > +");
+            Start(run, NoLobby, "click STARTING BOTS Row > +", "click STARTING BOTS Row > +");
             string screen = MyTurn(run);
             OnlineGameState game = Game();
             Assert.Equal(3, game.own_hand.Length);
@@ -53,7 +53,7 @@ namespace Showdown31.Tests
         public void TurnTakesOrDrawsDiscardsByClickShowsOtherMovesKnocksAndDealsTheNextRound()
         {
             using var run = new GameRun();
-            Start(run, true, "click STARTING BOTS Row > +");
+            Start(run, FirstSeat, "click STARTING BOTS Row > +");
             MyTurn(run);
             string taken = Game().face_up_card;
             Click(run, "Online Discard");
@@ -92,7 +92,7 @@ namespace Showdown31.Tests
         public void MatchEndShowsResultPanelPostMatchResultsAndStartsANewGame()
         {
             using var run = new GameRun();
-            Start(run, true, "click LIVES Row > −", "click LIVES Row > −", "click LIVES Row > −", "click STARTING BOTS Row > +");
+            Start(run, FirstSeat, "click LIVES Row > −", "click LIVES Row > −", "click LIVES Row > −", "click STARTING BOTS Row > +");
             PlayRound(run, true);
             run.WaitFor("ROUND COMPLETE");
             Assert.Equal("<color=#FFC143>H</color>", Named<Text>("Online Opponent Seat 1", "Lives").text);
@@ -119,12 +119,16 @@ namespace Showdown31.Tests
         public void TeamPlayShowsTeammateCardsSwapsOnceAndTheTeamWins()
         {
             using var run = new GameRun();
-            Start(run, false, "click GAME MODE Row > ▶", "click LIVES Row > −", "click LIVES Row > −", "click LIVES Row > −",
+            // Team A picked in the lobby, in the second seat: Bot Ace (first seat) fills team A, so the
+            // server's winner_seat is the teammate's.
+            Start(run, new[] { "Lobby Seat 2", "PICK TEAM  ▶" }, "click GAME MODE Row > ▶", "click TEAM SETUP Row > ▶",
+                "click LIVES Row > −", "click LIVES Row > −", "click LIVES Row > −",
                 "click STARTING BOTS Row > +", "click STARTING BOTS Row > +", "click STARTING BOTS Row > +");
             MyTurn(run);
             OnlineGameState game = Game();
             OnlineGamePlayer mate = Mate(game);
-            int matePanel = game.players.Where(player => player.member_id != Me(game).member_id).OrderBy(player => player.seat).ToList().FindIndex(player => player == mate) + 1;
+            Assert.Equal("Bot Ace", mate.name);
+            int matePanel = 1;
             Until(run, () => Game().teammate_hands?.Length == 1);
             string[] mateHand = Game().teammate_hands[0].hand;
             Assert.Contains("★ YOUR TEAMMATE", run.Show());
@@ -153,23 +157,24 @@ namespace Showdown31.Tests
             Until(run, () => Game().own_hand.Contains("9H"));
             Click(run, "Card 2C");
             screen = PlayUntil(run, "ROUND COMPLETE");
-            Assert.Contains("TEAM " + (char)('A' + Me(game).team_id - 1) + " WINS THE ROUND!", screen);
+            Assert.Contains("TEAM A WINS THE ROUND!", screen);
             Assert.Matches(@"TEAM TOTALS:</b> TEAM A: \d+  •  TEAM B: \d+", screen);
             Click(run, "NEXT ROUND");
             MyTurn(run);
             Cards(run, "me", "AH", "KH", "9H");
             Deal(run, mate, others);
             FinishRound(run);
-            screen = PlayUntil(run, "MATCH RESULTS");
-            Assert.Contains("YOUR TEAM WINS THE MATCH!", screen);
-            Assert.Equal(Me(Game()).team_id, Game().winner_team_id);
+            Assert.Contains("YOUR TEAM WINS THE MATCH!", PlayUntil(run, "MATCH RESULTS"));
+            screen = run.WaitFor("•  MATCH OVER");
+            Assert.Equal(mate.seat, Game().winner_seat);
+            Assert.Contains("<b>YOU WIN THE MATCH!", screen);
         }
 
         [Fact]
         public void CardZoomButtonTogglesInspectionForEveryCard()
         {
             using var run = new GameRun();
-            Start(run, false, "click STARTING BOTS Row > +");
+            Start(run, NoLobby, "click STARTING BOTS Row > +");
             Click(run, "CARD ZOOM: OFF  •  HOLD ALT");
             Assert.True(CardView.GlobalInspectEnabled);
             Assert.Contains("[CARD ZOOM: ON  •  HOLD ALT]", run.Show());
@@ -246,7 +251,7 @@ namespace Showdown31.Tests
         public void ActionButtonsFollowTheTurnTheStageThePhaseAndTheFaceUpCard()
         {
             using var run = new GameRun();
-            Start(run, true, "click STARTING BOTS Row > +");
+            Start(run, FirstSeat, "click STARTING BOTS Row > +");
             MyTurn(run);
             Assert.Equal(("DRAW DECK", "TAKE DISCARD", "KNOCK"), Buttons(run));
             Assert.DoesNotContain("TEAM PLAY", run.Show());
@@ -278,7 +283,7 @@ namespace Showdown31.Tests
         public void RoundAndMatchOutcomeAsThisSeatSeesThem()
         {
             using var run = new GameRun();
-            Start(run, true, "click LIVES Row > −", "click LIVES Row > −", "click LIVES Row > −", "click STARTING BOTS Row > +");
+            Start(run, FirstSeat, "click LIVES Row > −", "click LIVES Row > −", "click LIVES Row > −", "click STARTING BOTS Row > +");
             string name = Me(Game()).name;
 
             // A 31 ends the round at once.
@@ -322,7 +327,7 @@ namespace Showdown31.Tests
         public void TeamPlayNeedsTheDrawnCardAndALiveTeammateAndCanBeCancelled()
         {
             using var run = new GameRun();
-            Start(run, false, "click GAME MODE Row > ▶", "click TEAMMATE CARDS Row > ▶",
+            Start(run, NoLobby, "click GAME MODE Row > ▶", "click TEAMMATE CARDS Row > ▶",
                 "click STARTING BOTS Row > +", "click STARTING BOTS Row > +", "click STARTING BOTS Row > +");
             MyTurn(run);
             Assert.Null(Game().teammate_hands);
@@ -356,16 +361,20 @@ namespace Showdown31.Tests
             Until(run, () => run.Show().Contains("[READY UP]") || run.Player.Execute("click CREATE") == "" && false);
         }
 
-        /// <summary>Creates the room, optionally takes the second seat (so this seat plays first), readies up and starts.</summary>
-        private static void Start(GameRun run, bool playFirst, params string[] create)
+        private static readonly string[] NoLobby = { };
+
+        /// <summary>The second seat, with a bot in the first: this seat plays first in round 1.</summary>
+        private static readonly string[] FirstSeat = { "Lobby Seat 2" };
+
+        /// <summary>Creates the room, clicks the lobby's buttons given, readies up and starts.</summary>
+        private static void Start(GameRun run, string[] lobby, params string[] create)
         {
             Lobby(run, create);
-            if (playFirst)
+            foreach (string button in lobby)
             {
-                Click(run, "Lobby Seat 2");
-                run.WaitFor("SEAT 2 - YOU");
+                Click(run, button);
             }
-            run.Do("click READY UP");
+            Click(run, "READY UP");
             Click(run, "START");
             run.WaitFor("ROUND 1");
         }
