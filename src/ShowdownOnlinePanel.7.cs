@@ -265,7 +265,7 @@ namespace Showdown31
                 // The own-hand timer bars are used only when the captured timer seat matches my
                 // seat. This keeps a stale timer from showing on a new turn.
                 if (ownTurn && _turnTimerSeat == me.seat) _activeTurnTimerBars = _matchOwnTurnTimerBars;
-                _matchOwnStatus.text = me.eliminated ? "SPECTATING" : me.seat == game.current_seat ? "YOUR TURN" : me.seat == game.dealer_seat ? "DEALER" : "READY";
+                _matchOwnStatus.text = me.eliminated ? "SPECTATING" : ownTurn ? "YOUR TURN" : me.seat == game.dealer_seat ? "DEALER" : "READY";
                 // The last life shows in gold, which overrides the turn colour.
                 _matchOwnStatus.color = me.lives == 1 ? UIFactory.Gold : me.seat == game.current_seat ? UIFactory.Gold : UIFactory.Muted;
             }

@@ -169,6 +169,8 @@ namespace Showdown31.Player
                 return "no button \"" + target + "\"";
             }
             PointerEventData click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+            // Pressing a control selects it, so a field that had the focus no longer does.
+            button.Select();
             foreach (IPointerClickHandler handler in button.GetComponents<IPointerClickHandler>())
             {
                 if (handler is Behaviour behaviour && behaviour.isActiveAndEnabled)

@@ -152,19 +152,22 @@ namespace Showdown31.Tests
 
             // The rest is dealt so that this team wins both rounds.
             OnlineGamePlayer[] others = Game().players.Where(player => player.team_id != Me(game).team_id).ToArray();
+            Action deal = () =>
+            {
+                Cards(run, mate.name, "AS", "KS", "9S");
+                Cards(run, others[0].name, "2C", "3D", "4S");
+                Cards(run, others[1].name, "2D", "3C", "4H");
+            };
             Cards(run, "me", "AH", "KH", "9H", "2C");
-            Deal(run, mate, others);
+            deal();
             Until(run, () => Game().own_hand.Contains("9H"));
             Click(run, "Card 2C");
-            screen = PlayUntil(run, "ROUND COMPLETE");
+            deal += () => Cards(run, "me", "AH", "KH", "9H");
+            PlayRounds(run, deal, "[NEXT ROUND]");
+            screen = run.WaitFor("ROUND COMPLETE");
             Assert.Contains("TEAM A WINS THE ROUND!", screen);
             Assert.Matches(@"TEAM TOTALS:</b> TEAM A: \d+  •  TEAM B: \d+", screen);
-            Click(run, "NEXT ROUND");
-            MyTurn(run);
-            Cards(run, "me", "AH", "KH", "9H");
-            Deal(run, mate, others);
-            FinishRound(run);
-            Assert.Contains("YOUR TEAM WINS THE MATCH!", PlayUntil(run, "MATCH RESULTS"));
+            Assert.Contains("YOUR TEAM WINS THE MATCH!", PlayRounds(run, deal, "MATCH RESULTS"));
             screen = run.WaitFor("•  MATCH OVER");
             Assert.Equal(mate.seat, Game().winner_seat);
             Assert.Contains("<b>YOU WIN THE MATCH!", screen);
@@ -292,6 +295,7 @@ namespace Showdown31.Tests
             DrawAndDiscard(run, "AH", "KH", "QH", "2C");
             string screen = run.WaitFor("ROUND COMPLETE");
             Assert.Contains("PERFECT 31 - YOU WIN!", screen);
+            Assert.Equal("READY", Named<Text>("Online Your Info", "Status").text);
             Assert.Contains("Bot Ace: 2 → 1", screen);
             Assert.True(Named<Outline>("Your Hand").enabled);
             Assert.Equal(new Color32(55, 231, 158, 245), (Color32)Named<Outline>("Your Hand").effectColor);
@@ -409,25 +413,26 @@ namespace Showdown31.Tests
             Click(run, "Card " + Game().own_hand[3]);
         }
 
-        /// <summary>Plays this seat's turns until the screen shows the text.</summary>
-        private static string PlayUntil(GameRun run, string text)
+        /// <summary>
+        /// Until the screen shows the text: on each turn of this seat, deals the cards and ends the
+        /// round; deals each next round.
+        /// </summary>
+        private static string PlayRounds(GameRun run, Action deal, string text)
         {
             return Until(run, () =>
             {
                 string screen = run.Show();
-                if (!screen.Contains(text) && Regex.IsMatch(screen, @"\[DRAW DECK\]$", RegexOptions.Multiline))
+                if (!screen.Contains(text) && Regex.IsMatch(screen, @"\[NEXT ROUND\]$", RegexOptions.Multiline))
                 {
+                    run.Player.Execute("click NEXT ROUND");
+                }
+                else if (!screen.Contains(text) && Regex.IsMatch(screen, @"\[DRAW DECK\]$", RegexOptions.Multiline))
+                {
+                    deal();
                     FinishRound(run);
                 }
                 return screen.Contains(text);
-            }, 30f);
-        }
-
-        private static void Deal(GameRun run, OnlineGamePlayer mate, OnlineGamePlayer[] others)
-        {
-            Cards(run, mate.name, "AS", "KS", "9S");
-            Cards(run, others[0].name, "2C", "3D", "4S");
-            Cards(run, others[1].name, "2D", "3C", "4H");
+            }, 60f);
         }
 
         /// <summary>On this seat's turn, deals it and the bot hands that settle who wins the round, and ends it.</summary>
