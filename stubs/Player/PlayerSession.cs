@@ -174,6 +174,8 @@ namespace Showdown31.Player
                 return "no button \"" + target + "\"";
             }
             PointerEventData click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+            // Pressing a control selects it, so a field that had the focus no longer does.
+            button.Select();
             foreach (IPointerClickHandler handler in button.GetComponents<IPointerClickHandler>())
             {
                 if (handler is Behaviour behaviour && behaviour.isActiveAndEnabled)
@@ -187,7 +189,8 @@ namespace Showdown31.Player
 
         /// <summary>
         /// Sets the text of the active input field named by the longest leading words that match its
-        /// object name or placeholder, fires onValueChanged and onEndEdit, then runs a frame.
+        /// object name or placeholder, fires onValueChanged and onEndEdit, then runs a frame. The field
+        /// keeps the focus, so a following `key Return` ends the edit with Enter.
         /// </summary>
         private static string Type(string argument)
         {
@@ -200,6 +203,7 @@ namespace Showdown31.Player
                 if (field != null)
                 {
                     string value = string.Join(" ", words.Skip(count));
+                    field.ActivateInputField();
                     field.SetTextWithoutNotify(value);
                     Guard(() => field.onValueChanged.Invoke(field.text));
                     Guard(() => field.onEndEdit.Invoke(field.text));

@@ -115,6 +115,8 @@ namespace Showdown31.Tests
                     run.WaitFor("ROUND 1");
                     run.Do("click LEAVE TABLE");
                     run.WaitFor("Ranked Art");
+                    // The music follows the screen from the next frame.
+                    run.Do("wait 0.1");
                 });
                 Assert.Equal("Menu Theme", audio.CurrentTrackName);
                 Assert.True(audio.IsMusicPlaying);
