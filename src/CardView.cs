@@ -414,7 +414,7 @@ namespace Showdown31
             }
         }
 
-        private static string RankText(CardRank rank)
+        internal static string RankText(CardRank rank)
         {
             switch (rank)
             {

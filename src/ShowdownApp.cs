@@ -50,7 +50,7 @@ namespace Showdown31
             if (EventSystem.current == null)
                 new GameObject("EventSystem", typeof(EventSystem), typeof(StandaloneInputModule)).transform.SetParent(transform, false);
             _audio = ShowdownAudioManager.EnsureExists();
-            BuildCanvas();
+            _root = UIFactory.CreateCanvas(transform, "31 SHOWDOWN - Canvas", 0);
             _mainMenu = BuildMainMenu();
             var onlineRoot = UIFactory.CreateRect(_root, "Online", Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
             _online = onlineRoot.gameObject.AddComponent<ShowdownOnlinePanel>();
@@ -79,21 +79,6 @@ namespace Showdown31
             if (IsSettingsOpen) CloseSettings();
             else if (_rankedSearch.IsVisible) CancelRanked();
             else if (_online.gameObject.activeSelf) _online.HandleEscape();
-        }
-
-        private void BuildCanvas()
-        {
-            var canvasHost = new GameObject("31 SHOWDOWN - Canvas",
-                typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(GraphicRaycaster));
-            canvasHost.transform.SetParent(transform, false);
-            var canvas = canvasHost.GetComponent<Canvas>();
-            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-            var scaler = canvasHost.GetComponent<CanvasScaler>();
-            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1920f, 1080f);
-            scaler.screenMatchMode = CanvasScaler.ScreenMatchMode.MatchWidthOrHeight;
-            scaler.matchWidthOrHeight = 0.5f;
-            _root = canvasHost.GetComponent<RectTransform>();
         }
 
         private GameObject BuildMainMenu()

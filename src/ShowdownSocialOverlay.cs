@@ -107,29 +107,11 @@ namespace Showdown31
 
         private IEnumerator BuildWhenCanvasReady()
         {
-            BuildPersistentCanvas();
+            // Same order as the account canvas, so the two top-bar buttons sit on one layer.
+            _canvasRoot = UIFactory.CreateCanvas(transform, "31 SHOWDOWN - Persistent Social Canvas", 500);
             BuildButton();
             BuildOverlay();
             yield break;
-        }
-
-        private void BuildPersistentCanvas()
-        {
-            if (_canvasRoot != null) return;
-            var canvasHost = new GameObject("31 SHOWDOWN - Persistent Social Canvas",
-                typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(GraphicRaycaster));
-            canvasHost.transform.SetParent(transform, false);
-            var canvas = canvasHost.GetComponent<Canvas>();
-            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-            // Same order as the account canvas, so the two top-bar buttons sit on one layer.
-            canvas.sortingOrder = 500;
-            canvas.pixelPerfect = false;
-            var scaler = canvasHost.GetComponent<CanvasScaler>();
-            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1920f, 1080f);
-            scaler.screenMatchMode = CanvasScaler.ScreenMatchMode.MatchWidthOrHeight;
-            scaler.matchWidthOrHeight = 0.5f;
-            _canvasRoot = canvasHost.GetComponent<RectTransform>();
         }
 
         /// <summary>

@@ -59,7 +59,7 @@ namespace Showdown31
             sprite = null;
             var library = Library;
             if (library == null || library.CardFronts == null) return false;
-            string token = RankToken(card.Rank) + card.Suit.ToString().Substring(0, 1);
+            string token = CardView.RankText(card.Rank) + card.Suit.ToString().Substring(0, 1);
             foreach (var front in library.CardFronts)
             {
                 if (front != null && front.Sprite != null && string.Equals(front.Key, token, StringComparison.OrdinalIgnoreCase))
@@ -69,18 +69,6 @@ namespace Showdown31
                 }
             }
             return false;
-        }
-
-        private static string RankToken(CardRank rank)
-        {
-            switch (rank)
-            {
-                case CardRank.Ace: return "A";
-                case CardRank.Jack: return "J";
-                case CardRank.Queen: return "Q";
-                case CardRank.King: return "K";
-                default: return ((int)rank).ToString();
-            }
         }
     }
 }

@@ -54,6 +54,25 @@ namespace Showdown31
             }
         }
 
+        /// <summary>
+        /// A screen-space canvas scaled against 1920×1080, weighing width and height alike, as the
+        /// account overlay builds its own.
+        /// </summary>
+        public static RectTransform CreateCanvas(Transform parent, string name, int sortingOrder)
+        {
+            var canvasHost = new GameObject(name, typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(GraphicRaycaster));
+            canvasHost.transform.SetParent(parent, false);
+            var canvas = canvasHost.GetComponent<Canvas>();
+            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+            canvas.sortingOrder = sortingOrder;
+            var scaler = canvasHost.GetComponent<CanvasScaler>();
+            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
+            scaler.referenceResolution = new Vector2(1920f, 1080f);
+            scaler.screenMatchMode = CanvasScaler.ScreenMatchMode.MatchWidthOrHeight;
+            scaler.matchWidthOrHeight = 0.5f;
+            return canvasHost.GetComponent<RectTransform>();
+        }
+
         public static RectTransform CreateRect(Transform parent, string name, Vector2 anchorMin, Vector2 anchorMax, Vector2 offsetMin, Vector2 offsetMax)
         {
             var go = new GameObject(name, typeof(RectTransform));
