@@ -4,10 +4,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
-using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
@@ -18,8 +16,6 @@ namespace Showdown31.Tests
 {
     public class AccountTests
     {
-        private static readonly HttpClient Http = new HttpClient();
-
         // ---- The account jobs, each from the program's start ----
 
         [Fact]
@@ -70,7 +66,7 @@ namespace Showdown31.Tests
             Assert.Contains("UNRANKED", overlay);
 
             var manager = ShowdownAccountManager.EnsureExists();
-            Call("POST", run.Server.BaseUrl + "/stats/report-unranked", manager.AccessToken,
+            run.Call("POST", "/stats/report-unranked", manager.AccessToken,
                 "{\"match_id\":\"m1\",\"placement\":1,\"player_count\":3,\"won\":true,\"rounds_played\":4,\"perfect_thirty_ones\":1,\"knocks\":2,\"successful_knocks\":1}");
             run.Do("click REFRESH");
             string refreshed = run.WaitFor("MATCHES       1");
@@ -91,8 +87,8 @@ namespace Showdown31.Tests
             string expired = manager.AccessToken;
             EngineHost.RunFor(2.2f);
 
-            string guestToken = Call("POST", server.BaseUrl + "/auth/guest", null, "{}").GetProperty("tokens").GetProperty("access_token").GetString();
-            Call("POST", server.BaseUrl + "/rooms/create", guestToken,
+            string guestToken = run.Call("POST", "/auth/guest", null, "{}").GetProperty("tokens").GetProperty("access_token").GetString();
+            run.Call("POST", "/rooms/create", guestToken,
                 "{\"name\":\"Renewal Table\",\"visibility\":\"public\",\"max_players\":4,\"starting_lives\":5,\"bot_difficulty\":\"normal\",\"game_mode\":\"casual\",\"team_size\":2,\"team_assignment\":\"random\"}");
             run.Do("click Refresh Browser Hotspot");
             run.WaitFor("Renewal Table");
@@ -255,24 +251,6 @@ namespace Showdown31.Tests
                 Assert.True(waited < seconds, "the condition never held");
                 EngineHost.RunFor(0.1f);
             }
-        }
-
-        /// <summary>A call to the server as another client would make it; returns data.</summary>
-        internal static JsonElement Call(string method, string url, string token, string json)
-        {
-            var request = new HttpRequestMessage(new HttpMethod(method), url);
-            if (json != null)
-            {
-                request.Content = new StringContent(json, Encoding.UTF8, "application/json");
-            }
-            if (token != null)
-            {
-                request.Headers.Add("Authorization", "Bearer " + token);
-            }
-            using HttpResponseMessage response = Http.Send(request);
-            JsonElement root = JsonDocument.Parse(response.Content.ReadAsStringAsync().Result).RootElement;
-            Assert.True(root.GetProperty("ok").GetBoolean(), url + ": " + root);
-            return root.TryGetProperty("data", out JsonElement data) ? data : root;
         }
 
         private static int FreePort()

@@ -3,7 +3,9 @@ extern alias gameserver;
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Text;
+using System.Text.Json;
 using Showdown31.Player;
 using UnityEngine;
 using Xunit;
@@ -21,6 +23,7 @@ namespace Showdown31.Tests
     /// </summary>
     public sealed class GameRun : IDisposable
     {
+        private static readonly HttpClient Http = new HttpClient();
         private readonly bool _ownsServer;
 
         public GameRun(string dataFolder = null, ServerHost server = null)
@@ -67,6 +70,37 @@ namespace Showdown31.Tests
             }
             Assert.Fail("the screen never showed \"" + text + "\":\n" + Show());
             return null;
+        }
+
+        /// <summary>Another client's plain HTTP call to the server stand-in; asserts ok and returns the reply's data.</summary>
+        public JsonElement Call(string method, string path, string token, object body = null)
+        {
+            using HttpResponseMessage response = Send(method, path, token, body);
+            JsonElement root = JsonDocument.Parse(response.Content.ReadAsStringAsync().Result).RootElement;
+            Assert.True(root.GetProperty("ok").GetBoolean(), path + ": " + root);
+            return root.GetProperty("data");
+        }
+
+        /// <summary>The same call when only the reply's HTTP status matters.</summary>
+        public int Status(string method, string path, string token, object body = null)
+        {
+            using HttpResponseMessage response = Send(method, path, token, body);
+            return (int)response.StatusCode;
+        }
+
+        /// <summary>The body goes as it is when it is already a string of JSON.</summary>
+        private HttpResponseMessage Send(string method, string path, string token, object body)
+        {
+            var request = new HttpRequestMessage(new HttpMethod(method), Server.BaseUrl + path);
+            if (body != null)
+            {
+                request.Content = new StringContent(body as string ?? JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
+            }
+            if (token != null)
+            {
+                request.Headers.Add("Authorization", "Bearer " + token);
+            }
+            return Http.Send(request);
         }
 
         public static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).FirstOrDefault();

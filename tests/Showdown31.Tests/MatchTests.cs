@@ -3,9 +3,7 @@ extern alias gameserver;
 using System;
 using System.Collections;
 using System.Linq;
-using System.Net.Http;
 using System.Reflection;
-using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using UnityEngine;
@@ -222,9 +220,8 @@ namespace Showdown31.Tests
         {
             using var run = new GameRun();
             Lobby(run, "click STARTING BOTS Row/+");
-            using var other = new HttpClient();
-            string token = Api(other, run, "POST", "/auth/guest", "{\"requested_name\":\"\"}", null).GetProperty("tokens").GetProperty("access_token").GetString();
-            JsonElement joined = Api(other, run, "POST", "/rooms/join", "{\"code\":\"" + Room().code + "\"}", token);
+            string token = run.Call("POST", "/auth/guest", null, "{\"requested_name\":\"\"}").GetProperty("tokens").GetProperty("access_token").GetString();
+            JsonElement joined = run.Call("POST", "/rooms/join", token, "{\"code\":\"" + Room().code + "\"}");
             string otherName = joined.GetProperty("members").EnumerateArray().First(member => member.GetProperty("member_id").GetString() == joined.GetProperty("my_member_id").GetString()).GetProperty("display_name").GetString();
 
             run.Do("key P");
@@ -559,19 +556,6 @@ namespace Showdown31.Tests
         private static object Field(object target, string name)
         {
             return target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
-        }
-
-        /// <summary>A second player's call to the server stand-in; returns data.</summary>
-        private static JsonElement Api(HttpClient client, GameRun run, string method, string path, string body, string token)
-        {
-            var request = new HttpRequestMessage(new HttpMethod(method), run.Server.BaseUrl + path);
-            if (token != null)
-            {
-                request.Headers.Add("Authorization", "Bearer " + token);
-            }
-            request.Content = new StringContent(body ?? "", Encoding.UTF8, "application/json");
-            string reply = client.Send(request).Content.ReadAsStringAsync().Result;
-            return JsonDocument.Parse(reply).RootElement.GetProperty("data");
         }
     }
 }

@@ -2,8 +2,6 @@ extern alias gameserver;
 
 using System;
 using System.Linq;
-using System.Net.Http;
-using System.Text;
 using System.Text.Json;
 using UnityEngine;
 using Xunit;
@@ -17,18 +15,6 @@ namespace Showdown31.Tests
     /// </summary>
     public class RankedTests
     {
-        private static readonly HttpClient Http = new HttpClient();
-
-        /// <summary>One call to the server stand-in; returns the reply's data.</summary>
-        private static JsonElement Call(GameRun run, string path, object body, string token)
-        {
-            using var request = new HttpRequestMessage(body == null ? HttpMethod.Get : HttpMethod.Post, run.Server.BaseUrl + path);
-            if (body != null) request.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
-            request.Headers.Add("Authorization", "Bearer " + token);
-            using var reply = Http.Send(request);
-            return JsonDocument.Parse(reply.Content.ReadAsStringAsync().Result).RootElement.GetProperty("data").Clone();
-        }
-
         /// <summary>Creates an account through the account overlay and comes back to the room browser.</summary>
         private static void Register(GameRun run, string name)
         {
@@ -70,7 +56,7 @@ namespace Showdown31.Tests
             string code = RoomCode;
             for (DateTime until = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < until; EngineHost.RunFrame())
             {
-                JsonElement room = Call(run, "/rooms/state?code=" + code, null, Token);
+                JsonElement room = run.Call("GET", "/rooms/state?code=" + code, Token);
                 JsonElement game = room.GetProperty("game");
                 string phase = game.GetProperty("phase").GetString();
                 if (phase == "match_over")
@@ -85,7 +71,7 @@ namespace Showdown31.Tests
                 if (action != null)
                 {
                     string card = action == "discard" ? game.GetProperty("own_hand").EnumerateArray().Last().GetString() : string.Empty;
-                    Call(run, "/rooms/action", new { code, action, card }, Token);
+                    run.Call("POST", "/rooms/action", Token, new { code, action, card });
                 }
             }
             Assert.Fail("the ranked match did not end");
@@ -113,11 +99,11 @@ namespace Showdown31.Tests
             run.WaitFor("0s  •  1 IN QUEUE");
             run.Do("click CANCEL SEARCH");
             Assert.DoesNotContain("CANCEL SEARCH", run.Show());
-            for (int i = 0; i < 50 && Call(run, "/ranked/status", new { }, Token).GetProperty("searching").GetBoolean(); i++)
+            for (int i = 0; i < 50 && run.Call("POST", "/ranked/status", Token, new { }).GetProperty("searching").GetBoolean(); i++)
             {
                 EngineHost.RunFor(0.1f);
             }
-            Assert.False(Call(run, "/ranked/status", new { }, Token).GetProperty("searching").GetBoolean());
+            Assert.False(run.Call("POST", "/ranked/status", Token, new { }).GetProperty("searching").GetBoolean());
             Assert.False(GameRun.Find<ShowdownOnlinePanel>().HasActiveRoom);
 
             run.Do("click Ranked Art");
@@ -131,9 +117,9 @@ namespace Showdown31.Tests
         public void VoteToStartStartsTheMatchOnceTheVotesReachTheCount()
         {
             using var run = new GameRun();
-            string other = Call(run, "/auth/register", new { username = "ranked_two", password = "secret123", email = "" }, string.Empty)
+            string other = run.Call("POST", "/auth/register", null, new { username = "ranked_two", password = "secret123", email = "" })
                 .GetProperty("tokens").GetProperty("access_token").GetString();
-            Call(run, "/ranked/search", new { mode = "standard" }, other);
+            run.Call("POST", "/ranked/search", other, new { mode = "standard" });
 
             Register(run, "ranked_three");
             run.Do("click Ranked Art");
@@ -143,7 +129,7 @@ namespace Showdown31.Tests
             Assert.Contains("[REMOVE VOTE]", voted);
             Assert.Contains("VOTED TO START", voted);
 
-            Call(run, "/ranked/vote", new { code = RoomCode, vote = true }, other);
+            run.Call("POST", "/ranked/vote", other, new { code = RoomCode, vote = true });
             run.WaitFor("ROUND 1");
         }
 
@@ -179,7 +165,7 @@ namespace Showdown31.Tests
             run.WaitFor("[PLAY ONLINE]");
             Assert.False(GameRun.Find<ShowdownOnlinePanel>()?.HasActiveRoom ?? false);
 
-            JsonElement profile = Call(run, "/ranked/profile", null, Token);
+            JsonElement profile = run.Call("GET", "/ranked/profile", Token);
             run.Do("click ACCOUNT: RANKED_FIVE  ▼");
             string overlay = run.WaitFor("PLACEMENTS  1 / 3");
             Assert.Contains(profile.GetProperty("irp").GetInt32() + " IRP", overlay);
@@ -194,7 +180,7 @@ namespace Showdown31.Tests
             run.Do("click Ranked Art");
             run.WaitFor("1 IN QUEUE");
             // Cancelled elsewhere: the next status is neither searching nor matched.
-            Call(run, "/ranked/cancel", new { }, Token);
+            run.Call("POST", "/ranked/cancel", Token, new { });
             run.WaitFor("RANKED SEARCH ENDED");
 
             run.Server.Dispose();

@@ -82,7 +82,7 @@ namespace Showdown31.Tests
             run.WaitFor("SEAT 3 - Bot");
 
             string code = GameRun.Find<ShowdownOnlinePanel>().CurrentRoomState.code;
-            JsonElement room = AccountTests.Call("POST", run.Server.BaseUrl + "/rooms/join", Guest(run).Token,
+            JsonElement room = run.Call("POST", "/rooms/join", Guest(run).Token,
                 "{\"code\":\"" + code + "\",\"password\":\"pw123\"}");
             Assert.Equal("Team Night", room.GetProperty("name").GetString());
             Assert.Equal("private", room.GetProperty("visibility").GetString());
@@ -105,7 +105,7 @@ namespace Showdown31.Tests
             string locked = CreateRoom(run, Guest(run).Token, "Locked Table", new { visibility = "private", password = "sesame" });
             string hostToken = Guest(run).Token;
             string full = CreateRoom(run, hostToken, "Full Table", new { max_players = 2, allow_spectators = false });
-            AccountTests.Call("POST", run.Server.BaseUrl + "/rooms/add-bot", hostToken, "{\"code\":\"" + full + "\"}");
+            run.Call("POST", "/rooms/add-bot", hostToken, "{\"code\":\"" + full + "\"}");
             AccountTests.SignInAsGuest(run);
 
             Assert.Contains("[Room " + full + "] (off)", Names(run));
@@ -131,7 +131,7 @@ namespace Showdown31.Tests
             using var run = new GameRun();
             string code = CreateFromTheScreen(run);
             (string token, string name) = Guest(run);
-            AccountTests.Call("POST", run.Server.BaseUrl + "/rooms/join", token, "{\"code\":\"" + code + "\"}");
+            run.Call("POST", "/rooms/join", token, "{\"code\":\"" + code + "\"}");
             run.WaitFor("[SEAT 2 - " + name + "]");
 
             run.Do("click READY UP");
@@ -143,7 +143,7 @@ namespace Showdown31.Tests
             run.Do("click READY UP");
             run.WaitFor("[UNREADY]");
             Assert.Contains("[START] (off)", run.Show());
-            AccountTests.Call("POST", run.Server.BaseUrl + "/rooms/ready", token, "{\"code\":\"" + code + "\",\"ready\":true}");
+            run.Call("POST", "/rooms/ready", token, "{\"code\":\"" + code + "\",\"ready\":true}");
             run.WaitFor("EVERYONE IS READY");
             run.Do("click START");
             run.WaitFor("ROUND 1");
@@ -230,11 +230,11 @@ namespace Showdown31.Tests
             CreateRoom(run, Guest(run).Token, "Team Table", new { game_mode = "teams" });
             string hostToken = Guest(run).Token;
             string full = CreateRoom(run, hostToken, "Full Casual", new { max_players = 2 });
-            AccountTests.Call("POST", run.Server.BaseUrl + "/rooms/add-bot", hostToken, "{\"code\":\"" + full + "\"}");
+            run.Call("POST", "/rooms/add-bot", hostToken, "{\"code\":\"" + full + "\"}");
             string playingToken = Guest(run).Token;
             string playing = CreateRoom(run, playingToken, "Playing Casual");
-            AccountTests.Call("POST", run.Server.BaseUrl + "/rooms/add-bot", playingToken, "{\"code\":\"" + playing + "\"}");
-            AccountTests.Call("POST", run.Server.BaseUrl + "/rooms/start", playingToken, "{\"code\":\"" + playing + "\",\"force\":true}");
+            run.Call("POST", "/rooms/add-bot", playingToken, "{\"code\":\"" + playing + "\"}");
+            run.Call("POST", "/rooms/start", playingToken, "{\"code\":\"" + playing + "\",\"force\":true}");
             CreateRoom(run, Guest(run).Token, "Open Casual");
             CreateRoom(run, Guest(run).Token, "Second Open Casual");
 
@@ -289,7 +289,7 @@ namespace Showdown31.Tests
 
         private static (string Token, string Name) Guest(GameRun run)
         {
-            JsonElement data = AccountTests.Call("POST", run.Server.BaseUrl + "/auth/guest", null, "{}");
+            JsonElement data = run.Call("POST", "/auth/guest", null, "{}");
             return (data.GetProperty("tokens").GetProperty("access_token").GetString(), data.GetProperty("account").GetProperty("username").GetString());
         }
 
@@ -306,7 +306,7 @@ namespace Showdown31.Tests
             {
                 body[property.Name] = property.GetValue(changes);
             }
-            return AccountTests.Call("POST", run.Server.BaseUrl + "/rooms/create", token, JsonSerializer.Serialize(body)).GetProperty("code").GetString();
+            return run.Call("POST", "/rooms/create", token, body).GetProperty("code").GetString();
         }
 
         /// <summary>Signs in as a guest the first time, then creates a default room through the create screen; returns its code.</summary>
@@ -323,7 +323,7 @@ namespace Showdown31.Tests
 
         private static JsonElement Rooms(GameRun run)
         {
-            return AccountTests.Call("GET", run.Server.BaseUrl + "/rooms/browse", Guest(run).Token, null).GetProperty("rooms");
+            return run.Call("GET", "/rooms/browse", Guest(run).Token).GetProperty("rooms");
         }
 
         /// <summary>The browser's rows by their object names.</summary>

@@ -1,7 +1,4 @@
 using System.Collections;
-using System.Net.Http;
-using System.Text;
-using System.Text.Json;
 using UnityEngine;
 using Xunit;
 
@@ -17,11 +14,11 @@ namespace Showdown31.Tests
         public void HeartbeatCountsARequestAndTheSummaryShowsFriendsWithPresenceAndRoom()
         {
             using var run = new GameRun();
-            var bob = Account.Register(run, "bob");
+            string bob = Register(run, "bob");
             SignIn(run, "alice");
             Assert.Contains("[FRIENDS]", run.Show());
 
-            bob.Post("/social/friends/request", new { target_user_id = AliceId() });
+            run.Call("POST", "/social/friends/request", bob, new { target_user_id = AliceId() });
             run.WaitFor("[FRIENDS (1)]");
             run.Do("click FRIENDS (1)");
             run.WaitFor("bob wants to be friends");
@@ -29,7 +26,7 @@ namespace Showdown31.Tests
             run.WaitFor("bob  •  ONLINE");
 
             // The open panel reloads on each beat: bob's new public room shows beside his name.
-            string code = bob.Post("/rooms/create", Room("public", "")).GetProperty("code").GetString();
+            string code = run.Call("POST", "/rooms/create", bob, Room("public", "")).GetProperty("code").GetString();
             run.WaitFor("bob  •  IN LOBBY  •  Bob Den (" + code + ")");
             Assert.Contains("[FRIENDS]", run.Show());
         }
@@ -38,43 +35,43 @@ namespace Showdown31.Tests
         public void SearchAddAcceptDeclineRemoveBlockAndUnblock()
         {
             using var run = new GameRun();
-            var bob = Account.Register(run, "bob");
-            var carol = Account.Register(run, "carol");
+            string bob = Register(run, "bob");
+            string carol = Register(run, "carol");
             SignIn(run, "alice");
             run.Do("click FRIENDS", "type Search Input bo", "click SEARCH");
             run.WaitFor("SEARCH RESULTS");
             run.Do("click ADD FRIEND bob");
             run.WaitFor("bob  •  REQUEST SENT");
 
-            string request = bob.Get("/social/summary").GetProperty("incoming_requests")[0].GetProperty("request_id").GetString();
-            bob.Post("/social/friends/respond", new { request_id = request, action = "accept" });
+            string request = run.Call("GET", "/social/summary", bob).GetProperty("incoming_requests")[0].GetProperty("request_id").GetString();
+            run.Call("POST", "/social/friends/respond", bob, new { request_id = request, action = "accept" });
             run.WaitFor("FRIENDS (1)");
             run.Do("click REMOVE bob");
             run.WaitFor("FRIENDS (0)");
-            Assert.Equal(0, bob.Get("/social/summary").GetProperty("friends").GetArrayLength());
+            Assert.Equal(0, run.Call("GET", "/social/summary", bob).GetProperty("friends").GetArrayLength());
 
-            carol.Post("/social/friends/request", new { target_user_id = AliceId() });
+            run.Call("POST", "/social/friends/request", carol, new { target_user_id = AliceId() });
             run.WaitFor("carol wants to be friends");
             run.Do("click DECLINE carol");
             run.WaitFor("REQUEST DECLINED");
             Assert.DoesNotContain("carol", run.Show());
-            Assert.Equal(0, carol.Get("/social/summary").GetProperty("outgoing_requests").GetArrayLength());
+            Assert.Equal(0, run.Call("GET", "/social/summary", carol).GetProperty("outgoing_requests").GetArrayLength());
 
             run.Do("type Search Input bob", "click SEARCH");
             run.WaitFor("SEARCH RESULTS");
             run.Do("click BLOCK bob");
             run.WaitFor("BLOCKED BOB");
             Assert.Contains("BLOCKED", run.Show());
-            Assert.Equal(403, bob.Status("/social/friends/request", new { target_user_id = AliceId() }));
+            Assert.Equal(403, run.Status("POST", "/social/friends/request", bob, new { target_user_id = AliceId() }));
             run.Do("click UNBLOCK bob");
             run.WaitFor("UNBLOCKED BOB");
-            Assert.Equal(200, bob.Status("/social/friends/request", new { target_user_id = AliceId() }));
+            Assert.Equal(200, run.Status("POST", "/social/friends/request", bob, new { target_user_id = AliceId() }));
         }
 
         [Fact]
         public void InviteAFriendFromTheCurrentRoomAndTheyJoinWithTheToken()
         {
-            using var run = AliceWithFriend(out var bob);
+            using var run = AliceWithFriend(out string bob);
             run.Do("click FRIENDS");
             run.WaitFor("bob  •  ONLINE");
             Assert.DoesNotContain("[INVITE]", run.Show());
@@ -88,10 +85,10 @@ namespace Showdown31.Tests
             run.WaitFor("[INVITE]");
             run.Do("click INVITE bob");
             run.WaitFor("INVITED BOB");
-            var invite = bob.Get("/social/summary").GetProperty("invites")[0];
+            var invite = run.Call("GET", "/social/summary", bob).GetProperty("invites")[0];
             Assert.Equal(code, invite.GetProperty("room_code").GetString());
-            var answer = bob.Post("/social/invites/respond", new { invite_id = invite.GetProperty("invite_id").GetString(), action = "accept" });
-            bob.Post("/rooms/join", new { code, password = "", invite_token = answer.GetProperty("invite_token").GetString() });
+            var answer = run.Call("POST", "/social/invites/respond", bob, new { invite_id = invite.GetProperty("invite_id").GetString(), action = "accept" });
+            run.Call("POST", "/rooms/join", bob, new { code, password = "", invite_token = answer.GetProperty("invite_token").GetString() });
             run.Do("click CLOSE");
             run.WaitFor("SEAT 2 - bob");
         }
@@ -99,16 +96,16 @@ namespace Showdown31.Tests
         [Fact]
         public void AcceptedRoomInviteJoinsThePrivateRoomAndADeclinedOneGoes()
         {
-            using var run = AliceWithFriend(out var bob);
-            string code = bob.Post("/rooms/create", Room("private", "hidden")).GetProperty("code").GetString();
-            bob.Post("/social/invites", new { recipient_user_id = AliceId(), invite_type = "room", room_code = code });
+            using var run = AliceWithFriend(out string bob);
+            string code = run.Call("POST", "/rooms/create", bob, Room("private", "hidden")).GetProperty("code").GetString();
+            run.Call("POST", "/social/invites", bob, new { recipient_user_id = AliceId(), invite_type = "room", room_code = code });
             run.Do("click FRIENDS");
             run.WaitFor("bob invites you to ROOM Bob Den");
             run.Do("click DECLINE bob");
             run.WaitFor("INVITE DECLINED");
             Assert.DoesNotContain("invites you", run.Show());
 
-            bob.Post("/social/invites", new { recipient_user_id = AliceId(), invite_type = "room", room_code = code });
+            run.Call("POST", "/social/invites", bob, new { recipient_user_id = AliceId(), invite_type = "room", room_code = code });
             run.WaitFor("bob invites you to ROOM Bob Den");
             run.Do("click ACCEPT bob");
             run.WaitFor("LOBBY CODE");
@@ -118,8 +115,8 @@ namespace Showdown31.Tests
         [Fact]
         public void AcceptedPartyInviteIsSentWithRankedSearchUntilLeavingTheParty()
         {
-            using var run = AliceWithFriend(out var bob);
-            string party = bob.Post("/social/invites", new { recipient_user_id = AliceId(), invite_type = "party", room_code = "" })
+            using var run = AliceWithFriend(out string bob);
+            string party = run.Call("POST", "/social/invites", bob, new { recipient_user_id = AliceId(), invite_type = "party", room_code = "" })
                 .GetProperty("party").GetProperty("party_id").GetString();
             run.Do("click FRIENDS");
             run.WaitFor("bob invites you to PARTY");
@@ -133,14 +130,14 @@ namespace Showdown31.Tests
             OnlineApiResult<RankedSearchData> search = default;
             Assert.True(Run(new ShowdownRankedApi(manager.Config).Search(manager.AccessToken, value => search = value)));
             Assert.True(search.Success && search.Value.searching, search.ErrorMessage);
-            var status = bob.Post("/ranked/status", new { device_hash = "", instance_id = "" });
+            var status = run.Call("POST", "/ranked/status", bob, new { device_hash = "", instance_id = "" });
             Assert.True(status.GetProperty("matched").GetBoolean());
             Assert.Contains("alice", status.GetProperty("room").GetProperty("members").ToString());
 
             run.Do("click LEAVE PARTY");
             run.WaitFor("LEFT THE PARTY");
             Assert.Equal(string.Empty, ShowdownSocialOverlay.Instance.CurrentPartyId);
-            Assert.Equal(1, bob.Get("/social/summary").GetProperty("party").GetProperty("members").GetArrayLength());
+            Assert.Equal(1, run.Call("GET", "/social/summary", bob).GetProperty("party").GetProperty("members").GetArrayLength());
         }
 
         [Fact]
@@ -165,7 +162,7 @@ namespace Showdown31.Tests
         public void FailuresAndEmptyResultsShowInTheStatusLine()
         {
             using var run = new GameRun();
-            var bob = Account.Register(run, "bob");
+            string bob = Register(run, "bob");
             SignIn(run, "alice");
             run.Do("click FRIENDS", "click SEARCH");
             run.WaitFor("Type a name to search for.");
@@ -173,10 +170,10 @@ namespace Showdown31.Tests
             run.WaitFor("NO PLAYER FOUND");
 
             // An invite withdrawn after the list was drawn: accepting it reports the server's reason.
-            MakeFriends(bob);
-            bob.Post("/social/invites", new { recipient_user_id = AliceId(), invite_type = "party", room_code = "" });
+            MakeFriends(run, bob);
+            run.Call("POST", "/social/invites", bob, new { recipient_user_id = AliceId(), invite_type = "party", room_code = "" });
             run.WaitFor("bob invites you to PARTY");
-            bob.Post("/social/block", new { target_user_id = AliceId() });
+            run.Call("POST", "/social/block", bob, new { target_user_id = AliceId() });
             run.Do("click ACCEPT bob");
             run.WaitFor("That invite is gone or has expired.");
             Assert.Equal(string.Empty, ShowdownSocialOverlay.Instance.CurrentPartyId);
@@ -196,21 +193,27 @@ namespace Showdown31.Tests
             run.Do("click CLOSE");
         }
 
-        private static GameRun AliceWithFriend(out Account bob)
+        /// <summary>A second player's account, made by a plain call; returns its bearer token.</summary>
+        private static string Register(GameRun run, string name)
+        {
+            return run.Call("POST", "/auth/register", null, new { username = name, password = "secret123", email = "" }).GetProperty("tokens").GetProperty("access_token").GetString();
+        }
+
+        private static GameRun AliceWithFriend(out string bob)
         {
             var run = new GameRun();
-            bob = Account.Register(run, "bob");
+            bob = Register(run, "bob");
             SignIn(run, "alice");
-            MakeFriends(bob);
+            MakeFriends(run, bob);
             return run;
         }
 
         /// <summary>The friendship is set up by plain calls for both sides: bob asks, alice agrees.</summary>
-        private static void MakeFriends(Account bob)
+        private static void MakeFriends(GameRun run, string bob)
         {
-            var alice = new Account(bob.BaseUrl, GameRun.Find<ShowdownAccountManager>().AccessToken);
-            alice.Post("/social/friends/request", new { target_user_id = bob.Get("/account/me").GetProperty("id").GetString() });
-            bob.Post("/social/friends/request", new { target_user_id = AliceId() });
+            string alice = GameRun.Find<ShowdownAccountManager>().AccessToken;
+            run.Call("POST", "/social/friends/request", alice, new { target_user_id = run.Call("GET", "/account/me", bob).GetProperty("id").GetString() });
+            run.Call("POST", "/social/friends/request", bob, new { target_user_id = AliceId() });
         }
 
         /// <summary>Runs one of the game's request coroutines on the engine's frames; true when it ends.</summary>
@@ -229,59 +232,6 @@ namespace Showdown31.Tests
         {
             yield return routine;
             done();
-        }
-
-        /// <summary>A second player as plain HTTP calls with its own bearer token.</summary>
-        private sealed class Account
-        {
-            private static readonly HttpClient Client = new HttpClient();
-            private readonly string _token;
-
-            public Account(string baseUrl, string token)
-            {
-                BaseUrl = baseUrl;
-                _token = token;
-            }
-
-            public string BaseUrl { get; }
-
-            public static Account Register(GameRun run, string name)
-            {
-                var data = Send(run.Server.BaseUrl, null, HttpMethod.Post, "/auth/register", new { username = name, password = "secret123", email = "" });
-                return new Account(run.Server.BaseUrl, data.RootElement.GetProperty("data").GetProperty("tokens").GetProperty("access_token").GetString());
-            }
-
-            public JsonElement Post(string path, object body) => Data(HttpMethod.Post, path, body);
-
-            public JsonElement Get(string path) => Data(HttpMethod.Get, path, null);
-
-            public int Status(string path, object body)
-            {
-                using var request = Request(BaseUrl, _token, HttpMethod.Post, path, body);
-                return (int)Client.Send(request).StatusCode;
-            }
-
-            private JsonElement Data(HttpMethod method, string path, object body)
-            {
-                var reply = Send(BaseUrl, _token, method, path, body);
-                Assert.True(reply.RootElement.GetProperty("ok").GetBoolean(), path + ": " + reply.RootElement);
-                return reply.RootElement.GetProperty("data");
-            }
-
-            private static JsonDocument Send(string baseUrl, string token, HttpMethod method, string path, object body)
-            {
-                using var request = Request(baseUrl, token, method, path, body);
-                using var response = Client.Send(request);
-                return JsonDocument.Parse(response.Content.ReadAsStringAsync().Result);
-            }
-
-            private static HttpRequestMessage Request(string baseUrl, string token, HttpMethod method, string path, object body)
-            {
-                var request = new HttpRequestMessage(method, baseUrl + path);
-                if (token != null) request.Headers.Add("Authorization", "Bearer " + token);
-                if (body != null) request.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
-                return request;
-            }
         }
     }
 }
