@@ -91,6 +91,15 @@ namespace Showdown31.Tests
             run.Call("POST", "/rooms/join", bob, new { code, password = "", invite_token = answer.GetProperty("invite_token").GetString() });
             run.Do("click CLOSE");
             run.WaitFor("SEAT 2 - bob");
+
+            // A match played together lists bob among the recent players.
+            run.Do("click FORCE START");
+            run.WaitFor("ROUND 1");
+            run.Do("click LEAVE TABLE");
+            run.WaitFor("SERVER PING");
+            run.Do("click FRIENDS");
+            run.WaitFor("RECENT PLAYERS");
+            run.WaitFor("bob  •  1 MATCHES TOGETHER");
         }
 
         [Fact]
