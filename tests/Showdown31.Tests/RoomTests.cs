@@ -163,7 +163,8 @@ namespace Showdown31.Tests
 
             run.Do("type Table Name Input Late Table", "click ROOM PRIVACY Row/▶", "click MAX PLAYERS Row/−",
                 "click STARTING LIVES Row/◀", "click BOT DIFFICULTY Row/▶", "click APPLY CHANGES");
-            run.WaitFor("TABLE SETTINGS UPDATED");
+            // The status line's "TABLE SETTINGS UPDATED" lasts until the next poll: the lobby line stays.
+            run.WaitFor("CUSTOM  •  PRIVATE  •  2 / 7 PLAYERS");
             run.Do("click CLOSE");
             string lobby = run.Show();
             Assert.Contains("CUSTOM  •  PRIVATE  •  2 / 7 PLAYERS", lobby);
