@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
+using System.Threading;
 using System.Text.Json;
 using Showdown31.Player;
 using UnityEngine;
@@ -26,9 +27,16 @@ namespace Showdown31.Tests
         private static readonly HttpClient Http = new HttpClient();
         private readonly bool _ownsServer;
 
-        public GameRun(string dataFolder = null, ServerHost server = null)
+        static GameRun()
         {
-            Environment.SetEnvironmentVariable("SHOWDOWN31_BOT_DELAY_MS", "30");
+            // The server, the responders and the engine's web requests share the thread pool with
+            // the tests' blocking calls; enough threads from the start keep timed waits on time.
+            ThreadPool.SetMinThreads(32, 32);
+        }
+
+        public GameRun(string dataFolder = null, ServerHost server = null, int botDelayMs = 30)
+        {
+            Environment.SetEnvironmentVariable("SHOWDOWN31_BOT_DELAY_MS", botDelayMs.ToString());
             Server = server ?? ServerHost.Start(0);
             _ownsServer = server == null;
             DataFolder = dataFolder ?? Path.Combine(Path.GetTempPath(), "showdown31-run-" + Guid.NewGuid().ToString("N"));

@@ -1,11 +1,8 @@
-extern alias gameserver;
-
 using System;
 using System.Linq;
 using System.Text.Json;
 using UnityEngine;
 using Xunit;
-using ServerHost = gameserver::Showdown31.GameServer.ServerHost;
 
 namespace Showdown31.Tests
 {
@@ -29,8 +26,7 @@ namespace Showdown31.Tests
         /// <summary>A run whose server's bots act without a pause, so a whole match takes moments.</summary>
         private static GameRun QuickBotsRun()
         {
-            Environment.SetEnvironmentVariable("SHOWDOWN31_BOT_DELAY_MS", "0");
-            return new GameRun(null, ServerHost.Start(0));
+            return new GameRun(botDelayMs: 0);
         }
 
         private static string Token => ShowdownAccountManager.EnsureExists().AccessToken;
