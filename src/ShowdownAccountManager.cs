@@ -200,6 +200,14 @@ namespace Showdown31
             StateChanged?.Invoke();
             AccountApiResult<ShowdownAccountProfile> result = default;
             yield return Api.GetProfile(AccessToken, value => result = value);
+            // On 401 a signed-in, non-guest account renews its session once and retries with the
+            // new token; guests just report the error.
+            if (!result.Success && result.StatusCode == 401 && !IsGuest)
+            {
+                bool renewed = false;
+                yield return RenewSessionRoutine(value => renewed = value);
+                if (renewed) yield return Api.GetProfile(AccessToken, value => result = value);
+            }
             IsBusy = false;
             if (result.Success) Profile = result.Value;
             LastMessage = result.Success ? string.Empty : result.ErrorMessage;

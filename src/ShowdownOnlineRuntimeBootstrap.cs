@@ -291,9 +291,9 @@ namespace Showdown31
             if (_selectedName != null) _selectedName.text = "SELECT A PLAYER";
             if (_details != null) _details.text = string.Empty;
             if (_status != null) _status.text = string.Empty;
+            _overlay.SetActive(true);
             RefreshReasonButtons();
             RefreshPlayers();
-            _overlay.SetActive(true);
             // The overlay is raised above its siblings, including the open button, so the backdrop
             // captures all clicks.
             _overlay.transform.SetAsLastSibling();

@@ -217,7 +217,7 @@ namespace Showdown31
                 if (_manager.IsSignedIn)
                 {
                     OnlineApiResult<SocialHeartbeatData> result = default;
-                    yield return _api.Heartbeat(_manager.AccessToken, value => result = value);
+                    yield return Call<SocialHeartbeatData>((token, done) => _api.Heartbeat(token, done), value => result = value);
                     if (result.Success && _manager.IsSignedIn)
                     {
                         SetParty(result.Value.party);
@@ -233,7 +233,7 @@ namespace Showdown31
         {
             if (!_manager.IsSignedIn) yield break;
             OnlineApiResult<SocialSummary> result = default;
-            yield return _api.Summary(_manager.AccessToken, value => result = value);
+            yield return Call<SocialSummary>((token, done) => _api.Summary(token, done), value => result = value);
             if (!result.Success)
             {
                 _status.text = result.ErrorMessage;
@@ -249,7 +249,7 @@ namespace Showdown31
         private IEnumerator SearchRoutine()
         {
             OnlineApiResult<SocialSearchData> result = default;
-            yield return _api.Search(_manager.AccessToken, _search.text.Trim(), value => result = value);
+            yield return Call<SocialSearchData>((token, done) => _api.Search(token, _search.text.Trim(), done), value => result = value);
             _searchResults = result.Success ? result.Value.users ?? Array.Empty<SocialUser>() : null;
             _status.text = !result.Success ? result.ErrorMessage : _searchResults.Length == 0 ? "NO PLAYER FOUND" : string.Empty;
             Render();
@@ -258,15 +258,15 @@ namespace Showdown31
         /// <summary>
         /// Runs one friend, block or invite call, reports it and reloads the lists.
         /// </summary>
-        private void Act(Func<Action<OnlineApiResult<SocialActionData>>, IEnumerator> call, string done)
+        private void Act(Func<string, Action<OnlineApiResult<SocialActionData>>, IEnumerator> call, string done)
         {
             StartCoroutine(ActRoutine(call, done));
         }
 
-        private IEnumerator ActRoutine(Func<Action<OnlineApiResult<SocialActionData>>, IEnumerator> call, string done)
+        private IEnumerator ActRoutine(Func<string, Action<OnlineApiResult<SocialActionData>>, IEnumerator> call, string done)
         {
             OnlineApiResult<SocialActionData> result = default;
-            yield return call(value => result = value);
+            yield return Call(call, value => result = value);
             if (result.Success)
             {
                 _searchResults = null;
@@ -275,10 +275,27 @@ namespace Showdown31
             _status.text = result.Success ? done : result.ErrorMessage;
         }
 
+        /// <summary>
+        /// Runs one call with the current access token. On 401 a signed-in, non-guest account
+        /// renews its session once and retries with the new token; guests just report the error.
+        /// </summary>
+        private IEnumerator Call<T>(Func<string, Action<OnlineApiResult<T>>, IEnumerator> call, Action<OnlineApiResult<T>> done)
+        {
+            OnlineApiResult<T> result = default;
+            yield return call(_manager.AccessToken, value => result = value);
+            if (!result.Success && result.StatusCode == 401 && !_manager.IsGuest)
+            {
+                bool renewed = false;
+                yield return _manager.RenewSessionRoutine(value => renewed = value);
+                if (renewed) yield return call(_manager.AccessToken, value => result = value);
+            }
+            done(result);
+        }
+
         private IEnumerator RespondInviteRoutine(SocialInvite invite, string action)
         {
             OnlineApiResult<SocialInviteResponseData> result = default;
-            yield return _api.RespondInvite(_manager.AccessToken, invite.invite_id, action, value => result = value);
+            yield return Call<SocialInviteResponseData>((token, done) => _api.RespondInvite(token, invite.invite_id, action, done), value => result = value);
             if (!result.Success)
             {
                 _status.text = result.ErrorMessage;
@@ -304,7 +321,7 @@ namespace Showdown31
         private IEnumerator LeavePartyRoutine()
         {
             OnlineApiResult<SocialActionData> result = default;
-            yield return _api.LeaveParty(_manager.AccessToken, value => result = value);
+            yield return Call<SocialActionData>((token, done) => _api.LeaveParty(token, done), value => result = value);
             yield return SummaryRoutine();
             _status.text = result.Success ? "LEFT THE PARTY" : result.ErrorMessage;
         }
@@ -317,7 +334,6 @@ namespace Showdown31
         {
             foreach (Transform child in _list) Destroy(child.gameObject);
             _rowY = -20f;
-            string token = _manager.AccessToken;
             if (_searchResults != null && _searchResults.Length > 0)
             {
                 Header("SEARCH RESULTS");
@@ -341,8 +357,8 @@ namespace Showdown31
             {
                 var item = request;
                 Row(item.username + " wants to be friends", item.username,
-                    ("ACCEPT", () => Act(done => _api.RespondFriend(token, item.request_id, "accept", done), "YOU ARE NOW FRIENDS WITH " + item.username.ToUpperInvariant())),
-                    ("DECLINE", () => Act(done => _api.RespondFriend(token, item.request_id, "decline", done), "REQUEST DECLINED")));
+                    ("ACCEPT", () => Act((token, done) => _api.RespondFriend(token, item.request_id, "accept", done), "YOU ARE NOW FRIENDS WITH " + item.username.ToUpperInvariant())),
+                    ("DECLINE", () => Act((token, done) => _api.RespondFriend(token, item.request_id, "decline", done), "REQUEST DECLINED")));
             }
             foreach (var request in outgoing) Row(request.username + "  •  REQUEST SENT", request.username);
             var friends = _summary.friends ?? Array.Empty<SocialUser>();
@@ -354,10 +370,10 @@ namespace Showdown31
                 var item = friend;
                 string where = string.IsNullOrWhiteSpace(item.room_code) ? string.Empty : "  •  " + item.room_name + " (" + item.room_code + ")";
                 Row(item.username + "  •  " + (item.presence ?? "offline").Replace('_', ' ').ToUpperInvariant() + where, item.username,
-                    ("INVITE", string.IsNullOrEmpty(roomCode) ? null : (Action)(() => Act(done => _api.Invite(token, item.user_id, "room", roomCode, done), "INVITED " + item.username.ToUpperInvariant()))),
-                    ("PARTY INVITE", () => Act(done => _api.Invite(token, item.user_id, "party", string.Empty, done), "PARTY INVITE SENT TO " + item.username.ToUpperInvariant())),
-                    ("REMOVE", () => Act(done => _api.RemoveFriend(token, item.user_id, done), "REMOVED " + item.username.ToUpperInvariant())),
-                    ("BLOCK", () => Act(done => _api.Block(token, item.user_id, done), "BLOCKED " + item.username.ToUpperInvariant())));
+                    ("INVITE", string.IsNullOrEmpty(roomCode) ? null : (Action)(() => Act((token, done) => _api.Invite(token, item.user_id, "room", roomCode, done), "INVITED " + item.username.ToUpperInvariant()))),
+                    ("PARTY INVITE", () => Act((token, done) => _api.Invite(token, item.user_id, "party", string.Empty, done), "PARTY INVITE SENT TO " + item.username.ToUpperInvariant())),
+                    ("REMOVE", () => Act((token, done) => _api.RemoveFriend(token, item.user_id, done), "REMOVED " + item.username.ToUpperInvariant())),
+                    ("BLOCK", () => Act((token, done) => _api.Block(token, item.user_id, done), "BLOCKED " + item.username.ToUpperInvariant())));
             }
             var party = _summary.party;
             if (party != null && !string.IsNullOrWhiteSpace(party.party_id))
@@ -374,7 +390,7 @@ namespace Showdown31
             foreach (var user in blocked)
             {
                 var item = user;
-                Row(item.username, item.username, ("UNBLOCK", () => Act(done => _api.Unblock(token, item.user_id, done), "UNBLOCKED " + item.username.ToUpperInvariant())));
+                Row(item.username, item.username, ("UNBLOCK", () => Act((token, done) => _api.Unblock(token, item.user_id, done), "UNBLOCKED " + item.username.ToUpperInvariant())));
             }
         }
 
@@ -383,10 +399,9 @@ namespace Showdown31
         /// </summary>
         private void UserRow(SocialUser user, string line)
         {
-            string token = _manager.AccessToken;
             Row(line, user.username,
-                ("ADD FRIEND", user.is_friend ? null : (Action)(() => Act(done => _api.RequestFriend(token, user.user_id, done), "FRIEND REQUEST SENT TO " + user.username.ToUpperInvariant()))),
-                ("BLOCK", () => Act(done => _api.Block(token, user.user_id, done), "BLOCKED " + user.username.ToUpperInvariant())));
+                ("ADD FRIEND", user.is_friend ? null : (Action)(() => Act((token, done) => _api.RequestFriend(token, user.user_id, done), "FRIEND REQUEST SENT TO " + user.username.ToUpperInvariant()))),
+                ("BLOCK", () => Act((token, done) => _api.Block(token, user.user_id, done), "BLOCKED " + user.username.ToUpperInvariant())));
         }
 
         private void Header(string title)

@@ -165,8 +165,12 @@ namespace Showdown31.Tests
             screen = run.WaitFor("ROUND COMPLETE");
             Assert.Contains("TEAM A WINS THE ROUND!", screen);
             Assert.Matches(@"TEAM TOTALS:</b> TEAM A: \d+  •  TEAM B: \d+", screen);
-            Assert.Contains("YOUR TEAM WINS THE MATCH!", PlayRounds(run, deal, "MATCH RESULTS"));
-            screen = run.WaitFor("•  MATCH OVER");
+            var sounds = SettingsTests.LogOf(() =>
+            {
+                Assert.Contains("YOUR TEAM WINS THE MATCH!", PlayRounds(run, deal, "MATCH RESULTS"));
+                screen = run.WaitFor("•  MATCH OVER");
+            });
+            Assert.Contains(sounds, line => line.StartsWith("Sound: Won The Game"));
             Assert.Equal(mate.seat, Game().winner_seat);
             Assert.Contains("<b>YOU WIN THE MATCH!", screen);
         }
@@ -235,6 +239,7 @@ namespace Showdown31.Tests
             Click(run, "SUBMIT REPORT");
             Assert.Contains("SELECT A REASON", run.Show());
             Click(run, "HARASSMENT");
+            Assert.Contains("[✓ HARASSMENT]", run.Show());
             run.Do("type Report Details Background   rude in chat  ");
             Click(run, "SUBMIT REPORT");
             run.WaitFor("REPORT SUBMITTED. THANK YOU.");
@@ -242,7 +247,9 @@ namespace Showdown31.Tests
             Assert.Contains("reason = harassment, details = rude in chat", report.ToString());
             Until(run, () => !run.Show().Contains("PLAYERS & REPORT"));
             Click(run, "PLAYERS / REPORT");
-            Assert.Contains("SELECT A PLAYER", run.WaitFor("PLAYERS & REPORT"));
+            screen = run.WaitFor("PLAYERS & REPORT");
+            Assert.Contains("SELECT A PLAYER", screen);
+            Assert.Contains("[HARASSMENT]", screen);
         }
 
         // ---- Rules and branches ----

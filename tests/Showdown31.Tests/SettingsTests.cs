@@ -29,7 +29,7 @@ namespace Showdown31.Tests
         }
 
         /// <summary>The log lines written while the action runs (the silent audio device logs each sound).</summary>
-        private static List<string> LogOf(Action action)
+        internal static List<string> LogOf(Action action)
         {
             var lines = new List<string>();
             Action<string> sink = Debug.Sink;
