@@ -1,5 +1,5 @@
 // A stand-in for the Unity engine's player: one game session driven by typed commands (show, click,
-// type, key, wait, quit). The console program and the tests use it alike.
+// hover, drag, type, key, wait, quit). The console program and the tests use it alike.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -14,6 +14,7 @@ namespace Showdown31.Player
     public sealed class PlayerSession
     {
         private readonly string _dataFolder;
+        private Transform _hovered;
 
         /// <summary>dataFolder, when given, is where PlayerPrefs are kept (Application.persistentDataPath).</summary>
         public PlayerSession(string dataFolder = null)
@@ -61,6 +62,12 @@ namespace Showdown31.Player
                 case "click":
                     output = Click(argument);
                     break;
+                case "hover":
+                    output = Hover(argument);
+                    break;
+                case "drag":
+                    output = Drag(argument);
+                    break;
                 case "type":
                     output = Type(argument);
                     break;
@@ -75,7 +82,7 @@ namespace Showdown31.Player
                     output = string.Empty;
                     break;
                 default:
-                    output = "unknown command \"" + command + "\" (show, click TEXT [#N], type NAME TEXT, key KEYCODE, wait SECONDS, quit)";
+                    output = "unknown command \"" + command + "\" (show, click TEXT [#N], hover TEXT, drag TEXT DX DY, type NAME TEXT, key KEYCODE, wait SECONDS, quit)";
                     break;
             }
             if (EngineHost.QuitRequested)
@@ -151,14 +158,14 @@ namespace Showdown31.Player
             return label != null && !string.IsNullOrWhiteSpace(label.text) ? label.text : button.name;
         }
 
-        /// <summary>
-        /// Clicks the active, interactable button whose label or name is the text (the topmost if
-        /// several; "TEXT #N" the Nth of them as show lists them), then runs a frame.
-        /// "OBJECT/LABEL" clicks the one inside the object of that name (a row's own ◀ or ▶).
-        /// </summary>
-        private static bool Named(Button button, string text) => Matches(LabelText(button), text) || Matches(button.name, text);
+        private static bool Named(Component component, string text) => (component.GetComponent<Button>() is Button button && Matches(LabelText(button), text)) || Matches(component.name, text);
 
-        private static string Click(string target)
+        /// <summary>
+        /// The candidate whose label (a button's) or object name is the text: the topmost if several;
+        /// "TEXT #N" the Nth of them as show lists them; "OBJECT/LABEL" the one inside the object of
+        /// that name (a row's own ◀ or ▶).
+        /// </summary>
+        private static T Find<T>(string target, IEnumerable<T> candidates) where T : Component
         {
             int hash = target.LastIndexOf(" #", StringComparison.Ordinal);
             int nth = hash > 0 && int.TryParse(target.Substring(hash + 2), out int number) && number > 0 ? number : 0;
@@ -166,9 +173,14 @@ namespace Showdown31.Player
             int slash = wanted.LastIndexOf('/');
             string within = slash > 0 && slash < wanted.Length - 1 ? wanted.Substring(0, slash) : null;
             string label = within == null ? wanted : wanted.Substring(slash + 1);
-            List<Button> found = AllActive<Button>().Where(candidate => candidate.enabled && candidate.IsInteractable()
-                && (Named(candidate, wanted) || (within != null && Named(candidate, label) && Inside(candidate.transform, within)))).ToList();
-            Button button = nth > 0 ? found.ElementAtOrDefault(nth - 1) : Topmost(found);
+            List<T> found = candidates.Where(candidate => Named(candidate, wanted) || (within != null && Named(candidate, label) && Inside(candidate.transform, within))).ToList();
+            return nth > 0 ? found.ElementAtOrDefault(nth - 1) : Topmost(found);
+        }
+
+        /// <summary>Clicks the active, interactable button the text names (see Find), then runs a frame.</summary>
+        private static string Click(string target)
+        {
+            Button button = Find(target, AllActive<Button>().Where(candidate => candidate.enabled && candidate.IsInteractable()));
             if (button == null)
             {
                 return "no button \"" + target + "\"";
@@ -176,15 +188,103 @@ namespace Showdown31.Player
             PointerEventData click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
             // Pressing a control selects it, so a field that had the focus no longer does.
             button.Select();
-            foreach (IPointerClickHandler handler in button.GetComponents<IPointerClickHandler>())
+            Send<IPointerClickHandler>(button, handler => handler.OnPointerClick(click));
+            EngineHost.RunFrame();
+            return string.Empty;
+        }
+
+        /// <summary>
+        /// Moves the pointer onto the object the text names among those with pointer-enter handlers:
+        /// the objects it leaves get their exit and those it enters their enter, each from the object
+        /// up to the parent the two share, as the engine sends them; then a frame runs.
+        /// </summary>
+        private string Hover(string target)
+        {
+            Transform entered = Find(target, AllActive<Transform>().Where(candidate => candidate.GetComponents<IPointerEnterHandler>().Length > 0));
+            if (entered == null)
+            {
+                return "no object to hover \"" + target + "\"";
+            }
+            PointerEventData pointer = new PointerEventData(EventSystem.current) { position = entered.position };
+            List<Transform> leaving = Chain(_hovered);
+            List<Transform> entering = Chain(entered);
+            foreach (Transform node in leaving.Except(entering))
+            {
+                Send<IPointerExitHandler>(node, handler => handler.OnPointerExit(pointer));
+            }
+            foreach (Transform node in entering.Except(leaving))
+            {
+                Send<IPointerEnterHandler>(node, handler => handler.OnPointerEnter(pointer));
+            }
+            _hovered = entered;
+            EngineHost.RunFrame();
+            return string.Empty;
+        }
+
+        /// <summary>
+        /// Drags the object the text names by DX, DY screen units from its place: begin drag, drag and
+        /// end drag go to the nearest of it and its parents that has a drag handler, as the engine
+        /// sends them; then a frame runs.
+        /// </summary>
+        private static string Drag(string argument)
+        {
+            string[] words = argument.Split(' ');
+            if (words.Length < 3 || !float.TryParse(words[^2], NumberStyles.Float, CultureInfo.InvariantCulture, out float dx)
+                || !float.TryParse(words[^1], NumberStyles.Float, CultureInfo.InvariantCulture, out float dy))
+            {
+                return "drag takes TEXT DX DY, not \"" + argument + "\"";
+            }
+            string target = string.Join(" ", words.Take(words.Length - 2));
+            Transform found = Find(target, AllActive<Transform>().Where(candidate => DragHandlerOf(candidate) != null));
+            if (found == null)
+            {
+                return "no object to drag \"" + target + "\"";
+            }
+            Transform dragged = DragHandlerOf(found);
+            Vector2 start = found.position;
+            PointerEventData pointer = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, position = start };
+            Send<IBeginDragHandler>(dragged, handler => handler.OnBeginDrag(pointer));
+            pointer.delta = new Vector2(dx, dy);
+            pointer.position = start + pointer.delta;
+            Send<IDragHandler>(dragged, handler => handler.OnDrag(pointer));
+            Send<IEndDragHandler>(dragged, handler => handler.OnEndDrag(pointer));
+            EngineHost.RunFrame();
+            return string.Empty;
+        }
+
+        private static Transform DragHandlerOf(Transform node)
+        {
+            for (Transform current = node; current != null; current = current.parent)
+            {
+                if (current.GetComponents<IDragHandler>().Length > 0)
+                {
+                    return current;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>The object and its parents, the object first; empty for none.</summary>
+        private static List<Transform> Chain(Transform node)
+        {
+            List<Transform> chain = new List<Transform>();
+            for (Transform current = node; current != null; current = current.parent)
+            {
+                chain.Add(current);
+            }
+            return chain;
+        }
+
+        /// <summary>Calls the handlers of that kind on the object's active, enabled components, as the engine's event system does.</summary>
+        private static void Send<T>(Component target, Action<T> call)
+        {
+            foreach (T handler in target.GetComponents<T>())
             {
                 if (handler is Behaviour behaviour && behaviour.isActiveAndEnabled)
                 {
-                    Guard(() => handler.OnPointerClick(click));
+                    Guard(() => call(handler));
                 }
             }
-            EngineHost.RunFrame();
-            return string.Empty;
         }
 
         /// <summary>

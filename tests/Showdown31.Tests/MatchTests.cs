@@ -158,8 +158,11 @@ namespace Showdown31.Tests
             };
             Cards(run, "me", "AH", "KH", "9H", "2C");
             deal();
-            Until(run, () => Game().own_hand.Contains("9H"));
-            Click(run, "Card 2C");
+            Until(run, () => UnityEngine.Object.FindObjectsByType<CardView>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).Any(view => view.name == "Card 2C" && view.GetComponent<Button>().interactable));
+            // A drag shorter than the card's minimum distance discards nothing; one up by 200 discards.
+            run.Do("drag Card 2C 0 5", "wait 0.5");
+            Assert.Contains("2C", Game().own_hand);
+            run.Do("drag Card 2C 0 200");
             deal += () => Cards(run, "me", "AH", "KH", "9H");
             PlayRounds(run, deal, "[NEXT ROUND]");
             screen = run.WaitFor("ROUND COMPLETE");

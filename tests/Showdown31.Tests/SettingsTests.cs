@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using Xunit;
 
 namespace Showdown31.Tests
@@ -106,7 +105,7 @@ namespace Showdown31.Tests
                 var audio = ShowdownAudioManager.Instance;
                 var sounds = LogOf(() =>
                 {
-                    GameRun.Find<ButtonHoverEffect>().OnPointerEnter(new PointerEventData(EventSystem.current));
+                    run.Do("hover PLAY ONLINE");
                     OpenRoom(run, 1);
                     Assert.Equal("Table Theme", audio.CurrentTrackName);
                     run.Do("click READY UP");

@@ -1,6 +1,5 @@
 using System.Linq;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
@@ -37,13 +36,9 @@ namespace Showdown31.Tests
             using (var run = new GameRun())
             {
                 folder = run.DataFolder;
-                var handle = GameRun.Find<ShowdownWidgetDragHandle>();
-                var target = handle.GetComponentInParent<ShowdownJukeboxWidget>().GetComponent<RectTransform>();
+                var target = GameRun.Find<ShowdownJukeboxWidget>().GetComponent<RectTransform>();
                 Vector2 before = target.anchoredPosition;
-                var drag = new PointerEventData(EventSystem.current) { delta = new Vector2(40f, -25f) };
-                handle.OnBeginDrag(drag);
-                handle.OnDrag(drag);
-                handle.OnEndDrag(drag);
+                run.Do("drag ♫ 40 -25");
                 moved = target.anchoredPosition;
                 Assert.Equal(before + new Vector2(40f, -25f), moved);
             }
