@@ -255,7 +255,8 @@ namespace Showdown31
             }
             _rankedSearch.SetStatus(result.Success ? "RANKED SEARCH ENDED" : result.ErrorMessage.ToUpperInvariant());
             yield return new WaitForSecondsRealtime(1.25f);
-            _rankedSearch.Hide();
+            // A search started meanwhile keeps the overlay.
+            if (_rankedRoutine == null) _rankedSearch.Hide();
         }
 
         private void CancelRanked()

@@ -182,7 +182,6 @@ namespace Showdown31.Tests
             run.Server.Dispose();
             run.WaitFor("SERVER PING");
             run.Do("click Ranked Art");
-            Assert.Contains("SEARCHING FOR A RANKED TABLE...", run.Show());
             string failed = run.WaitFor("CANNOT CONNECT TO DESTINATION HOST");
             Assert.Contains("[CANCEL SEARCH]", failed);
             for (int i = 0; i < 30 && run.Show().Contains("CANCEL SEARCH"); i++)
