@@ -252,17 +252,7 @@ namespace Showdown31.Player
             return string.Empty;
         }
 
-        private static Transform DragHandlerOf(Transform node)
-        {
-            for (Transform current = node; current != null; current = current.parent)
-            {
-                if (current.GetComponents<IDragHandler>().Length > 0)
-                {
-                    return current;
-                }
-            }
-            return null;
-        }
+        private static Transform DragHandlerOf(Transform node) => Chain(node).FirstOrDefault(current => current.GetComponents<IDragHandler>().Length > 0);
 
         /// <summary>The object and its parents, the object first; empty for none.</summary>
         private static List<Transform> Chain(Transform node)
@@ -334,17 +324,7 @@ namespace Showdown31.Player
             return string.Empty;
         }
 
-        private static bool Inside(Transform node, string name)
-        {
-            for (Transform parent = node.parent; parent != null; parent = parent.parent)
-            {
-                if (Matches(parent.name, name))
-                {
-                    return true;
-                }
-            }
-            return false;
-        }
+        private static bool Inside(Transform node, string name) => Chain(node.parent).Any(parent => Matches(parent.name, name));
 
         private static bool Matches(string value, string wanted) => string.Equals(value?.Trim(), wanted.Trim(), StringComparison.OrdinalIgnoreCase);
 

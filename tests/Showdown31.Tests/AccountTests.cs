@@ -101,8 +101,7 @@ namespace Showdown31.Tests
             run.Do("click ACCOUNT Button", "click REFRESH", "wait 1");
             Assert.DoesNotContain("expired", run.Show());
             Assert.NotEqual(expired, manager.AccessToken);
-            string friend = run.Call("POST", "/auth/register", null, "{\"username\":\"renewal_friend\",\"password\":\"secret123\"}").GetProperty("tokens").GetProperty("access_token").GetString();
-            run.Call("POST", "/social/friends/request", friend, "{\"target_user_id\":\"" + manager.Profile.id + "\"}");
+            run.Call("POST", "/social/friends/request", SocialTests.Register(run, "renewal_friend"), new { target_user_id = manager.Profile.id });
             EngineHost.RunFor(2.2f);
             run.Do("click CLOSE", "click FRIENDS Button");
             run.WaitFor("renewal_friend wants to be friends");

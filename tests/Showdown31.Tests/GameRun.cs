@@ -1,6 +1,7 @@
 extern alias gameserver;
 
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -109,6 +110,23 @@ namespace Showdown31.Tests
                 request.Headers.Add("Authorization", "Bearer " + token);
             }
             return Http.Send(request);
+        }
+
+        /// <summary>The log lines written while the action runs (the silent audio device logs each sound).</summary>
+        public static List<string> LogOf(Action action)
+        {
+            var lines = new List<string>();
+            Action<string> sink = Debug.Sink;
+            Debug.Sink = line => { lock (lines) lines.Add(line); };
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Debug.Sink = sink;
+            }
+            return lines;
         }
 
         public static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).FirstOrDefault();

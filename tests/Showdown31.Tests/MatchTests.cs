@@ -158,7 +158,7 @@ namespace Showdown31.Tests
             };
             Cards(run, "me", "AH", "KH", "9H", "2C");
             deal();
-            Until(run, () => UnityEngine.Object.FindObjectsByType<CardView>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).Any(view => view.name == "Card 2C" && view.GetComponent<Button>().interactable));
+            Until(run, () => HandCard("2C")?.GetComponent<Button>().interactable == true);
             // A drag shorter than the card's minimum distance discards nothing; one up by 200 discards.
             run.Do("drag Card 2C 0 5", "wait 0.5");
             Assert.Contains("2C", Game().own_hand);
@@ -168,7 +168,7 @@ namespace Showdown31.Tests
             screen = run.WaitFor("ROUND COMPLETE");
             Assert.Contains("TEAM A WINS THE ROUND!", screen);
             Assert.Matches(@"TEAM TOTALS:</b> TEAM A: \d+  •  TEAM B: \d+", screen);
-            var sounds = SettingsTests.LogOf(() =>
+            var sounds = GameRun.LogOf(() =>
             {
                 Assert.Contains("YOUR TEAM WINS THE MATCH!", PlayRounds(run, deal, "MATCH RESULTS"));
                 screen = run.WaitFor("•  MATCH OVER");
@@ -509,11 +509,11 @@ namespace Showdown31.Tests
 
         private static CardView HandCard(string token) => Named<CardView>("Your Hand", "Card " + token);
 
-        /// <summary>The active component on the object of that name, under the named parent when two names are given.</summary>
+        /// <summary>The active component on the object of that name, under the named parent when two names are given; null when there is none.</summary>
         private static T Named<T>(params string[] path) where T : Component
         {
             return UnityEngine.Object.FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.None)
-                .First(item => item.name == path.Last() && (path.Length == 1 || Under(item.transform, path[0])));
+                .FirstOrDefault(item => item.name == path.Last() && (path.Length == 1 || Under(item.transform, path[0])));
         }
 
         private static bool Under(Transform node, string name)

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -25,23 +24,6 @@ namespace Showdown31.Tests
             }
             run.Do("click CREATE");
             return run.WaitFor("LOBBY CODE");
-        }
-
-        /// <summary>The log lines written while the action runs (the silent audio device logs each sound).</summary>
-        internal static List<string> LogOf(Action action)
-        {
-            var lines = new List<string>();
-            Action<string> sink = Debug.Sink;
-            Debug.Sink = line => { lock (lines) lines.Add(line); };
-            try
-            {
-                action();
-            }
-            finally
-            {
-                Debug.Sink = sink;
-            }
-            return lines;
         }
 
         [Fact]
@@ -103,7 +85,7 @@ namespace Showdown31.Tests
                 run.Do("click EFFECTS +", "click EFFECTS +", "click BACK");
 
                 var audio = ShowdownAudioManager.Instance;
-                var sounds = LogOf(() =>
+                var sounds = GameRun.LogOf(() =>
                 {
                     run.Do("hover PLAY ONLINE");
                     OpenRoom(run, 1);

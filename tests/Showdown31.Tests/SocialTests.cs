@@ -203,7 +203,7 @@ namespace Showdown31.Tests
         }
 
         /// <summary>A second player's account, made by a plain call; returns its bearer token.</summary>
-        private static string Register(GameRun run, string name)
+        internal static string Register(GameRun run, string name)
         {
             return run.Call("POST", "/auth/register", null, new { username = name, password = "secret123", email = "" }).GetProperty("tokens").GetProperty("access_token").GetString();
         }
