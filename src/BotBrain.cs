@@ -72,7 +72,7 @@ namespace Showdown31
 
         /// <summary>
         /// Returns the best three-card score reachable from the hand plus the added card, which is
-        /// allowed to be the one removed.
+        /// kept: a card taken from the discard pile may not be thrown straight back.
         /// </summary>
         private static int BestScoreAfterAdding(IReadOnlyList<Card> hand, Card added)
         {
@@ -84,7 +84,7 @@ namespace Showdown31
             four.Add(added);
 
             var best = 0;
-            for (var removeIndex = 0; removeIndex < four.Count; removeIndex++)
+            for (var removeIndex = 0; removeIndex < hand.Count; removeIndex++)
             {
                 var three = new List<Card>(3);
                 for (var i = 0; i < four.Count; i++)

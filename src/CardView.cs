@@ -189,7 +189,7 @@ namespace Showdown31
         /// </summary>
         private bool ShouldPreserveInspectionScale()
         {
-            if (_hovered)
+            if (_hovered && (_hoverZoomEnabled || _inspectable))
                 return true;
             if (!_inspectable)
                 return false;

@@ -246,7 +246,7 @@ namespace Showdown31
             // ProtocolError and go straight to Failure, where the server's error envelope is read.
             if (request.result == UnityWebRequest.Result.Success)
             {
-                OnlineRoomListEnvelope envelope = JsonUtility.FromJson<OnlineRoomListEnvelope>(raw);
+                OnlineRoomListEnvelope envelope = OnlineJson.Read<OnlineRoomListEnvelope>(raw);
                 // A 2xx whose JSON lacks ok=true or data is treated as a failure, even though the
                 // transport succeeded.
                 if (envelope != null && envelope.ok && envelope.data != null)
@@ -266,7 +266,7 @@ namespace Showdown31
             string raw = request.downloadHandler?.text ?? string.Empty;
             if (request.result == UnityWebRequest.Result.Success)
             {
-                OnlineRoomEnvelope envelope = JsonUtility.FromJson<OnlineRoomEnvelope>(raw);
+                OnlineRoomEnvelope envelope = OnlineJson.Read<OnlineRoomEnvelope>(raw);
                 // The room state must be present. An ok response without data is reported as a
                 // failure, so Value is non-null whenever Success is true.
                 if (envelope != null && envelope.ok && envelope.data != null)
@@ -283,7 +283,7 @@ namespace Showdown31
             string raw = request.downloadHandler?.text ?? string.Empty;
             if (request.result == UnityWebRequest.Result.Success)
             {
-                OnlineSimpleEnvelope envelope = JsonUtility.FromJson<OnlineSimpleEnvelope>(raw);
+                OnlineSimpleEnvelope envelope = OnlineJson.Read<OnlineSimpleEnvelope>(raw);
                 // Only ok is checked here. The data payload, such as left, is not required for
                 // success.
                 if (envelope != null && envelope.ok)
@@ -748,6 +748,25 @@ namespace Showdown31
             ErrorCode = errorCode;
             ErrorMessage = errorMessage;
             StatusCode = statusCode;
+        }
+    }
+
+    /// <summary>
+    /// Reads a reply's JSON envelope. A 2xx body that is not JSON, such as a proxy's or a portal's
+    /// HTML page, reads as no envelope, so the call reports a failure instead of throwing.
+    /// </summary>
+    public static class OnlineJson
+    {
+        public static T Read<T>(string raw) where T : class
+        {
+            try
+            {
+                return JsonUtility.FromJson<T>(raw);
+            }
+            catch (ArgumentException)
+            {
+                return null;
+            }
         }
     }
 

@@ -367,7 +367,7 @@ namespace Showdown31
                         {
                             int nx = x + ox, ny = y + oy;
                             if (nx < 0 || nx >= 32 || ny < 0 || ny >= 32 || shape[nx, ny]) continue;
-                            pixels[ny * 32 + nx] = outline;
+                            pixels[(31 - ny) * 32 + nx] = outline;
                         }
                     }
                 }
@@ -375,12 +375,13 @@ namespace Showdown31
 
             for (int y = 0; y < 32; y++)
                 for (int x = 0; x < 32; x++)
-                    if (shape[x, y]) pixels[y * 32 + x] = fill;
+                    if (shape[x, y]) pixels[(31 - y) * 32 + x] = fill;
 
-            // Three accent pixels go on the wrist, indexed as row × 32 + column.
-            pixels[29 * 32 + 11] = accent;
-            pixels[29 * 32 + 12] = accent;
-            pixels[28 * 32 + 11] = accent;
+            // Three accent pixels go on the wrist. The shape's rows count from the top, texture
+            // rows from the bottom, so shape row y is texture row 31 - y.
+            pixels[(31 - 29) * 32 + 11] = accent;
+            pixels[(31 - 29) * 32 + 12] = accent;
+            pixels[(31 - 28) * 32 + 11] = accent;
 
             texture.SetPixels32(pixels);
             texture.Apply(false, false);
@@ -656,6 +657,11 @@ namespace Showdown31
             ShowdownClickableCursor.SetClickable(false);
         }
 
+        private void OnEnable()
+        {
+            if (_outline != null) _outline.enabled = true;
+        }
+
         private void OnDisable()
         {
             // Releases the cursor on disable even if this element isn't hovered, so another hover
@@ -663,6 +669,7 @@ namespace Showdown31
             ShowdownClickableCursor.SetClickable(false);
             if (_image != null) _image.color = _baseColor;
             if (_rect != null) _rect.localScale = Vector3.one;
+            if (_outline != null) _outline.enabled = false;
         }
     }
 

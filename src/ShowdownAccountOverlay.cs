@@ -308,18 +308,26 @@ namespace Showdown31
         private IEnumerator RefreshRankedProfileRoutine()
         {
             _rankedRefreshInFlight = true;
+            // Records which account the ranked data is fetched for. Refresh compares this id to
+            // detect an account switch, and a missing profile or id is stored as empty rather
+            // than null.
+            string accountId = _manager.Profile == null ? string.Empty : _manager.Profile.id ?? string.Empty;
             OnlineApiResult<RankedProfile> result = default(OnlineApiResult<RankedProfile>);
             yield return _rankedApi.Profile(_manager.AccessToken, r => result = r);
             // The in-flight flag is cleared before the result is checked, so a failed request does
             // not block later refreshes.
             _rankedRefreshInFlight = false;
+            // A reply for an account that has signed out meanwhile is dropped; Refresh fetches the
+            // signed-in account's own.
+            if (accountId != (_manager.Profile == null ? string.Empty : _manager.Profile.id ?? string.Empty))
+            {
+                Refresh();
+                yield break;
+            }
             if (result.Success)
             {
                 _rankedProfile = result.Value;
-                // Records which account the ranked data was fetched for. Refresh compares this id
-                // to detect an account switch, and a missing profile or id is stored as empty
-                // rather than null.
-                _rankedProfileAccountId = _manager.Profile == null ? string.Empty : _manager.Profile.id ?? string.Empty;
+                _rankedProfileAccountId = accountId;
                 RenderRankedStats();
             }
             else

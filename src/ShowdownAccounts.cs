@@ -336,7 +336,7 @@ namespace Showdown31
             // with ok false or no data, goes to Failure.
             if (request.result == UnityWebRequest.Result.Success)
             {
-                var envelope = JsonUtility.FromJson<ShowdownAuthEnvelope>(raw);
+                var envelope = OnlineJson.Read<ShowdownAuthEnvelope>(raw);
                 if (envelope != null && envelope.ok && envelope.data != null)
                     return new AccountApiResult<ShowdownAuthData>(true, envelope.data, null, null, request.responseCode);
             }
@@ -348,7 +348,7 @@ namespace Showdown31
             string raw = request.downloadHandler?.text ?? string.Empty;
             if (request.result == UnityWebRequest.Result.Success)
             {
-                var envelope = JsonUtility.FromJson<ShowdownProfileEnvelope>(raw);
+                var envelope = OnlineJson.Read<ShowdownProfileEnvelope>(raw);
                 if (envelope != null && envelope.ok && envelope.data != null)
                     return new AccountApiResult<ShowdownAccountProfile>(true, envelope.data, null, null, request.responseCode);
             }
@@ -360,7 +360,7 @@ namespace Showdown31
             string raw = request.downloadHandler?.text ?? string.Empty;
             if (request.result == UnityWebRequest.Result.Success)
             {
-                var envelope = JsonUtility.FromJson<ShowdownSimpleEnvelope>(raw);
+                var envelope = OnlineJson.Read<ShowdownSimpleEnvelope>(raw);
                 // Only ok is required here, because these endpoints return no data.
                 if (envelope != null && envelope.ok)
                     return new AccountApiResult<bool>(true, true, null, null, request.responseCode);

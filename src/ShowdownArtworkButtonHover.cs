@@ -128,7 +128,7 @@ namespace Showdown31
         {
             // Resets everything immediately, since disabled objects get no pointer-exit event and
             // the cursor would stay clickable.
-            if (_highlighted) { ShowdownClickableCursor.SetClickable(false); }
+            if (_pointerInside) { ShowdownClickableCursor.SetClickable(false); }
             _highlighted = false;
             _pressed = false;
             _pointerInside = false;

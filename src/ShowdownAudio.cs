@@ -331,9 +331,8 @@ namespace Showdown31
                 return;
             }
 
-            // The clamp is needed because the index may come from the raw Music array, which
-            // counts null slots, while tracks has nulls removed. As a result the same index can
-            // name a different clip here.
+            // The index counts the non-null tracks, as tracks does; the clamp keeps it inside
+            // them if the Music array has shrunk.
             _jukeboxIndex = Mathf.Clamp(_jukeboxIndex, 0, tracks.Length - 1);
             _musicSource.clip = tracks[_jukeboxIndex];
             _musicSource.loop = true;
@@ -474,12 +473,12 @@ namespace Showdown31
             var selected = choices[Random.Range(0, choices.Count)];
             PlayerPrefs.SetString(LastStartingTrackKey, selected.name);
             PlayerPrefs.Save();
-            // Syncs the jukebox cursor to the chosen track when it comes from the Music array, so
-            // JukeboxNext continues from it. MenuMusic or GameMusic outside that array leave the
-            // cursor unchanged.
+            // Syncs the jukebox cursor to the chosen track's place among the Music array's clips,
+            // null slots skipped as the jukebox skips them, so JukeboxNext continues from it.
+            // MenuMusic or GameMusic outside that array leave the cursor unchanged.
             if (_library.Music != null)
             {
-                var libraryIndex = System.Array.IndexOf(_library.Music, selected);
+                var libraryIndex = System.Array.IndexOf(_library.Music.Where(clip => clip != null).ToArray(), selected);
                 if (libraryIndex >= 0)
                 {
                     _jukeboxIndex = libraryIndex;
@@ -490,9 +489,7 @@ namespace Showdown31
 
         private AudioClip FindMusicClip(MusicContext context)
         {
-            // An empty Music array yields no clip even if MenuMusic or GameMusic is assigned,
-            // which makes PlayMusic stop playback.
-            if (_library == null || _library.Music == null || _library.Music.Length == 0)
+            if (_library == null)
             {
                 return null;
             }
@@ -501,6 +498,12 @@ namespace Showdown31
                 ? new[] { "menu", "main", "lobby", "title" }
                 : new[] { "game", "table", "match", "battle", "play" };
             var preferred = context == MusicContext.Menu ? _library.MenuMusic : _library.GameMusic;
+            // An empty Music array still plays an assigned MenuMusic or GameMusic; with neither,
+            // no clip is found, which makes PlayMusic stop playback.
+            if (preferred == null && (_library.Music == null || _library.Music.Length == 0))
+            {
+                return null;
+            }
 
             return preferred != null
                 ? preferred

@@ -354,7 +354,7 @@ namespace Showdown31
         {
             // Each poll returns the full message list, which is re-rendered as a whole. A null
             // envelope, data or list leaves the current view unchanged.
-            OnlineChatEnvelope envelope = JsonUtility.FromJson<OnlineChatEnvelope>(raw);
+            OnlineChatEnvelope envelope = OnlineJson.Read<OnlineChatEnvelope>(raw);
             if (envelope?.data?.messages == null) return;
             StringBuilder sb = new StringBuilder();
             long highestMessageId = _lastSeenMessageId;

@@ -32,15 +32,15 @@ namespace Showdown31
             UIFactory.SetCenteredRect(_teamPlayNextTargetButton.GetComponent<RectTransform>(), new Vector2(28f, 18f), new Vector2(46f, 38f));
 
             _teamPlayGiveButton = UIFactory.CreateButton(panel.transform, "GIVE", () => SetTeamPlayMode("give"), UIFactory.PanelSoft, new Vector2(116f, 40f));
-            UIFactory.SetCenteredRect(_teamPlayGiveButton.GetComponent<RectTransform>(), new Vector2(132f, 18f), new Vector2(116f, 40f));
+            UIFactory.SetCenteredRect(_teamPlayGiveButton.GetComponent<RectTransform>(), new Vector2(114f, 18f), new Vector2(116f, 40f));
             // GIVE and SWAP start hidden. Only the target arrows and CANCEL show until some other
             // step reveals the mode buttons.
             _teamPlayGiveButton.gameObject.SetActive(false);
             _teamPlaySwapButton = UIFactory.CreateButton(panel.transform, "SWAP", () => SetTeamPlayMode("swap"), UIFactory.PanelSoft, new Vector2(116f, 40f));
-            UIFactory.SetCenteredRect(_teamPlaySwapButton.GetComponent<RectTransform>(), new Vector2(258f, 18f), new Vector2(116f, 40f));
+            UIFactory.SetCenteredRect(_teamPlaySwapButton.GetComponent<RectTransform>(), new Vector2(234f, 18f), new Vector2(116f, 40f));
             _teamPlaySwapButton.gameObject.SetActive(false);
             Button cancel = UIFactory.CreateButton(panel.transform, "CANCEL", CancelTeamPlay, UIFactory.Danger, new Vector2(112f, 40f));
-            UIFactory.SetCenteredRect(cancel.GetComponent<RectTransform>(), new Vector2(300f, 18f), new Vector2(112f, 40f));
+            UIFactory.SetCenteredRect(cancel.GetComponent<RectTransform>(), new Vector2(352f, 18f), new Vector2(112f, 40f));
 
             _teamPlayInstructionText = UIFactory.CreateText(panel.transform, "Instruction", "Choose one of your teammate's cards, then choose one of yours to give them.", 14, UIFactory.Muted, TextAnchor.LowerCenter, FontStyle.Bold);
             _teamPlayInstructionText.rectTransform.offsetMin = new Vector2(18f, 8f);

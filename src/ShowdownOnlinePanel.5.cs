@@ -476,7 +476,7 @@ namespace Showdown31
 
         private IEnumerable<OnlineRoomSummary> SortBrowserRooms(IEnumerable<OnlineRoomSummary> rooms)
         {
-            IEnumerable<OnlineRoomSummary> source = rooms ?? Array.Empty<OnlineRoomSummary>();
+            IEnumerable<OnlineRoomSummary> source = (rooms ?? Array.Empty<OnlineRoomSummary>()).Where(room => room != null);
             switch (_browserSortField)
             {
                 case BrowserSortField.Players:

@@ -676,6 +676,7 @@ namespace Showdown31
             {
                 _room = result.Value;
                 ShowRoomState();
+                SetGlobalStatus(successMessage);
             }
             else
             {

@@ -177,7 +177,7 @@ namespace Showdown31
                 _matchDiscard.ConfigureDrag(() => StartCoroutine(SendAnimatedAction("take_discard")), Vector2.down, 55f);
             else
                 _matchDiscard.ClearDrag();
-            bool showNextRound = game.phase == "round_over" && _room.is_host;
+            bool showNextRound = game.phase == "round_over" && _room != null && _room.is_host;
             _nextRoundButton.gameObject.SetActive(showNextRound);
             SetActionButtonState(_nextRoundButton, showNextRound, UIFactory.Gold);
 

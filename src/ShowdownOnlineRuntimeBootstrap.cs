@@ -72,6 +72,7 @@ namespace Showdown31
         private string _reason = string.Empty;
         private float _nextRefresh;
         private bool _busy;
+        private int _openCount;
 
         /// <summary>
         /// Build must be called before Update does anything, because Update returns until both the
@@ -291,6 +292,7 @@ namespace Showdown31
             if (_selectedName != null) _selectedName.text = "SELECT A PLAYER";
             if (_details != null) _details.text = string.Empty;
             if (_status != null) _status.text = string.Empty;
+            _openCount++;
             _overlay.SetActive(true);
             RefreshReasonButtons();
             RefreshPlayers();
@@ -300,11 +302,17 @@ namespace Showdown31
         }
 
         /// <summary>
-        /// Close also clears the busy flag.
+        /// Close leaves the busy flag to the request in flight, which clears it when it ends, so a
+        /// reopened overlay can't send the same report again meanwhile.
         /// </summary>
         private void Close()
         {
             if (_overlay != null) _overlay.SetActive(false);
+        }
+
+        private void OnDisable()
+        {
+            // The request's coroutine stops with this object, so no request is in flight any more.
             _busy = false;
         }
 
@@ -533,6 +541,7 @@ namespace Showdown31
             // The busy flag is cleared only after the API callback finishes. A player and a reason
             // are both required before this routine starts.
             _busy = true;
+            int openCount = _openCount;
             if (_status != null)
             {
                 _status.color = UIFactory.Muted;
@@ -563,9 +572,10 @@ namespace Showdown31
             {
                 _details.text = string.Empty;
                 // After a successful send, the confirmation stays visible for 1.1 real-time
-                // seconds before the overlay closes. Realtime waiting ignores timeScale.
+                // seconds before the overlay closes, unless it was closed and opened again
+                // meanwhile. Realtime waiting ignores timeScale.
                 yield return new WaitForSecondsRealtime(1.1f);
-                Close();
+                if (openCount == _openCount) Close();
             }
         }
 

@@ -329,6 +329,8 @@ namespace Showdown31
             _overlay.transform.SetAsLastSibling();
             // Alpha starts at 0 on every show; AnimateOpen fades it in over 0.22 seconds.
             _canvasGroup.alpha = 0;
+            // A pulse stopped midway left the rank icon enlarged; each show starts it at full size.
+            if (_rankImage != null) _rankImage.rectTransform.localScale = Vector3.one;
 
             OnlineGamePlayer me = FindLocalPlayer(room, game);
             RankedMatchResult rankedResult = FindRankedResult(game, me);
@@ -371,10 +373,11 @@ namespace Showdown31
             System.Collections.Generic.IEnumerable<OnlineGamePlayer> ordered;
             if (results.Length > 0)
             {
-                // ToDictionary throws on duplicate keys, so two results with the same user_id, or
-                // two with a null one (both map to the empty string), would throw here.
+                // Results that share a user_id, or have none (several bots or guests map to the
+                // empty string), give one key; the first of them keeps its placement.
                 var placements = results.Where(item => item != null)
-                    .ToDictionary(item => item.user_id ?? string.Empty, item => item.placement);
+                    .GroupBy(item => item.user_id ?? string.Empty)
+                    .ToDictionary(group => group.Key, group => group.First().placement);
                 ordered = players
                     .Where(item => !item.is_bot || !room.is_ranked)
                     .OrderBy(item => placements.TryGetValue(item.user_id ?? string.Empty, out int placement) ? placement : 99)
@@ -455,7 +458,7 @@ namespace Showdown31
             int afkTurns = rankedResult?.afk_turns ?? me.afk_turns;
             string finish = rankedResult != null
                 ? "#" + rankedResult.placement + " / " + rankedResult.player_count
-                : me.seat == game.winner_seat ? "WINNER" : "MATCH COMPLETE";
+                : (game.winner_team_id > 0 ? me.team_id == game.winner_team_id : me.seat == game.winner_seat) ? "WINNER" : "MATCH COMPLETE";
 
             _statsText.text =
                 "FINISH\n" + Highlight(finish) + "\n\n" +
@@ -673,7 +676,7 @@ namespace Showdown31
             // frame.
             _dismissedKey = _shownKey;
             // Stopping the coroutine can leave the rank icon mid-pulse at a larger scale, because
-            // the scale reset sits at the end of the pulse.
+            // the scale reset sits at the end of the pulse; the next Show resets it.
             if (_animationRoutine != null)
             {
                 StopCoroutine(_animationRoutine);

@@ -130,7 +130,7 @@ namespace Showdown31
         {
             if (IsSuccess(request))
             {
-                var parsed = UnityEngine.JsonUtility.FromJson<RankedProfileEnvelope>(
+                var parsed = OnlineJson.Read<RankedProfileEnvelope>(
                     request.downloadHandler.text);
                 // A 2xx reply still counts as failure unless the envelope says ok and carries
                 // data.
@@ -146,7 +146,7 @@ namespace Showdown31
         {
             if (IsSuccess(request))
             {
-                var parsed = UnityEngine.JsonUtility.FromJson<RankedSearchEnvelope>(
+                var parsed = OnlineJson.Read<RankedSearchEnvelope>(
                     request.downloadHandler.text);
                 if (parsed != null && parsed.ok && parsed.data != null)
                     return new OnlineApiResult<RankedSearchData>(true, parsed.data,
@@ -160,7 +160,7 @@ namespace Showdown31
         {
             if (IsSuccess(request))
             {
-                var parsed = UnityEngine.JsonUtility.FromJson<OnlineRoomEnvelope>(
+                var parsed = OnlineJson.Read<OnlineRoomEnvelope>(
                     request.downloadHandler.text);
                 if (parsed != null && parsed.ok && parsed.data != null)
                     return new OnlineApiResult<OnlineRoomState>(true, parsed.data,

@@ -354,7 +354,7 @@ namespace Showdown31
         {
             if (Success(request))
             {
-                var envelope = JsonUtility.FromJson<SocialSummaryEnvelope>(request.downloadHandler.text);
+                var envelope = OnlineJson.Read<SocialSummaryEnvelope>(request.downloadHandler.text);
                 // A 2xx reply is a success only when its body also has ok set to true and a data
                 // object. Anything else goes to Failure, which reads the error details from the
                 // same body.
@@ -371,7 +371,7 @@ namespace Showdown31
         {
             if (Success(request))
             {
-                var envelope = JsonUtility.FromJson<SocialHeartbeatEnvelope>(request.downloadHandler.text);
+                var envelope = OnlineJson.Read<SocialHeartbeatEnvelope>(request.downloadHandler.text);
                 if (envelope != null && envelope.ok && envelope.data != null)
                 {
                     return new OnlineApiResult<SocialHeartbeatData>(true, envelope.data, null, null, request.responseCode);
@@ -385,7 +385,7 @@ namespace Showdown31
         {
             if (Success(request))
             {
-                var envelope = JsonUtility.FromJson<SocialSearchEnvelope>(request.downloadHandler.text);
+                var envelope = OnlineJson.Read<SocialSearchEnvelope>(request.downloadHandler.text);
                 if (envelope != null && envelope.ok && envelope.data != null)
                 {
                     return new OnlineApiResult<SocialSearchData>(true, envelope.data, null, null, request.responseCode);
@@ -399,7 +399,7 @@ namespace Showdown31
         {
             if (Success(request))
             {
-                var envelope = JsonUtility.FromJson<SocialActionEnvelope>(request.downloadHandler.text);
+                var envelope = OnlineJson.Read<SocialActionEnvelope>(request.downloadHandler.text);
                 if (envelope != null && envelope.ok && envelope.data != null)
                 {
                     return new OnlineApiResult<SocialActionData>(true, envelope.data, null, null, request.responseCode);
@@ -413,7 +413,7 @@ namespace Showdown31
         {
             if (Success(request))
             {
-                var envelope = JsonUtility.FromJson<SocialInviteResponseEnvelope>(request.downloadHandler.text);
+                var envelope = OnlineJson.Read<SocialInviteResponseEnvelope>(request.downloadHandler.text);
                 if (envelope != null && envelope.ok && envelope.data != null)
                 {
                     return new OnlineApiResult<SocialInviteResponseData>(true, envelope.data, null, null, request.responseCode);

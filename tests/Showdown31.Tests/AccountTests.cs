@@ -172,6 +172,7 @@ namespace Showdown31.Tests
         [InlineData(522, "", "THE ONLINE SERVER IS CURRENTLY UNREACHABLE. TRY AGAIN AFTER THE SERVER IS ONLINE.")]
         [InlineData(400, "", "THE ONLINE REQUEST COULD NOT BE COMPLETED.")]
         [InlineData(0, "", "COULD NOT REACH THE ONLINE SERVER. CHECK YOUR CONNECTION OR SERVER STATUS.")]
+        [InlineData(200, "<html><body>Sign in to the hotel Wi-Fi</body></html>", "The server request failed.")]
         public void AFailedSignInShowsTheFriendlyMessageForItsStatus(int status, string body, string message)
         {
             using var run = new GameRun();

@@ -61,8 +61,9 @@ namespace Showdown31.Tests
             Assert.False(BotBrain.ShouldTakeDiscard(hand, C("7H"), BotDifficulty.Hard));
             Assert.True(BotBrain.ShouldTakeDiscard(hand, C("AH"), BotDifficulty.Hard));
             // A card that changes nothing: only Easy takes it.
-            Assert.True(BotBrain.ShouldTakeDiscard(hand, C("2C"), BotDifficulty.Easy));
-            Assert.False(BotBrain.ShouldTakeDiscard(hand, C("2C"), BotDifficulty.Medium));
+            var kingQueen = Hand("KH", "QH", "2C");
+            Assert.True(BotBrain.ShouldTakeDiscard(kingQueen, C("2D"), BotDifficulty.Easy));
+            Assert.False(BotBrain.ShouldTakeDiscard(kingQueen, C("2D"), BotDifficulty.Medium));
         }
 
         [Fact]

@@ -243,6 +243,10 @@ namespace Showdown31.Tests
             Assert.Contains("SELECT A REASON", run.Show());
             Click(run, "HARASSMENT");
             Assert.Contains("[✓ HARASSMENT]", run.Show());
+            // Another reason chosen instead: the first one's accent outline goes with its glow.
+            Click(run, "OFFENSIVE CHAT");
+            Assert.False(Named<Button>("Report Reason 1").GetComponent<Outline>().enabled);
+            Click(run, "HARASSMENT");
             run.Do("type Report Details Background   rude in chat  ");
             Click(run, "SUBMIT REPORT");
             run.WaitFor("REPORT SUBMITTED. THANK YOU.");
@@ -563,7 +567,7 @@ namespace Showdown31.Tests
             }
         }
 
-        private static object Field(object target, string name)
+        internal static object Field(object target, string name)
         {
             return target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
         }

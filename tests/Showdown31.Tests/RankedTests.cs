@@ -1,5 +1,8 @@
 using System;
+using System.Collections;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using System.Text.Json;
 using UnityEngine;
 using Xunit;
@@ -46,11 +49,13 @@ namespace Showdown31.Tests
         /// <summary>
         /// Plays the local player's turns over HTTP with its own token (a knock at once, draw and
         /// discard in the final turns) and starts each next round as host, until the match is over.
+        /// Without frames the game sees none of it until the test runs frames again.
         /// </summary>
-        private static JsonElement PlayToMatchEnd(GameRun run)
+        private static JsonElement PlayToMatchEnd(GameRun run, bool frames = true)
         {
             string code = RoomCode;
-            for (DateTime until = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < until; EngineHost.RunFrame())
+            Action next = frames ? () => EngineHost.RunFrame() : () => Thread.Sleep(5);
+            for (DateTime until = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < until; next())
             {
                 JsonElement room = run.Call("GET", "/rooms/state?code=" + code, Token);
                 JsonElement game = room.GetProperty("game");
@@ -72,6 +77,31 @@ namespace Showdown31.Tests
             }
             Assert.Fail("the ranked match did not end");
             return default;
+        }
+
+        /// <summary>
+        /// Adds entries with no user id to the ended match's ranked results in the in-process server
+        /// stand-in, the way a server that also lists bots or guests sends them.
+        /// </summary>
+        private static void AddResultsWithoutUserId(GameRun run, params int[] placements)
+        {
+            object state = MatchTests.Field(run.Server, "_state");
+            lock (MatchTests.Field(state, "_gate"))
+            {
+                object match = MatchTests.Field(((IDictionary)MatchTests.Field(state, "_rooms")).Values.Cast<object>().Single(), "Game");
+                FieldInfo field = match.GetType().GetField("RankedResults", BindingFlags.Instance | BindingFlags.NonPublic);
+                Array results = (Array)field.GetValue(match);
+                Type type = results.GetType().GetElementType();
+                Array extended = Array.CreateInstance(type, results.Length + placements.Length);
+                results.CopyTo(extended, 0);
+                for (int i = 0; i < placements.Length; i++)
+                {
+                    object entry = Activator.CreateInstance(type, true);
+                    type.GetField("placement").SetValue(entry, placements[i]);
+                    extended.SetValue(entry, results.Length + i);
+                }
+                field.SetValue(match, extended);
+            }
         }
 
         [Fact]
@@ -136,7 +166,8 @@ namespace Showdown31.Tests
             using var server = run.Server;
             StartRankedMatch(run, "ranked_four");
             string firstRoom = RoomCode;
-            JsonElement result = PlayToMatchEnd(run);
+            JsonElement result = PlayToMatchEnd(run, false);
+            AddResultsWithoutUserId(run, 2, 3);
 
             string end = run.WaitFor("MATCH RESULTS");
             int placement = result.GetProperty("placement").GetInt32();

@@ -85,6 +85,8 @@ namespace Showdown31.Tests
                 run.Do("click EFFECTS +", "click EFFECTS +", "click BACK");
 
                 var audio = ShowdownAudioManager.Instance;
+                // A library whose menu and table themes are set but whose Music list is empty.
+                Resources.Load<ShowdownAudioLibrary>("ShowdownAudioLibrary").Music = new AudioClip[0];
                 var sounds = GameRun.LogOf(() =>
                 {
                     run.Do("hover PLAY ONLINE");

@@ -186,6 +186,12 @@ namespace Showdown31.Tests
             run.Do("click ACCEPT bob");
             run.WaitFor("That invite is gone or has expired.");
             Assert.Equal(string.Empty, ShowdownSocialOverlay.Instance.CurrentPartyId);
+
+            // A portal's page answers in place of the API: the search reports the failure.
+            using var portal = new AccountTests.Responder(route => (200, "<html><body>Sign in to the hotel Wi-Fi</body></html>"));
+            AccountTests.PointAt(portal.BaseUrl);
+            run.Do("type Search Input bob", "click SEARCH");
+            run.WaitFor("Social request failed.");
         }
 
         private static object Room(string visibility, string password) => new
