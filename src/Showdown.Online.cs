@@ -573,6 +573,15 @@ namespace Showdown31
         public OnlineVisibleHand[] teammate_hands;
         public OnlineRoundResult result;
         public RankedMatchResult[] ranked_results;
+
+        /// <summary>
+        /// A team match (winner_team_id above 0) is won by every seat of the winning team, any
+        /// other by winner_seat alone; a null player never wins.
+        /// </summary>
+        public bool IsWinner(OnlineGamePlayer player)
+        {
+            return player != null && (winner_team_id > 0 ? player.team_id == winner_team_id : player.seat == winner_seat);
+        }
     }
 
     [Serializable]

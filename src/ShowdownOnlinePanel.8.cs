@@ -351,7 +351,7 @@ namespace Showdown31
             else if (game.phase == "match_over")
             {
                 var winner = game.players?.FirstOrDefault(player => player.seat == game.winner_seat);
-                bool meWon = me != null && (game.winner_team_id > 0 ? me.team_id == game.winner_team_id : me.seat == game.winner_seat);
+                bool meWon = game.IsWinner(me);
                 _resultText.text = meWon
                     ? "<size=42><color=#FFC143><b>YOU WIN THE MATCH!</b></color></size>\n<size=22><color=#43E0A4><b>CONGRATULATIONS!</b></color></size>\n<size=18>CHAMPION OF 31 SHOWDOWN</size>"
                     : $"<size=34><color=#EF4C5C><b>MATCH OVER</b></color></size>\n<size=23><color=#FFC143>{winner?.name ?? "NO PLAYER"} WINS THE MATCH</color></size>\n<size=18>CONGRATULATIONS!</size>";

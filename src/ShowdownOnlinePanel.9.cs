@@ -240,7 +240,7 @@ namespace Showdown31
                 var userId = _account.Profile?.id;
                 var me = (game.players ?? Array.Empty<OnlineGamePlayer>()).FirstOrDefault(player => player.user_id == userId);
                 // If the local player is not in the list, the lost-game sound plays.
-                if (me != null && (game.winner_team_id > 0 ? me.team_id == game.winner_team_id : me.seat == game.winner_seat))
+                if (game.IsWinner(me))
                 {
                     audio.PlayWonGame();
                 }

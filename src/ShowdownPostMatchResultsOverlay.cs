@@ -458,7 +458,7 @@ namespace Showdown31
             int afkTurns = rankedResult?.afk_turns ?? me.afk_turns;
             string finish = rankedResult != null
                 ? "#" + rankedResult.placement + " / " + rankedResult.player_count
-                : (game.winner_team_id > 0 ? me.team_id == game.winner_team_id : me.seat == game.winner_seat) ? "WINNER" : "MATCH COMPLETE";
+                : game.IsWinner(me) ? "WINNER" : "MATCH COMPLETE";
 
             _statsText.text =
                 "FINISH\n" + Highlight(finish) + "\n\n" +
