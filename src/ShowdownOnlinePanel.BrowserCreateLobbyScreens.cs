@@ -394,8 +394,7 @@ namespace Showdown31
                 BuildLobbySeat(_memberListRoot, i);
 
             _readyButton = UIFactory.CreateButton(panel.transform, "READY UP", ToggleReady, new Color32(52, 111, 187, 255), new Vector2(205f, 56f));
-            var readyRect = _readyButton.GetComponent<RectTransform>();
-            UIFactory.SetCenteredRect(readyRect, new Vector2(-390f, -455f), new Vector2(205f, 56f));
+            UIFactory.SetCenteredRect(_readyButton.GetComponent<RectTransform>(), new Vector2(-390f, -455f), new Vector2(205f, 56f));
             _readyButtonText = _readyButton.GetComponentInChildren<Text>();
 
             _startButton = UIFactory.CreateButton(panel.transform, "START", StartMatch, UIFactory.Accent, new Vector2(200f, 56f));

@@ -24,14 +24,14 @@ namespace Showdown31
                 if (ownResult?.hand != null)
                     tokens = ownResult.hand;
             }
-            bool canSelectAttack = CanSelectTeamOwnCard(game);
+            bool canSelectTeamCard = CanSelectTeamOwnCard(game);
             bool canDiscard = !_busy && !_matchActionAnimating && IsMyTurn(game) && game.stage == "discard" && !_teamPlayArmed;
             // The signature holds every input that changes how the cards look or respond: tokens,
             // whether discarding is allowed, team selection state, mode, selected card, phase and
             // stage. The hand is only rebuilt when one of these differs.
             string signature = string.Join("|", tokens)
                 + "::" + canDiscard.ToString()
-                + "::TEAM=" + canSelectAttack.ToString()
+                + "::TEAM=" + canSelectTeamCard.ToString()
                 + "::MODE=" + (_teamPlayMode ?? string.Empty)
                 + "::SELECTED=" + (_teamPlaySelectedOwnCard ?? string.Empty)
                 + "::" + game.phase + "::" + game.stage;
@@ -54,10 +54,10 @@ namespace Showdown31
 
                 if (OnlineCardCodec.TryParse(token, out Card card))
                 {
-                    view.ShowCard(card, canDiscard || canSelectAttack);
+                    view.ShowCard(card, canDiscard || canSelectTeamCard);
                     // Team-play selection takes priority over discarding, so while a target card
                     // can be chosen a click selects it instead of sending a discard.
-                    if (canSelectAttack)
+                    if (canSelectTeamCard)
                     {
                         view.SetClickAction(true, () => SelectTeamOwnCard(capturedToken));
                         view.ConfigureDrag(() => SelectTeamOwnCard(capturedToken), Vector2.up, 55f);

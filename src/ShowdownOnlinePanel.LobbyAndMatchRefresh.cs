@@ -52,9 +52,9 @@ namespace Showdown31
             }
             if (_teamButton != null)
             {
-                bool currentPicker = teams && me != null && !me.is_spectator;
-                _teamButton.gameObject.SetActive(currentPicker);
-                if (currentPicker)
+                bool showTeamButton = teams && me != null && !me.is_spectator;
+                _teamButton.gameObject.SetActive(showTeamButton);
+                if (showTeamButton)
                 {
                     bool pickMode = string.Equals(_room.team_assignment, "pick", System.StringComparison.OrdinalIgnoreCase);
                     _teamButton.interactable = pickMode && !_busy;
@@ -88,7 +88,7 @@ namespace Showdown31
                     panel.color = own ? new Color32(31, 106, 81, 255) : member.is_bot ? new Color32(34, 48, 61, 247) : new Color32(18, 27, 37, 247);
                     _lobbySeatNames[seatIndex].text = "SEAT " + (seatIndex + 1) + " - " + (own ? "YOU • " : string.Empty) + member.display_name + (teams && string.Equals(_room.team_assignment, "pick", System.StringComparison.OrdinalIgnoreCase) && member.team_id > 0 ? "  <color=#5DB7FF>TEAM " + TeamLabel(member.team_id) + "</color>" : string.Empty) + (member.is_host ? "  <color=#FFC143>HOST</color>" : member.is_bot ? "  <color=#8EA4B9>BOT</color>" : string.Empty);
                     // A human may take a bot's seat, which swaps them. Ranked rooms disable this
-                    // at line 82 even when the status text allows it.
+                    // below even when the status text allows it.
                     bool canSwapWithBot = member.is_bot && me != null && !me.is_bot && !me.is_spectator && me.seat_index != seatIndex;
                     _lobbySeatStatus[seatIndex].text = ranked ? (member.ranked_start_vote ? "VOTED TO START" : "WAITING FOR VOTE") : canSwapWithBot ? "CLICK TO SWAP WITH BOT" : (member.is_bot || member.ready ? "READY" : "NOT READY");
                     _lobbySeatStatus[seatIndex].color = ranked ? (member.ranked_start_vote ? UIFactory.Gold : UIFactory.Muted) : canSwapWithBot ? UIFactory.Gold : (member.is_bot || member.ready ? UIFactory.Accent : UIFactory.Danger);
@@ -104,20 +104,20 @@ namespace Showdown31
             bool isHost = _room.is_host;
             bool hasBot = players.Any(member => member.is_bot);
             bool roomHasOpenSeat = players.Length < _room.max_players;
-            bool botTableSettings = isHost && !ranked;
+            bool showHostControls = isHost && !ranked;
             if (_tableSettingsButton != null)
             {
-                _tableSettingsButton.gameObject.SetActive(botTableSettings);
-                _tableSettingsButton.interactable = botTableSettings && !_busy;
+                _tableSettingsButton.gameObject.SetActive(showHostControls);
+                _tableSettingsButton.interactable = showHostControls && !_busy;
             }
             // If the host loses host status or the room becomes ranked, any open table settings
             // panel is closed so it cannot be used.
-            if (!botTableSettings) CloseTableSettings();
+            if (!showHostControls) CloseTableSettings();
 
-            _addBotButton.gameObject.SetActive(botTableSettings);
-            _addBotButton.interactable = botTableSettings && roomHasOpenSeat && !_busy;
-            _removeBotButton.gameObject.SetActive(botTableSettings);
-            _removeBotButton.interactable = botTableSettings && hasBot && !_busy;
+            _addBotButton.gameObject.SetActive(showHostControls);
+            _addBotButton.interactable = showHostControls && roomHasOpenSeat && !_busy;
+            _removeBotButton.gameObject.SetActive(showHostControls);
+            _removeBotButton.interactable = showHostControls && hasBot && !_busy;
             RefreshTableSettingsValues();
             _startButton.gameObject.SetActive(isHost && !ranked);
             bool canStart = !teams || players.Length >= requiredPlayers && players.Length % Mathf.Max(2, _room.team_size) == 0;
@@ -352,9 +352,9 @@ namespace Showdown31
                         // offsets are -72, 0 and 72. A zero-length hand falls back to 1, so a
                         // single card sits at 0.
                         int resultCardCount = Mathf.Max(1, result.hand != null ? result.hand.Length : 3);
-                        float scalePulseSpacing = 72f;
-                        float centeredSpacing = -((resultCardCount - 1) * scalePulseSpacing) * 0.5f + c * scalePulseSpacing;
-                        cardRect.anchoredPosition = new Vector2(centeredSpacing, 5f);
+                        float resultCardSpacing = 72f;
+                        float resultCardX = -((resultCardCount - 1) * resultCardSpacing) * 0.5f + c * resultCardSpacing;
+                        cardRect.anchoredPosition = new Vector2(resultCardX, 5f);
                         card.SetBaseScale(1.34f);
                     }
                     else if (hasVisible && exists)

@@ -199,7 +199,7 @@ namespace Showdown31
                     typeof(RectTransform), typeof(CanvasRenderer), typeof(Image));
                 go.transform.SetParent(parent, false);
                 var image = go.GetComponent<Image>();
-                image.color = new Color32(255, 193, 67, 255);
+                image.color = UIFactory.Gold;
                 image.raycastTarget = false;
                 bars[edge] = image;
             }
@@ -216,17 +216,17 @@ namespace Showdown31
             // 2.4, so left and bottom are full, right is .4 filled and top is empty. Progress 1
             // fills every edge and 0 hides every bar.
             float t = progress * 4f;
-            float leftMeeting = Mathf.Clamp01(t);
-            float bottomMeeting = Mathf.Clamp01(t - 1f);
-            float rightMeeting = Mathf.Clamp01(t - 2f);
-            float topMeeting = Mathf.Clamp01(t - 3f);
+            float leftFill = Mathf.Clamp01(t);
+            float bottomFill = Mathf.Clamp01(t - 1f);
+            float rightFill = Mathf.Clamp01(t - 2f);
+            float topFill = Mathf.Clamp01(t - 3f);
             // Bars are indexed Top, Right, Bottom, Left to match the names in
             // CreateTurnTimerFrame, while filling runs left, bottom, right, top. Reordering either
             // list changes which edge drains first.
-            SetTurnTimerBar(bars[0], 0, topMeeting);
-            SetTurnTimerBar(bars[1], 1, rightMeeting);
-            SetTurnTimerBar(bars[2], 2, bottomMeeting);
-            SetTurnTimerBar(bars[3], 3, leftMeeting);
+            SetTurnTimerBar(bars[0], 0, topFill);
+            SetTurnTimerBar(bars[1], 1, rightFill);
+            SetTurnTimerBar(bars[2], 2, bottomFill);
+            SetTurnTimerBar(bars[3], 3, leftFill);
         }
 
         static void SetTurnTimerBar(Image image, int edge, float amount)
@@ -331,10 +331,10 @@ namespace Showdown31
             {
                 // The shown seconds are rounded up, so 0.2 seconds left still reads 0:01 and 0:00
                 // appears only at expiry. Example: 75.3 seconds reads 1:16.
-                var remainingChip = Mathf.CeilToInt(remaining);
-                _matchTimerText.text = "TURN TIMER  " + (remainingChip / 60).ToString("0") + ":" + (remainingChip % 60).ToString("00");
+                var shownSeconds = Mathf.CeilToInt(remaining);
+                _matchTimerText.text = "TURN TIMER  " + (shownSeconds / 60).ToString("0") + ":" + (shownSeconds % 60).ToString("00");
                 // The text turns to the danger colour at 15 seconds or less.
-                _matchTimerText.color = remainingChip <= 15 ? UIFactory.Danger : UIFactory.Gold;
+                _matchTimerText.color = shownSeconds <= 15 ? UIFactory.Danger : UIFactory.Gold;
                 _matchTimerText.gameObject.SetActive(true);
             }
         }

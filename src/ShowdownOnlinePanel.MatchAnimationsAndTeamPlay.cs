@@ -441,7 +441,7 @@ namespace Showdown31
             }
 
             var recentActions = game.recent_actions ?? Array.Empty<OnlineGameAction>();
-            bool shouldApplyRecordedTransitionBeforeHandSync = game.action_seq > 0 || recentActions.Length > 0;
+            bool serverSendsActionRecords = game.action_seq > 0 || recentActions.Length > 0;
             var meId = _account.Profile?.id;
 
             foreach (var recordedAction in recentActions
@@ -470,7 +470,7 @@ namespace Showdown31
 
             // Once the server reports action sequencing, the heuristic below is never used, even
             // when no new action was found.
-            if (shouldApplyRecordedTransitionBeforeHandSync)
+            if (serverSendsActionRecords)
             {
                 return false;
             }

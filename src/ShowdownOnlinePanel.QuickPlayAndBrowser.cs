@@ -461,8 +461,7 @@ namespace Showdown31
                     UIFactory.Muted,
                     TextAnchor.MiddleCenter,
                     FontStyle.Bold);
-                LayoutElement emptyLayout = empty.gameObject.AddComponent<LayoutElement>();
-                emptyLayout.preferredHeight = 150f;
+                empty.gameObject.AddComponent<LayoutElement>().preferredHeight = 150f;
                 return;
             }
 

@@ -76,10 +76,10 @@ namespace Showdown31
         {
             if (room != null && room.player_names != null)
             {
-                string yourLoginPlayer = room.player_names.FirstOrDefault(name => !string.IsNullOrWhiteSpace(name));
-                if (!string.IsNullOrWhiteSpace(yourLoginPlayer))
+                string firstName = room.player_names.FirstOrDefault(name => !string.IsNullOrWhiteSpace(name));
+                if (!string.IsNullOrWhiteSpace(firstName))
                 {
-                    return SafeRoomText(yourLoginPlayer, "Guest");
+                    return SafeRoomText(firstName, "Guest");
                 }
             }
             return SafeRoomText(room != null ? room.host_name : null, "Guest");
@@ -107,22 +107,22 @@ namespace Showdown31
                 IEnumerable<string> names = room.player_names
                     .Where(name => !string.IsNullOrWhiteSpace(name))
                     .Take(4);
-                string loginPreview = string.Join(", ", names);
-                if (!string.IsNullOrWhiteSpace(loginPreview))
+                string nameList = string.Join(", ", names);
+                if (!string.IsNullOrWhiteSpace(nameList))
                 {
-                    return "Players: " + loginPreview;
+                    return "Players: " + nameList;
                 }
             }
 
             string host = SafeRoomText(room.host_name, "Guest");
             // The host is counted once, so a count of 3 reads "host + 2 more", and a count of zero
             // or one shows the host alone.
-            int openPlayerCount = Mathf.Max(0, room.player_count - 1);
-            if (openPlayerCount <= 0)
+            int otherPlayerCount = Mathf.Max(0, room.player_count - 1);
+            if (otherPlayerCount <= 0)
             {
                 return "Players: " + host;
             }
-            return string.Format("Players: {0} + {1} more", host, openPlayerCount);
+            return string.Format("Players: {0} + {1} more", host, otherPlayerCount);
         }
 
         private void CreateRoom()

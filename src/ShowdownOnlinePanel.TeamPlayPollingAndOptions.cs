@@ -635,7 +635,7 @@ namespace Showdown31
 
             if (_createVisibilityText != null) _createVisibilityText.text = _createVisibility.ToUpperInvariant();
             // Any lives setting other than the default of 5 shows the mode as CUSTOM.
-            if (_createGameModeText != null) { string m = _createGameMode == "teams" ? "TEAMS" : "STANDARD"; _createGameModeText.text = _createLives == 5 ? m : "CUSTOM"; }
+            if (_createGameModeText != null) { string modeLabel = _createGameMode == "teams" ? "TEAMS" : "STANDARD"; _createGameModeText.text = _createLives == 5 ? modeLabel : "CUSTOM"; }
             if (_createTeamSizeText != null) _createTeamSizeText.text = _createGameMode == "teams" ? _createTeamSize + " PER TEAM" : "DEFAULT";
             if (_createTeamAssignmentText != null) _createTeamAssignmentText.text = _createGameMode == "teams" ? _createTeamAssignment.ToUpperInvariant() : "DEFAULT";
             if (_createTeammateCardsText != null) _createTeammateCardsText.text = _createGameMode == "teams" ? (_createShowTeammateCards ? "ON" : "OFF") : "DEFAULT";

@@ -504,7 +504,7 @@ namespace Showdown31
                 "Ping Header Art", "Buttons/Ping 1",
                 new Vector2(96f, 216f), new Vector2(204f, 76f));
             // Each sort hotspot shares its header image's centre but is slightly smaller (220x52
-            // against 226x76). The image is passed in, presumably so the indicator can restyle it.
+            // against 226x76). The image is passed in so the hotspot's feedback scales and tints it too.
             CreateBrowserSortHotspot(rankedShell.transform, "Sort Room Name",
                 BrowserSortField.RoomName, new Vector2(-762f, 216f),
                 new Vector2(220f, 52f), roomNameHeader);
@@ -685,7 +685,7 @@ namespace Showdown31
                 "Ranked Art", "Buttons/Ranked Button 1",
                 new Vector2(576f, -279f), new Vector2(368f, 184f),
                 OpenRanked);
-            Button methodBack = CreateBrowserArtworkButton(
+            Button backButton = CreateBrowserArtworkButton(
                 rankedShell.transform,
                 "Browser Back Art",
                 "Buttons/Back Button 1",
@@ -698,14 +698,11 @@ namespace Showdown31
                 new Vector2(-430f, 327f),
                 new Vector2(400f, 70f),
                 RefreshBrowser);
+            UpdateBrowserSortIndicators();
             // Unity raycasts UI in sibling order, so every clickable piece is moved to the end of
             // the artwork's children. The artwork images are built after some of these pieces.
             // Without this pass they would sit on top and swallow taps even though they look like
             // background.
-            UpdateBrowserSortIndicators();
-            // Unity raycasts inside one parent in hierarchy order, not simply
-            // by render order. Promote every hotspot and input above the
-            // artwork so visible artwork can never catch the user's taps.
             foreach (string artName in new[]
             {
                 "Quick Play Art", "Create Room Art", "Ranked Art",
@@ -728,7 +725,7 @@ namespace Showdown31
             _joinPassword.transform.SetAsLastSibling();
             roomVisibility.transform.SetAsLastSibling();
             passwordVisibility.transform.SetAsLastSibling();
-            methodBack.transform.SetAsLastSibling();
+            backButton.transform.SetAsLastSibling();
 
             // The browser starts hidden. ShowCorrectInitialScreen decides later which root is
             // shown.
