@@ -586,8 +586,8 @@ namespace Showdown31
         {
             var audio = ShowdownAudioManager.Instance;
             if (audio == null || _track == null) return;
-            string name = audio.CurrentTrackName;
-            _track.text = string.IsNullOrWhiteSpace(name) ? "NO TRACK" : name;
+            string trackName = audio.CurrentTrackName;
+            _track.text = string.IsNullOrWhiteSpace(trackName) ? "NO TRACK" : trackName;
             bool playing = audio.IsMusicPlaying;
             // Play and pause swap places: exactly one of them is visible, depending on whether
             // music is playing.
@@ -636,8 +636,7 @@ namespace Showdown31
             {
                 // The tint moves 10–28% toward the accent colour and the scale moves between 1 and
                 // 1.018.
-                Color target = Color.Lerp(_baseColor, UIFactory.Accent, Mathf.Lerp(0.10f, 0.28f, pulse));
-                _image.color = target;
+                _image.color = Color.Lerp(_baseColor, UIFactory.Accent, Mathf.Lerp(0.10f, 0.28f, pulse));
             }
 
             if (_rect != null)

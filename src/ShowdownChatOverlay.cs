@@ -208,12 +208,12 @@ namespace Showdown31
             RectTransform viewport = UIFactory.CreateFlatImage(parent, "Message Viewport", new Color(1f, 1f, 1f, 0.001f), Vector2.zero, Vector2.one, new Vector2(16, 108), new Vector2(-34, -54)).rectTransform;
             viewport.gameObject.AddComponent<RectMask2D>();
             _messages = UIFactory.CreateText(viewport, "Messages", "No messages yet.", ChatFontSize, new Color32(225, 232, 237, 255), TextAnchor.UpperLeft, FontStyle.Normal);
-            RectTransform texts = _messages.rectTransform;
-            texts.anchorMin = new Vector2(0, 1);
-            texts.anchorMax = new Vector2(1, 1);
-            texts.pivot = new Vector2(0.5f, 1f);
-            texts.anchoredPosition = Vector2.zero;
-            texts.sizeDelta = new Vector2(-8, 0);
+            RectTransform messagesRect = _messages.rectTransform;
+            messagesRect.anchorMin = new Vector2(0, 1);
+            messagesRect.anchorMax = new Vector2(1, 1);
+            messagesRect.pivot = new Vector2(0.5f, 1f);
+            messagesRect.anchoredPosition = Vector2.zero;
+            messagesRect.sizeDelta = new Vector2(-8, 0);
             _messages.horizontalOverflow = HorizontalWrapMode.Wrap;
             // The label grows downward without limit and the fitter sets its height to the
             // preferred text height. The scroll rect then scrolls that tall label inside the
@@ -224,7 +224,7 @@ namespace Showdown31
             fitter.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
 
             _messageScroll = viewport.gameObject.AddComponent<ScrollRect>();
-            _messageScroll.content = texts;
+            _messageScroll.content = messagesRect;
             _messageScroll.viewport = viewport;
             _messageScroll.horizontal = false;
             _messageScroll.vertical = true;

@@ -86,12 +86,12 @@ namespace Showdown31
             _api = new ShowdownOnlineApi(_account.Config);
 
             _openButton = UIFactory.CreateButton(root, "PLAYERS / REPORT", Toggle, UIFactory.PanelSoft, new Vector2(190, 42));
-            RectTransform r = _openButton.GetComponent<RectTransform>();
+            RectTransform buttonRect = _openButton.GetComponent<RectTransform>();
             // The button is anchored and pivoted at the bottom-right corner, so its offset of -28,
             // 78 places it inward from that corner.
-            r.anchorMin = r.anchorMax = new Vector2(1, 0);
-            r.pivot = new Vector2(1, 0);
-            r.anchoredPosition = new Vector2(-28, 78);
+            buttonRect.anchorMin = buttonRect.anchorMax = new Vector2(1, 0);
+            buttonRect.pivot = new Vector2(1, 0);
+            buttonRect.anchoredPosition = new Vector2(-28, 78);
             _openButton.interactable = true;
             Text label = _openButton.GetComponentInChildren<Text>();
             if (label != null)
@@ -366,12 +366,12 @@ namespace Showdown31
                 // Selection is matched by member_id rather than by object reference. Each refresh
                 // receives fresh member objects, so a reference match would drop the highlight.
                 bool currentlySelected = _selected != null && _selected.member_id == member.member_id;
-                string guestSuffix = guest ? "GUEST: " + member.display_name : member.display_name;
+                string shownName = guest ? "GUEST: " + member.display_name : member.display_name;
                 // Seat numbers are shown counting from 1. For example, seat_index 0 is displayed
                 // as "SEAT 1".
                 string label = (currentlySelected ? "✓ SELECTED  •  " : string.Empty)
                     + "SEAT " + (member.seat_index + 1)
-                    + "  •  " + guestSuffix + (isSelf ? "  (YOU)" : string.Empty);
+                    + "  •  " + shownName + (isSelf ? "  (YOU)" : string.Empty);
                 // The user's own row gets no click action and is made non-interactable below, so a
                 // report can never target the reporter from this list.
                 Button button = UIFactory.CreateButton(_playerList, label,
@@ -424,10 +424,10 @@ namespace Showdown31
             _selected = member;
             if (_selectedName != null)
             {
-                string guestLabel = member == null
+                string playerLabel = member == null
                     ? "PLAYER"
                     : IsGuestMember(member) ? "GUEST: " + member.display_name : member.display_name;
-                _selectedName.text = "REPORT: " + guestLabel;
+                _selectedName.text = "REPORT: " + playerLabel;
             }
             RefreshPlayers();
         }
