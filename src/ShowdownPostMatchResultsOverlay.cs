@@ -101,8 +101,7 @@ namespace Showdown31
                 Dismiss,
                 UIFactory.Accent,
                 new Vector2(250, 56));
-            RectTransform continueRect = continueButton.GetComponent<RectTransform>();
-            UIFactory.SetCenteredRect(continueRect, new Vector2(0, -392), new Vector2(250, 56));
+            UIFactory.SetCenteredRect(continueButton.GetComponent<RectTransform>(), new Vector2(0, -392), new Vector2(250, 56));
 
             // The overlay starts hidden; Update opens it only when the room reaches match_over.
             _overlay.SetActive(false);
@@ -397,27 +396,27 @@ namespace Showdown31
                     .ThenByDescending(item => item.eliminated_order)
                     .ThenBy(item => item.seat);
             }
-            int display = 1;
+            int nextRank = 1;
             // At most ten rows are built; the running counter is only a fallback rank, overridden
             // by the server placement when a ranked row exists.
             foreach (OnlineGamePlayer player in ordered.Take(10))
             {
-                int rank = display++;
+                int rank = nextRank++;
                 RankedMatchResult rankedRow = results.FirstOrDefault(item => item != null &&
                     string.Equals(item.user_id, player.user_id, System.StringComparison.Ordinal));
                 // Placement is floored at 1, so a zero or negative server value still shows as #1
                 // rather than #0.
                 if (rankedRow != null) rank = Mathf.Max(1, rankedRow.placement);
-                bool champion = string.Equals(room.game_mode, "teams", System.StringComparison.OrdinalIgnoreCase)
+                bool won = string.Equals(room.game_mode, "teams", System.StringComparison.OrdinalIgnoreCase)
                     ? player.team_id > 0 && player.team_id == game.winner_team_id
                     : player.seat == game.winner_seat;
-                string teamPrefix = player.team_id > 0 ? "  •  TEAM " + TeamLabel(player.team_id) : string.Empty;
-                string prefix = results.Length > 0 ? "#" + rank + "  " : champion ? "★  " : "    ";
+                string teamSuffix = player.team_id > 0 ? "  •  TEAM " + TeamLabel(player.team_id) : string.Empty;
+                string prefix = results.Length > 0 ? "#" + rank + "  " : won ? "★  " : "    ";
 
                 Button button = UIFactory.CreateButton(_standingsRoot,
-                    prefix + player.name + teamPrefix,
+                    prefix + player.name + teamSuffix,
                     null,
-                    champion ? new Color32(28, 107, 79, 245) : UIFactory.PanelSoft,
+                    won ? new Color32(28, 107, 79, 245) : UIFactory.PanelSoft,
                     new Vector2(410, 48));
                 // Rows are built as buttons for their styling but made non-interactive; they are
                 // display only.
@@ -494,8 +493,8 @@ namespace Showdown31
             string beforeKey = string.IsNullOrWhiteSpace(result.rank_key_before) ? "Unranked" : result.rank_key_before;
             _rankImage.sprite = ShowdownRankedArt.Load("Ranks/" + beforeKey);
             _rankLabel.text = string.IsNullOrWhiteSpace(result.rank_label_before) ? "UNRANKED" : result.rank_label_before.ToUpperInvariant();
-            string signed = result.rating_delta >= 0 ? "+" : string.Empty;
-            _rankDeltaText.text = "IRP " + signed + result.rating_delta;
+            string sign = result.rating_delta >= 0 ? "+" : string.Empty;
+            _rankDeltaText.text = "IRP " + sign + result.rating_delta;
             _rankDeltaText.color = result.rating_delta >= 0 ? UIFactory.Accent : UIFactory.Danger;
             _breakdownText.text =
                 "IRP BREAKDOWN\n" +

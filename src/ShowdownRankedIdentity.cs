@@ -11,7 +11,7 @@ namespace Showdown31
         /// Created once per process, so the id differs on every launch while DeviceHash stays
         /// stable.
         /// </summary>
-        static readonly string Instance = Guid.NewGuid().ToString("N");
+        static readonly string ProcessInstanceId = Guid.NewGuid().ToString("N");
         const string DeviceSalt = "31Showdown-Ranked-Device-v1";
 
         public static string DeviceHash
@@ -35,6 +35,6 @@ namespace Showdown31
             }
         }
 
-        public static string InstanceId => Instance;
+        public static string InstanceId => ProcessInstanceId;
     }
 }
