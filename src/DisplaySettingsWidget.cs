@@ -226,8 +226,8 @@ namespace Showdown31
                 AddFallbackResolution(Screen.width, Screen.height, seen);
             }
 
-            // Largest area first; equal areas fall back to wider first, e.g. 2560×1080 (2,764,800)
-            // sorts after 1920×1440 (2,764,800)? No: wider wins, so 2560×1080 comes first.
+            // Largest area first; equal areas put the wider one first, e.g. 2560×1080 comes before
+            // 1920×1440 (both 2,764,800).
             _resolutions.Sort((left, right) =>
             {
                 int area = (right.x * right.y).CompareTo(left.x * left.y);

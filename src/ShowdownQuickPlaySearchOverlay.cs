@@ -59,7 +59,7 @@ namespace Showdown31
             // ring has a fading tail when rotated.
             for (var index = 0; index < 10; index += 1)
             {
-                var angle = (float)index * Mathf.PI * 2f / 10f;
+                var angle = index * Mathf.PI * 2f / 10f;
                 var position = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * 45f;
                 var alpha = 0.25f + (0.075f * index);
                 var dot = UIFactory.CreateFlatImage(_spinner, "Search Dot " + index,
